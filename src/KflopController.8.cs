@@ -5,7 +5,6 @@ using System.Text;
 using System.Windows.Forms;
 using System.Collections.Generic;
 using KMotion_dotNet;
-using TorveFen.Gantry;
 
 namespace TorveFen
 {

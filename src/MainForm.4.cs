@@ -4,7 +4,6 @@ using System.Globalization;
 using System.Windows.Forms;
 using TorveFen.Controls;
 using TorveFen.GCode;
-using TorveFen.Hardware;
 
 namespace TorveFen {
     public partial class MainForm : Form {

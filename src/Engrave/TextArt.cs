@@ -5,7 +5,7 @@ using System.Drawing.Drawing2D;
 using System.Drawing.Text;
 using System.Globalization;
 using System.Text;
-using TorveFen.GCode.QuickParts;
+using static TorveFen.GCode.QuickParts;
 
 namespace TorveFen.Engrave
 {
