@@ -78,7 +78,7 @@ namespace TorveFen
             bool threadUnexpected = (threadActive & ~homeBit & 0xFE) != 0;
             bool limitTripped = QuietIdle.AnyLimitTripped(inputs, Cfg.HomeBit, Cfg.AxisChannel, Cfg.HomeSwitchActiveLow);
             bool mustBeAwake = cmdMoved || anyJogHeld || snap.HomingActive || _probeSeqActive || _probeActive
-                               || ActiveRun != MachineState.Idle || snap.SpindleOn || snap.StopImmediateState != StopState.Idle
+                               || ActiveRun != RunKind.None || snap.SpindleOn || snap.StopImmediateState != 0
                                || snap.ToolChangeDue || threadUnexpected || _quietUiHold || !allOn;
             // Restarting the idle timer only while awake lets an active condition push back rest.
             // While resting or sleeping the timer keeps counting toward sleep escalation.
@@ -234,14 +234,14 @@ namespace TorveFen
             // Rest has priority. Sleep is chosen directly only when rest is disabled, and then it
             // uses the sleep threshold as its idle time.
             if (restOn && QuietIdle.MayRest(true, _quietLockout, snap.Connected, _quietDemo, allOn,
-                    ActiveRun != MachineState.Idle, snap.HomingActive, _probeSeqActive || _probeActive, anyJogHeld,
-                    snap.SpindleOn, snap.StopImmediateState != StopState.Idle, snap.ToolChangeDue, threadUnexpected,
+                    ActiveRun != RunKind.None, snap.HomingActive, _probeSeqActive || _probeActive, anyJogHeld,
+                    snap.SpindleOn, snap.StopImmediateState != 0, snap.ToolChangeDue, threadUnexpected,
                     _quietUiHold, limitTripped, idleSec, restSec))
                 want = 1;
             else if (!restOn && sleepOn && !_quietSleepLockout
                      && QuietIdle.MayRest(true, _quietLockout, snap.Connected, _quietDemo, allOn,
-                         ActiveRun != MachineState.Idle, snap.HomingActive, _probeSeqActive || _probeActive, anyJogHeld,
-                         snap.SpindleOn, snap.StopImmediateState != StopState.Idle, snap.ToolChangeDue, threadUnexpected,
+                         ActiveRun != RunKind.None, snap.HomingActive, _probeSeqActive || _probeActive, anyJogHeld,
+                         snap.SpindleOn, snap.StopImmediateState != 0, snap.ToolChangeDue, threadUnexpected,
                          _quietUiHold, limitTripped, idleSec, sleepSec))
                 want = 2;
             if (want == 0) return;
