@@ -357,7 +357,7 @@ namespace TorveFen.Engrave
             List<List<Pt>> rings = FlatClearRings(outer, holes, clampR, p.StepoverFrac);
             // An empty ring list emits nothing, not even the comment line.
             if (rings.Count == 0) return;
-            sb.Append("(flat clear at max depth · ").Append(rings.Count.ToString(Inv)).Append(" rings around ").Append((holes == null ? 0 : holes.Count).ToString(Inv)).Append(" counter(s))\n");
+            sb.Append("(flat clear at max depth · ").Append(rings.Count.ToString(Inv)).Append(" rings around ").Append((holes == null ? 0 : holes.Count).ToString(Inv)).Append(" counters)\n");
             double z = top - p.VMaxDepthMm;
             foreach (var ring in rings)
             {
