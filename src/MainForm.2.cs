@@ -666,5 +666,57 @@ namespace TorveFen
                 ly.C.BackColor = tint;
             }
         }
+            /// <summary>One XY jog pad: press jogs (or steps) along its direction, release stops.
+        /// Unlabelled pads are the diagonals.</summary>
+        void AddPad(int x, int y, int w, int h, int dirX, int dirY, string label = null)
+        {
+            var b = new JogPadButton { DirX = dirX, DirY = dirY, Text = label ?? "" };
+            WirePad(b, x, y, w, h);
+        }
+
+        /// <summary>One vertical jog pad for <paramref name="axis"/> (Z, A…); its direction rides
+        /// in DirY like the XY pads.</summary>
+        void AddPadZ(int x, int y, int w, int h, int axis, int dir, string label)
+        {
+            var b = new JogPadButton { IsZ = true, Axis = axis, DirY = dir, Text = label ?? "" };
+            WirePad(b, x, y, w, h);
+        }
+
+        void WirePad(JogPadButton b, int x, int y, int w, int h)
+        {
+            b.MouseDown += (a, e) => { if (e.Button == MouseButtons.Left) PadDown(b); };
+            b.MouseUp += (a, e) => { if (e.Button == MouseButtons.Left) PadUp(b); };
+            Place(b, x, y, w, h, 0);
+            _padButtons.Add(b);
+        }
+
+        /// <summary>The axis a vertical pad drives.</summary>
+        int VertAxisOf(JogPadButton b) { return b.Axis; }
+
+        /// <summary>The four step sizes in the display unit, as the step segments read them.</summary>
+        string[] StepLabels()
+        {
+            double[] steps = _cfg.StepSizesDisplay();
+            var labels = new string[4];
+            for (int i = 0; i < 4; i++)
+                labels[i] = i < steps.Length ? steps[i].ToString("0.####", CultureInfo.InvariantCulture) : "";
+            return labels;
+        }
+
+        /// <summary>One override cell of the bottom row: title and live value on the left, the
+        /// actual rate and the slider in the middle, the MAX caption and a RESET on the right.</summary>
+        void BuildOverrideCell(int x, int y, int w, string title, string maxCap, Color accent,
+            out FlatSlider s, out HelmButton valueLbl, out HelmButton actualLbl, Action reset)
+        {
+            Lbl(x + 16, y + 6, 90, 18, 11, title, Theme.TextLabel, 700, 2, HAlign.Left, false);
+            valueLbl = Lbl(x + 16, y + 24, 90, 32, 20, "", accent, 600, 0, HAlign.Left, true);
+            actualLbl = Lbl(x + 112, y + 4, w - 112 - 84, 20, 11, "", Theme.TextMutedC, 500, .5f, HAlign.Left, true);
+            Lbl(x + w - 76, y + 4, 64, 20, 10, maxCap, Theme.TextFaint, 600, .5f, HAlign.Right, false);
+            s = new FlatSlider { Accent = accent };
+            Place(s, x + 112, y + 26, w - 112 - 84, 28, 0);
+            var rb = HelmButton.Grey("RESET");
+            rb.Click += (a, b) => reset();
+            HB(rb, x + w - 76, y + 26, 64, 28, 10);
+        }
     }
 }

@@ -202,6 +202,7 @@ namespace TorveFen
                     MaybeApplyUpdateAtBoot(_updateInfo);
                 }
                 RefreshUpdateChip();
+                _rail.UpdateBand = _updateChip.Visible ? "UPDATE READY" : null;
             }
             catch (Exception ux) { StartupLog.Write("update tick failed (ignored): " + ux.Message); }
 
@@ -253,7 +254,7 @@ namespace TorveFen
             string wcsName = FixtureName(s.FixtureIndex);
             FixtureEntry wfx = _fixLib != null ? _fixLib.Get(s.FixtureIndex) : null;
             _wcsChip.SetFixture(wcsName,
-                _fixLib != null ? Theme.FromHex(_fixLib.ColorHexOf(s.FixtureIndex)) : Color.Empty,
+                _fixLib != null ? FixtureColor(_fixLib.ColorHexOf(s.FixtureIndex)) : Color.Empty,
                 wfx != null ? wfx.Name.ToUpperInvariant() : "");
             SyncFileFixtureChip(s.FixtureIndex);
             string tool = (s.ToolSlot > 0 ? "T" + s.ToolSlot.ToString() : "T—");
@@ -626,10 +627,16 @@ namespace TorveFen
             if (!show) return;
             FixtureEntry e = _fixLib.Get(fixture);
             string txt = "  " + FixtureLibrary.GName(fixture) + (e != null && e.Name.Length > 0 ? " · " + e.Name.ToUpperInvariant() : "");
-            Color bar = Theme.FromHex(_fixLib.ColorHexOf(fixture));   // Empty when unset
+            Color bar = FixtureColor(_fixLib.ColorHexOf(fixture));   // Empty when unset
             if (_fileFixChip.Text != txt) _fileFixChip.Text = txt;
             // Only a changed bar colour forces a repaint. An empty colour removes the bar.
             if (_fileFixChip.LeftBar != bar) { _fileFixChip.LeftBar = bar; _fileFixChip.Invalidate(); }
+        }
+
+        // An unset fixture colour is an empty string: no bar, not a parse of "".
+        private static Color FixtureColor(string hex)
+        {
+            return string.IsNullOrEmpty(hex) ? Color.Empty : Theme.FromHex(hex);
         }
 
         private static string FixtureName(int f)
@@ -657,6 +664,138 @@ namespace TorveFen
             else if (s.QuietStage == 2) _statePill.Set("SLEEPING", Glyph.Diamond, Theme.TextLabel, Theme.BgElement);
             else if (s.QuietSleeping) _statePill.Set("RESTING", Glyph.Diamond, Theme.TextLabel, Theme.BgElement);
             else _statePill.Set("IDLE", Glyph.Diamond, Theme.TextLabel, Theme.BgElement);
+        }
+            // ---------------- navigation rail ----------------
+        /// <summary>The rail: HOME/CONTROL is the main screen; the feature screens open over the
+        /// content area (the run bar with STOP and E-STOP stays visible); SETTINGS, TOOLS and MACROS
+        /// are the SETUP dialog on their tab.</summary>
+        private void OnNavItem(NavItem it)
+        {
+            UiDoing("nav " + it.Label);
+            try
+            {
+                switch (it.Label)
+                {
+                    case "HOME":
+                    case "CONTROL":
+                        CloseFeatureScreen();
+                        _rail.ActiveLabel = it.Label;
+                        break;
+                    case "FILES":
+                        DoOpen();
+                        break;
+                    case "ENGRAVE":
+                        // the licence is asked again at the door, not only when the rail was built
+                        if (!EngraveEntitled())
+                        {
+                            StartupLog.Write("ENGRAVE refused: no 'engrave' entitlement on this install (fail-closed gate, destination check)");
+                            AlertRun("Engrave is not licensed", "This install has no Engrave licence for this machine's controller.");
+                            return;
+                        }
+                        ShowFeatureScreen(new EngraveForm(this, _cfg, _fixLib, () => _snap.FixtureIndex, p => LoadFile(p, true),
+                            FeatureScreenBounds()), it.Label);
+                        break;
+                    case "SHEPHERD":
+                        if (!ShepherdEntitled())
+                        {
+                            StartupLog.Write("SHEPHERD refused: no 'shepherd' entitlement on this install (fail-closed gate, destination check)");
+                            return;
+                        }
+                        OpenShepherd();
+                        break;
+                    case "TOOLS": OpenSetup(0); break;
+                    case "MACROS": OpenSetup(3); break;
+                    case "SETTINGS": OpenSetup(1); break;
+                    case "SUPPORT":
+                        ShowFeatureScreen(new SupportScreenForm(this, _cfg,
+                            () => _snap.Connected ? "board " + _snap.BoardId : "disconnected",
+                            UpdateStatusLine, FeatureScreenBounds(), StartupLog.Write), it.Label);
+                        break;
+                    case "PARTS":
+                        AlertRun("Quick Parts", "The QUICK PARTS screen is not part of this build yet.");
+                        break;
+                    case "DIAG":
+                        OpenHomeSwitchGuide();
+                        break;
+                }
+            }
+            finally { UiDoing("idle"); }
+        }
+
+        /// <summary>DIAG: the home/limit switch read-out (also AXIS TUNE's "HOME SWITCHES — GUIDED").</summary>
+        private void OpenHomeSwitchGuide()
+        {
+            AlertRun("Switch read-out", "The DIAG switch read-out screen is not part of this build yet.");
+        }
+
+        /// <summary>The rail's phone-pendant QR follows the pendant server's address; with no server
+        /// in this build there is no address and no QR.</summary>
+        private void UpdateRailPendantQr()
+        {
+            if (_pendant == null && _rail.PendantQr != null) _rail.PendantQr = null;
+        }
+
+        private void ShowConnectPhone()
+        {
+            AlertRun("Phone pendant", "The phone pendant is not part of this build yet.");
+        }
+
+        /// <summary>Screen rectangle right of the rail, between the top bar and the run bar.</summary>
+        private Rectangle FeatureScreenBounds()
+        {
+            return RectangleToScreen(new Rectangle(S(92), S(ContentY), ClientSize.Width - S(92), S(ContentB) - S(ContentY)));
+        }
+
+        /// <summary>One feature screen at a time: the new one replaces the one on show.</summary>
+        private void ShowFeatureScreen(Form f, string label)
+        {
+            CloseFeatureScreen();
+            _featureScreen = f;
+            f.FormClosed += (a, b) =>
+            {
+                if (_featureScreen != f) return;
+                _featureScreen = null;
+                if (!_closing) _rail.ActiveLabel = "CONTROL";
+            };
+            _rail.ActiveLabel = label;
+            f.Show(this);
+        }
+
+        /// <summary>Back to the main screen: close the feature screen; the Shepherd screen only
+        /// hides, so a running Autopilot keeps its window.</summary>
+        private void CloseFeatureScreen()
+        {
+            Form f = _featureScreen;
+            _featureScreen = null;
+            if (f != null && !f.IsDisposed) f.Close();
+            if (_shepherdScreen != null && !_shepherdScreen.IsDisposed && _shepherdScreen.Visible) _shepherdScreen.Hide();
+        }
+
+        private void OpenShepherd()
+        {
+            CloseFeatureScreen();
+            _rail.ActiveLabel = "SHEPHERD";
+            if (_shepherdScreen != null && !_shepherdScreen.IsDisposed) { _shepherdScreen.Show(); _shepherdScreen.BringToFront(); return; }
+            // Without a KFLOP the screen runs its simulation.
+            _shepherdScreen = new ShepherdForm(_m as KflopController, _cfg, FeatureScreenBounds(), StartupLog.Write,
+                OpenAxisTune, InitProgramText, InvokeActionButton) { OpenManualTune = OpenManualTune };
+            _shepherdScreen.FormClosed += (a, b) => { _shepherdScreen = null; if (!_closing) _rail.ActiveLabel = "CONTROL"; };
+            _shepherdScreen.Show(this);
+        }
+
+        /// <summary>SETUP on one tab (0 TOOL TABLE, 1 MACHINE, 3 M-CODES …); afterwards a tool probe
+        /// it asked for, and the jog slider and run bar re-read the settings.</summary>
+        private void OpenSetup(int tab)
+        {
+            int probeSlot;
+            using (SetupForm f = new SetupForm(_cfg, _m, _s, tab))
+            {
+                f.ShowDialog(this);
+                probeSlot = f.ToolProbeSlotRequested;
+            }
+            ConfigureJogSlider(false);
+            SyncRunBarButtons();
+            if (probeSlot > 0) RunToolProbe(probeSlot);
         }
     }
 }

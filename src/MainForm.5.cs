@@ -8,6 +8,7 @@ using System.Text;
 using System.Threading;
 using System.Windows.Forms;
 using TorveFen.Controls;
+using TorveFen.GCode;
 
 namespace TorveFen {
     public partial class MainForm : Form {
@@ -274,6 +275,275 @@ namespace TorveFen {
             if (_snap.HomingActive) { Beep(); return; }   // hold is for RUN, not HOME
             if (!_snap.Connected) { Beep(); return; }
             _m.FeedHoldToggle();
+        }
+
+        /// <summary>CYCLE START: pause/resume a running job, resume a stopped one through the safe
+        /// re-approach, or start the loaded program from its first line behind the gates.</summary>
+        private void DoCycleStart() {
+            if (UiDemo) { _demoRunning = !_demoRunning; return; }
+            if (_m.ActiveRun == RunKind.Job) {
+                // a due tool change owns the run: only the amber button continues it
+                if (_snap.ToolChangeDue) { Beep(); return; }
+                DoFeedHold();
+                return;
+            }
+            if (!_snap.Connected || _m.IsExecuting || _rflWaiting || _slrBusy) { Beep(); return; }
+            if (!EnsureFileSaved() || _file == null) { Beep(); return; }
+            if (_resumeNeedsReapproach && _currentLine > 0) {
+                // Stopped mid-job: resume at the stop line. The head still at its rest point
+                // re-approaches silently; moved (or no rest point) shows the move list first.
+                double[] cur = { _snap.Pos[0], _snap.Pos[1], _snap.Pos[2] };
+                bool confirm = ResumeTravelConfirmNeeded(cur, _stopRestWork, _stopRestValid, 0.5);
+                if (!confirm && !ProgramRunAllowed()) return;
+                StartupLog.Write("CYCLE START: resume at line " + (_currentLine + 1) + (confirm ? " (travel confirm)" : " (silent re-approach)"));
+                StartRunFromLine(_currentLine, confirm);
+                return;
+            }
+            if (!ProgramRunAllowed()) return;
+            if (_cfg.HomeRequired && _m.HomingSupported && !AllAxesHomed(_snap) &&
+                !HelmDialog.Confirm(this, "TORVEFEN — START", "Machine is NOT homed",
+                    "Positions may not match the fixture. Continue anyway?", "CONTINUE", HelmDialog.Tone.Warn))
+                return;
+            if (_gateBusy) { Beep(); return; }
+            _gateBusy = true;
+            try {
+                if (!TravelGatePassed(false)) return;
+                if (!SpindleGatePassed()) return;
+            } finally {
+                _gateBusy = false;
+            }
+            ResetProgressRun();
+            _jobStart = Environment.TickCount / 1000.0;
+            _jobEnd = -1;
+            _jobHighWater = -1;
+            _currentLine = 0;
+            _stopRestValid = false;
+            _viewer.LiveRun = true;
+            _viewer.TrailSeedLine = 0;
+            RestoreFullPathIfLost();
+            StartupLog.Write("CYCLE START: " + Path.GetFileName(_file));
+            if (!_m.Run(_file, 0, RunKind.Job, -1, BuildFinalGate())) {
+                _viewer.LiveRun = false;
+                AlertRun("Program did not start", _m.LastError);
+            }
+        }
+
+        /// <summary>The machine-side preconditions of a run, each refused with its own reason: link,
+        /// E-stop, a wired axis disabled, an axis past its soft limit (offering the 1 mm recovery
+        /// moves), a pending tool change.</summary>
+        private bool ProgramRunAllowed() {
+            MachineSnapshot s = _snap;
+            if (!s.Connected) {
+                AlertRun("No machine link", "No board is connected (the status chip reads NO LINK). Check the machine's power and cable.");
+                return false;
+            }
+            if (s.EStopPressed) {
+                AlertRun("EMERGENCY STOP is pressed", "Release and reset the E-STOP, run INIT, then start again.");
+                return false;
+            }
+            if (!InstalledAxesEnabled()) {
+                string dis = DisabledAxisNames(0, 1, 2, 3, 4, 5);
+                AlertRun("Axis disabled", AxisDisabledMsg(dis.Length > 0 ? dis : "An"));
+                return false;
+            }
+            if (s.ToolChangeDue) {
+                AlertRun("Tool change pending", "Finish the tool change with the amber TOOL CHANGE button first.");
+                return false;
+            }
+            if (_cfg.AnySoftLimitSet && s.SoftLimitsArmed) {
+                SlrPlan plan = SoftLimitRecovery.Plan(_axes, ax => _cfg.SoftLimitAxisSet(ax), ax => s.En[ax],
+                    s.MachPos, _cfg.SoftLimitMinMm, _cfg.SoftLimitMaxMm);
+                CultureInfo ic = CultureInfo.InvariantCulture;
+                string bad = HelmSettings.AxisNames[plan.BadAxis];
+                if (plan.Kind == SlrKind.Refuse) {
+                    AlertRun(bad + " is far past its soft limit", bad + " sits " + plan.OverMm.ToString("0.#", ic) +
+                        " mm past its limit — more than the " + SoftLimitRecovery.MaxRecoverMm.ToString("0", ic) +
+                        " mm the recovery moves. Jog it back inside (or re-home), then start again.");
+                    return false;
+                }
+                if (plan.Kind == SlrKind.NotEnabled) {
+                    AlertRun(bad + " is at its soft limit and disabled", "Run INIT to enable it, then start again — the recovery moves it back inside.");
+                    return false;
+                }
+                if (plan.Kind == SlrKind.Seek) {
+                    StringBuilder mv = new StringBuilder();
+                    foreach (SlrAxisMove m in plan.Moves)
+                        mv.Append("\n  ").Append(HelmSettings.AxisNames[m.Axis]).Append(" → machine ").Append(m.TargetMm.ToString("0.###", ic));
+                    if (HelmDialog.Confirm(this, "TORVEFEN — SOFT LIMIT", "Axis at its soft limit",
+                            "A program cannot start with an axis on its soft limit. Move it " + SoftLimitRecovery.InsideMm.ToString("0", ic) +
+                            " mm back inside now?" + mv + "\n\nThen press CYCLE START again.", "MOVE INSIDE", HelmDialog.Tone.Warn))
+                        RunSoftLimitRecovery(plan, s.StopImmediateState > 0);
+                    return false;
+                }
+            }
+            return true;
+        }
+
+        /// <summary>The recovery moves on a worker (each blocks until the axis settles); the UI only
+        /// hears the outcome.</summary>
+        private void RunSoftLimitRecovery(SlrPlan plan, bool held) {
+            _slrBusy = true;
+            new Thread(() => {
+                string err = null;
+                try {
+                    // a tripped limit leaves the board's stop latched; moves run only once it is clear
+                    if (held) { err = _m.ClearFeedHoldForRetract(3000); if (err == "") err = null; }
+                    foreach (SlrAxisMove mv in plan.Moves) {
+                        if (err != null) break;
+                        string r = _m.MachineMoveAndWait(mv.Axis, mv.TargetMm, _cfg.JogSpeed[mv.Axis] * 25.4, () => _closing);
+                        if (!string.IsNullOrEmpty(r)) err = HelmSettings.AxisNames[mv.Axis] + ": " + r;
+                    }
+                } catch (Exception ex) { err = KflopController.Describe(ex); }
+                StartupLog.Write("soft-limit recovery: " + (err ?? "done"));
+                SafeInvoke(() => {
+                    _slrBusy = false;
+                    if (err != null) AlertRun("Soft-limit recovery did not complete", err);
+                });
+            }) { IsBackground = true, Name = "SoftLimitRecovery" }.Start();
+        }
+
+        /// <summary>STEP: run the caret line alone, then move the caret to the next line.</summary>
+        private void DoSingleStep() {
+            if (UiDemo || !_snap.Connected || _m.IsExecuting || _rflWaiting) { Beep(); return; }
+            if (!EnsureFileSaved() || _file == null) { Beep(); return; }
+            if (!ProgramRunAllowed()) return;
+            int line = Math.Max(0, _editor.CurrentLine);
+            if (line >= _editor.LineCount) { Beep(); return; }
+            _stepLine = line;
+            _currentLine = line;
+            _resumeNeedsReapproach = false;
+            _editor.SetExecutionLine(line, GCodeEditor.ExecTint.Green);
+            if (!_m.Run(_file, line, RunKind.Job, line)) {
+                _stepLine = -1;
+                AlertRun("Step did not start", _m.LastError);
+            }
+        }
+
+        /// <summary>REWIND: back to line 1 — caret, resume point, trail and clock.</summary>
+        private void DoRewind() {
+            if (_m.IsExecuting || _rflWaiting) { Beep(); return; }
+            _currentLine = 0;
+            _stepLine = -1;
+            _resumeNeedsReapproach = false;
+            _stopRestValid = false; _stopRestLineOk = false;
+            _jobHighWater = -1;
+            _jobStart = -1; _jobEnd = -1;
+            _editor.SetExecutionLine(0, GCodeEditor.ExecTint.Green);
+            _editor.ClearExecutionLine();
+            _viewer.LiveRun = false;
+            _viewer.TrailSeedLine = 0;
+            _viewer.SetExecutedLine(-1);
+            ResetProgressRun();
+        }
+
+        /// <summary>The amber TOOL CHANGE / M0 button. A plain M0 arms a single-press continue; an M6
+        /// first brings a head that was jogged away back to the hold point (Z up, XY over, Z down),
+        /// then lets the program go on.</summary>
+        private void DoToolChangeAck() {
+            MachineSnapshot s = _snap;
+            if (!ToolChangeArmed(s.ToolChangeDue, _m.ActiveRun) || _ackBusy) { Beep(); return; }
+            if (_toolWaitIsPlainM0) {
+                _plainM0GoPending = true;
+                _plainM0GoLine = _currentLine;
+                _plainM0GoArmTick = Environment.TickCount;
+                _plainM0GoCancel = false;
+                _plainM0AckContinue = true;
+                StartupLog.Write("program pause (M0): continue armed at line " + _plainM0GoLine);
+                _m.ToolChangeAck();
+                return;
+            }
+            int slot = s.SelectedToolSlot > 0 ? s.SelectedToolSlot : s.ToolSlot;
+            if (slot > 0 && !ToolLengthState.IsFresh(slot))
+                MdiMessage("T" + slot + " length is STALE — probe it (TOOL PROBE) before the next cut that depends on it.", true);
+            double[] hold = _toolHoldWork;
+            // Off the hold point by more than 0.05 mm on any axis: the head goes back before the ack.
+            bool off = hold != null && (Math.Abs(s.Pos[0] - hold[0]) > 0.05 || Math.Abs(s.Pos[1] - hold[1]) > 0.05
+                                        || Math.Abs(s.Pos[2] - hold[2]) > 0.05);
+            _ackBusy = true;
+            _liftBusy = off;
+            _liftAbort = false;
+            StartupLog.Write("tool change: acknowledged" + (off ? " — returning to the hold point first" : ""));
+            new Thread(() => {
+                string err = null;
+                try {
+                    if (off) {
+                        if (s.StopImmediateState > 0) { err = _m.ClearFeedHoldForRetract(3000); if (err == "") err = null; }
+                        // work → machine with the origin the hold point was taken in
+                        double ox = s.MachPos[0] - s.Pos[0], oy = s.MachPos[1] - s.Pos[1], oz = s.MachPos[2] - s.Pos[2];
+                        double safeZ = Math.Max(_cfg.SafeZMachineMm, _latestSnap.MachPos[2]);
+                        int[] axes = { 2, 0, 1, 2 };
+                        double[] to = { safeZ, hold[0] + ox, hold[1] + oy, hold[2] + oz };
+                        for (int i = 0; i < axes.Length && err == null; i++) {
+                            string r = _m.MachineMoveAndWait(axes[i], to[i], _cfg.JogSpeed[axes[i]] * 25.4, () => _liftAbort || _closing);
+                            if (!string.IsNullOrEmpty(r)) err = HelmSettings.AxisNames[axes[i]] + ": " + r;
+                        }
+                    }
+                    if (err == null && !_liftAbort) _m.ToolChangeAck();
+                } catch (Exception ex) { err = KflopController.Describe(ex); }
+                SafeInvoke(() => {
+                    _ackBusy = false;
+                    _liftBusy = false;
+                    if (err != null && !_liftAbort)
+                        AlertRun("Tool change — return to the hold point failed", err +
+                            "\n\nThe program is still waiting. Jog the head back and press TOOL CHANGE again, or STOP.");
+                });
+            }) { IsBackground = true, Name = "ToolChangeAck" }.Start();
+        }
+
+        private void DoSpindleToggle() {
+            if (!_snap.Connected) { Beep(); return; }
+            _m.SpindleToggle(_snap.SpindleOn, _spindleCcwArmed);
+        }
+
+        /// <summary>CW/CCW arms the direction for the next spindle start; never flips a turning spindle.</summary>
+        private void DoSpindleDirToggle() {
+            if (_snap.SpindleOn || _m.IsExecuting) { Beep(); return; }
+            _spindleCcwArmed = !_spindleCcwArmed;
+        }
+
+        // ---------------- overrides ----------------
+        private void ApplyFeedPercent(double f) {
+            _feedOvrPct = (int)Math.Round(f * 100);
+            _m.SetFeedOverride(f);
+        }
+
+        private void ResetFeed() {
+            _feedSlider.Value = 1;
+            ApplyFeedPercent(1);
+        }
+
+        /// <summary>The board's feed override can be changed behind the panel (a program, the
+        /// pendant): re-read it, keep it inside the slider's 10–300 %, and follow it.</summary>
+        private void ReclampFeedOverride() {
+            if (_feedSlider.Dragging || !_snap.Connected) return;
+            double f = _m.GetFeedOverride();
+            if (double.IsNaN(f) || f <= 0) return;
+            double c = Math.Max(0.1, Math.Min(3.0, f));
+            if (c != f) _m.SetFeedOverride(c);
+            if (Math.Abs(c - _feedSlider.Value) > 0.005) _feedSlider.Value = c;
+            _feedOvrPct = (int)Math.Round(c * 100);
+        }
+
+        /// <summary>The spindle knob sets the speed of the next start; on a turning spindle with a
+        /// programmed S it becomes the spindle override.</summary>
+        private void ApplySpindleRpm(double rpm) {
+            _m.SpindleCmdRpm = rpm;
+            double progS = _m.GetProgrammedS();
+            if (_snap.SpindleOn && progS >= 1) _m.ApplySpindleOverride(rpm / progS, true);
+        }
+
+        private void ResetSpindle() {
+            double progS = _m.GetProgrammedS();
+            double rpm = progS >= 1 ? progS : Math.Min(12000d, _cfg.SpindleMaxRpm);
+            _spindleSlider.Value = rpm;
+            ApplySpindleRpm(rpm);
+        }
+
+        /// <summary>Where the spindle knob should sit: the actual speed while the spindle turns,
+        /// NaN (leave it) while stopped or while the operator drags it.</summary>
+        public static double SpindleKnobSync(bool on, double rpm, bool dragging) {
+            if (dragging || !on || !(rpm > 0)) return double.NaN;
+            return rpm;
         }
 
         /// <summary>Text of the machine's init C program (action 11's file), read once and cached;
@@ -745,6 +1015,77 @@ namespace TorveFen {
             // With no file, DoSave opens a save dialog; cancelling it returns false.
             if (_file == null || _editor.Modified) return DoSave(true);
             return true;
+        }
+            // ---------------- toolpath preview ----------------
+        /// <summary>Ask for the loaded program's toolpath: the board's dry run once it is ready
+        /// (OnTick starts it), or the local parser when no machine is behind this PC.</summary>
+        private void RequestPreview() {
+            if (_file == null) return;
+            if (!_viewMode) { _previewPending = true; return; }
+            string err = null;
+            List<PathSeg> segs = null;
+            try { segs = GCodeParser.Parse(_editor.Text2, out err); } catch (Exception ex) { err = ex.Message; }
+            if (segs == null) { StartupLog.Write("preview: local parse failed — " + err); return; }
+            AdoptPath(segs);
+        }
+
+        /// <summary>The board's dry run of the loaded program (no metal moves); its path arrives
+        /// through PathUpdated.</summary>
+        private void DoSimulate(bool interactive) {
+            if (_file == null) return;
+            if (!_m.Ready || _m.IsExecuting) { if (interactive) Beep(); return; }
+            if (!_m.Run(_file, 0, RunKind.Preview)) {
+                StartupLog.Write("preview: dry run did not start — " + _m.LastError);
+                // a staged first-frame path beats an empty viewer
+                if (_frameVerifyPending && _frameStagedSegs != null) AdoptPath(_frameStagedSegs);
+                if (interactive) AlertRun("Preview failed", _m.LastError);
+            }
+        }
+
+        /// <summary>Make this path the program's full path: viewer, travel bounds, ETA plan, and
+        /// the first fit of a new file.</summary>
+        private void AdoptPath(List<PathSeg> segs) {
+            _frameVerifyPending = false;
+            _frameStagedSegs = null;
+            _fullPathSegs = segs;
+            _viewer.SetSegments(segs);
+            TrackBounds(segs);
+            ResetProgressPlan(segs);
+            if (!_viewFitDone) {
+                if (_viewer.UserViewStamp == _viewStamp0) _viewer.ViewIso();
+                _viewFitDone = true;
+            }
+        }
+
+        // ---------------- reload on disk change ----------------
+        /// <summary>Watch the loaded file; the watcher only raises a flag, the tick does the rest.</summary>
+        private void ArmFileWatch(string path) {
+            try {
+                if (_fileWatch != null) { _fileWatch.EnableRaisingEvents = false; _fileWatch.Dispose(); _fileWatch = null; }
+                _fileWatch = new FileSystemWatcher(Path.GetDirectoryName(Path.GetFullPath(path)), Path.GetFileName(path)) {
+                    NotifyFilter = NotifyFilters.LastWrite | NotifyFilters.Size | NotifyFilters.FileName };
+                FileSystemEventHandler flag = (a, b) => _fileChangedOnDisk = true;
+                _fileWatch.Changed += flag;
+                _fileWatch.Created += flag;
+                _fileWatch.Renamed += (a, b) => _fileChangedOnDisk = true;
+                _fileWatch.EnableRaisingEvents = true;
+            } catch (Exception ex) { StartupLog.Write("reload: cannot watch " + path + " — " + ex.Message); }
+        }
+
+        /// <summary>Per tick: a new write time on the loaded file that holds still for one tick
+        /// reloads it, once the machine is idle and the editor holds no unsaved edits.</summary>
+        private void CheckFileReload() {
+            if (_file == null || (!_fileChangedOnDisk && _pendingReloadMTime == DateTime.MinValue)) return;
+            _fileChangedOnDisk = false;
+            DateTime mt;
+            try { if (!File.Exists(_file)) return; mt = File.GetLastWriteTime(_file); } catch { return; }
+            // our own save (DoSave records its stamp) or nothing new
+            if (mt == _fileMTime) { _pendingReloadMTime = DateTime.MinValue; return; }
+            // an editor writes in steps: wait until the stamp stops moving
+            if (mt != _pendingReloadMTime) { _pendingReloadMTime = mt; return; }
+            if (_m.IsExecuting || _rflWaiting || _editor.Modified) return;
+            StartupLog.Write("reload: " + Path.GetFileName(_file) + " changed on disk — reloaded");
+            LoadFile(_file, false);
         }
     }
 }

@@ -232,6 +232,31 @@ namespace TorveFen
             }
         }
 
+        private void DoMdiSendFromBox() {
+            string err = SubmitMdi(_mdiBox.Text);
+            if (err == null) { _mdiBox.Text = ""; return; }
+            Beep();
+            MdiMessage(err, true);
+        }
+
+        /// <summary>Send one MDI line (the box and the keypad both come here). Null = sent;
+        /// otherwise the reason it was not.</summary>
+        private string SubmitMdi(string text) {
+            string line = (text ?? "").Trim();
+            if (line.Length == 0) return "Type one G-code line first.";
+            if (!_snap.Connected) return "No board connection — MDI is unavailable.";
+            if (_m.IsExecuting || _rflWaiting) return "The machine is busy — MDI waits until it is idle.";
+            string refusal = MdiTravelRefusal(line);
+            if (refusal != null) { GateLog("MDI REFUSE — " + refusal, _snap); return "Refused — " + refusal; }
+            // the newest line sits last; a repeat of it is not stored twice
+            if (_mdiHistory.Count == 0 || _mdiHistory[_mdiHistory.Count - 1] != line) _mdiHistory.Add(line);
+            if (_mdiHistory.Count > 50) _mdiHistory.RemoveAt(0);
+            _mdiHistCursor = -1;
+            if (!_m.RunGCodeLine(line)) return string.IsNullOrEmpty(_m.LastError) ? "The line was not accepted." : _m.LastError;
+            MdiMessage("MDI  " + line, false);
+            return null;
+        }
+
         private void DoPickFixture() {
             if (_fixLib == null) _fixLib = new FixtureLibrary(_cfg.DataDir);
             bool readOnly = _m.IsExecuting || !_snap.Connected;
@@ -669,6 +694,142 @@ namespace TorveFen
                   .Append(',').Append(_cfg.SoftLimitMaxMm[ax].ToString("0.0", ic));
             }
             return sb.ToString();
+        }
+            // ---------------- controller events (UI thread, through SafeInvoke) ----------------
+        private void OnExecLineChanged(int line) {
+            // previews report their lines too; only a job's line is the run caret
+            if (_m.ActiveRun == RunKind.Job && line >= 0) _currentLine = line;
+        }
+
+        private void OnRunCompleted(RunKind kind, int status, string err) {
+            StartupLog.Write("run completed: " + kind + " status=" + status + " line=" + _currentLine +
+                (string.IsNullOrEmpty(err) ? "" : " — " + err));
+            if (kind == RunKind.Mdi) {
+                if (status != 0) MdiMessage("MDI stopped: " + (string.IsNullOrEmpty(err) ? "status " + status : err), true);
+                return;
+            }
+            if (kind != RunKind.Job) return;
+            _viewer.LiveRun = false;
+            _reapproaching = false;
+            if (_stepLine >= 0) {
+                // a STEP: the caret moves on to the next line when it ran clean
+                int next = status == 0 ? _stepLine + 1 : _stepLine;
+                _stepLine = -1;
+                _currentLine = next;
+                _editor.SetExecutionLine(Math.Min(next, Math.Max(0, _editor.LineCount - 1)), GCodeEditor.ExecTint.Green);
+                if (status != 0 && !string.IsNullOrEmpty(err)) MdiMessage("STEP stopped: " + err, true);
+                return;
+            }
+            _jobEnd = Environment.TickCount / 1000.0;
+            if (status == 0) {
+                _resumeNeedsReapproach = false;
+                _stopRestValid = false;
+                return;
+            }
+            // Stopped mid-job: the rest point and the line the head really reached become the
+            // resume point for the next CYCLE START.
+            MachineSnapshot s = _latestSnap;
+            _stopRestWork[0] = s.Pos[0]; _stopRestWork[1] = s.Pos[1]; _stopRestWork[2] = s.Pos[2];
+            _stopRestValid = s.Connected;
+            _stopRestLineOk = true;
+            _currentLine = HaltResumeLine(_currentLine, _m.PhysExecLine, true);
+            _resumeNeedsReapproach = _currentLine > 0;
+            if (_currentLine > 0) _editor.SetExecutionLine(_currentLine, GCodeEditor.ExecTint.Amber);
+            // a stop the operator asked for needs no alarm; the controller's own abort does,
+            // unless it is the bounce of an underflow dialog that was just answered
+            bool controllerAbort = status != 1005 || (err ?? "").StartsWith("Aborted by the controller", StringComparison.Ordinal);
+            if (controllerAbort && !TickWindow.Within(Environment.TickCount, _underflowAbortTick, 5000))
+                ShowAlarm("RUN STOPPED BY THE CONTROLLER", (string.IsNullOrEmpty(err) ? "status " + status : err) +
+                    (_resumeNeedsReapproach ? "  ·  CYCLE START resumes at line " + (_currentLine + 1) + "." : ""));
+        }
+
+        private void OnPathUpdated(List<PathSeg> segs, double planSecs) {
+            if (segs == null) return;
+            if (_expectJobPathUpdate) {
+                // a run-from-line job collects only its tail: keep the whole program on screen
+                _expectJobPathUpdate = JobPathGate.Next(_expectJobPathUpdate, JobPathEvent.Delivered);
+                RestoreFullPathIfLost();
+                return;
+            }
+            if (_kflop != null && _kflop.PreviewFrameSuspect && !_frameVerifyPending) {
+                // First collection after connect ran before the offsets were live: hold it back
+                // and preview once more with the real frame.
+                _frameStagedSegs = segs;
+                _frameVerifyPending = true;
+                _previewPending = true;
+                StartupLog.Write("viewer: first path frame unverified — re-previewing once (segs=" + segs.Count + ")");
+                return;
+            }
+            AdoptPath(segs);
+        }
+
+        // ---------------- pure rules behind the run flow ----------------
+        /// <summary>The line to resume at after a halt: the board executes behind the dispatch
+        /// cursor, so the physical line wins when it is known and behind; the same rule for STOP
+        /// (notEstop) and E-STOP.</summary>
+        public static int HaltResumeLine(int cursor, int phys, bool notEstop) {
+            return phys >= 0 && phys < cursor ? phys : cursor;
+        }
+
+        /// <summary>The running line shown: the board's physical line when it reports one.</summary>
+        public static int ChooseDisplayLine(int phys, int current) {
+            return phys >= 0 ? phys : current;
+        }
+
+        /// <summary>The amber button is live only for a tool wait inside a job or an MDI line.</summary>
+        public static bool ToolChangeArmed(bool due, RunKind run) {
+            return due && (run == RunKind.Job || run == RunKind.Mdi);
+        }
+
+        /// <summary>True when the wait at <paramref name="line"/> is a plain program pause (M0/M1 on
+        /// that line or the one before) and not a tool change (M6).</summary>
+        public static bool ToolWaitIsPlainM0(string[] lines, int line) {
+            if (lines == null) return false;
+            for (int i = line; i >= line - 1 && i >= 0; i--) {
+                if (i >= lines.Length) continue;
+                string u = StripMdiComments(lines[i]).ToUpperInvariant();
+                if (HasMWord(u, 6)) return false;
+                if (HasMWord(u, 0) || HasMWord(u, 1)) return true;
+            }
+            return false;
+        }
+
+        /// <summary>A plain-M0 continue restarts the program only once the pause has let go, nothing
+        /// runs, no ack is in flight, STOP did not cancel it, and within 5 s of the press.</summary>
+        public static bool PlainM0GoFires(bool armed, bool due, bool executing, bool ackBusy, bool cancelled, int ageMs) {
+            return armed && !due && !executing && !ackBusy && !cancelled && ageMs <= 5000;
+        }
+
+        /// <summary>The viewer follows the board's growing path only for a preview, or while it is
+        /// empty — and never while a run-from-line job is armed (its plan and job collect partial
+        /// paths).</summary>
+        public static bool MayStreamAdopt(RunKind run, int viewerSegs, bool expectJobPath) {
+            return !expectJobPath && (run == RunKind.Preview || viewerSegs == 0);
+        }
+
+        /// <summary>The resume target: the exact rest point when it is valid for this line,
+        /// otherwise the line's programmed start.</summary>
+        public static ResumeTgt ResumeTarget(double x, double y, double z, double[] rest, bool restValid, bool restLineOk) {
+            if (restValid && restLineOk && rest != null && rest.Length >= 3)
+                return new ResumeTgt { UsedExactRest = true, X = rest[0], Y = rest[1], Z = rest[2] };
+            return new ResumeTgt { UsedExactRest = false, X = x, Y = y, Z = z };
+        }
+
+        /// <summary>True when the program line is an arc move: G2/G3 on it, or modal from an earlier
+        /// line, with axis words on the line itself.</summary>
+        private bool LineIsArc(int line) {
+            string[] lines = _editor.Text2.Split('\n');
+            if (line < 0 || line >= lines.Length) return false;
+            string u0 = StripMdiComments(lines[line]).ToUpperInvariant();
+            double v;
+            if (!TryMdiWord(u0, 'X', out v) && !TryMdiWord(u0, 'Y', out v) && !TryMdiWord(u0, 'Z', out v)
+                && !TryMdiWord(u0, 'I', out v) && !TryMdiWord(u0, 'J', out v)) return false;
+            for (int i = line; i >= 0; i--) {
+                string u = i == line ? u0 : StripMdiComments(lines[i]).ToUpperInvariant();
+                if (HasGWord(u, 2) || HasGWord(u, 3)) return true;
+                if (HasGWord(u, 0) || HasGWord(u, 1)) return false;
+            }
+            return false;
         }
     }
 }

@@ -1,5 +1,7 @@
 using System;
+using System.Collections.Generic;
 using System.Drawing;
+using System.IO;
 using System.Runtime.InteropServices;
 using System.Threading;
 using System.Windows.Forms;
@@ -12,6 +14,287 @@ namespace TorveFen
 {
     public partial class MainForm : Form
     {
+        /// <summary>One control of the window with its rectangle on the 1920×1080 design canvas and
+        /// its design text size (0 = the control sizes its own text).</summary>
+        internal sealed class Lay
+        {
+            public Control C;
+            public Rectangle R;
+            public float Px;
+        }
+
+        // ---- design-canvas bands (1920×1080); every rectangle below goes through S() ----
+        const int BarH = 64;            // top bar
+        const int ContentY = BarH + 1;  // first content row under the top-bar seam
+        const int ContentB = 983;       // seam above the run bar
+        const int RunY = 984;           // run bar
+        const int RunH = 96;
+        const int ColRX = 653;          // right column (toolpath, program, overrides)
+        const int ColRW = 1267;
+        const int TpB = ContentY + 513; // bottom of the toolpath viewer
+        const int PrgB = 921;           // bottom of the program card
+        const int OvY = 922;            // overrides row
+
+        /// <summary>Screenshot mode (env TORVEFEN_UIDEMO): a synthetic machine, no motion.</summary>
+        static readonly bool UiDemo = Environment.GetEnvironmentVariable("TORVEFEN_UIDEMO") != null;
+
+        // ---- core ----
+        readonly HelmSettings _cfg;
+        readonly IMotionController _m;
+        readonly KflopController _kflop;
+        double _s = 1;                          // UI scale: window / design canvas
+        MachineSnapshot _snap;                  // the UI thread's copy, refreshed each tick
+        volatile MachineSnapshot _latestSnap;   // written by the poll thread
+        volatile int _pollMs;
+        System.Windows.Forms.Timer _timer, _frameTimer;
+        volatile bool _closing;
+        volatile int _uiBeat = Environment.TickCount;
+        volatile string _uiDoing = "idle";
+        readonly object _errGate = new object();
+        string _lastBoardErr;
+        int _lastBoardErrTick;
+        readonly bool _viewMode;
+        bool _viewModeExplained;
+        readonly string _viewModeReason;
+        IDisposable _pendant;
+        Form _probeForm, _featureScreen;
+
+        // ---- layout ----
+        readonly List<Lay> _layout = new List<Lay>();
+        readonly List<Control> _uxControls = new List<Control>();
+        int _axes = 3;
+        int _runSeamX;
+
+        // ---- top bar ----
+        NavRail _rail;
+        WordmarkControl _wordmark;
+        ConnChip _connChip;
+        StatePill _statePill;
+        WcsChip _wcsChip;
+        HelmButton _unitsInd, _updateChip, _lblClock;
+        ModalStrip _modalStrip;
+        LiveCluster _liveCluster;
+        BellButton _bell;
+        AlarmBanner _banner;
+        string _alarmTitle, _alarmHint;
+
+        // ---- position ----
+        HelmButton _coordsToggle;
+        bool _showMach;
+        HelmButton[] _dro, _droSub, _axisChip;
+        DarkTextBox[] _target;
+
+        // ---- jog ----
+        HelmButton _lblJogPct, _lblJogCap, _btnStepMode, _btnTouchOff;
+        FlatSlider _jogSlider;
+        string _jogSliderMode, _jogSliderUnits;
+        bool _stepJogMode;
+        SegmentedToggle _stepSeg;
+        int _stepIndex;
+        readonly List<JogPadButton> _padButtons = new List<JogPadButton>();
+        JogStickControl _stickXY, _stickZ;
+        readonly double[] _btnVel = new double[6], _stickVel = new double[6];
+        bool _stickWasCentered = true, _stickZWasCentered = true;
+        int _jogNoticeTick;
+
+        // ---- toolpath viewer ----
+        ToolpathControl _viewer;
+        SegmentedToggle _viewSeg;
+        HelmButton _btnViewOpts, _btnClearPath, _runChip;
+        int _lastOrientIdx, _viewStamp0, _pathRev;
+        bool _viewFitDone, _frameVerifyPending, _previewPending, _expectJobPathUpdate;
+        List<PathSeg> _fullPathSegs, _frameStagedSegs;
+
+        // ---- program + MDI ----
+        HelmButton _lblFileInfo, _fileFixChip, _btnRunFrom, _mdiSend, _mdiPad;
+        GCodeEditor _editor;
+        DarkTextBox _mdiBox;
+        readonly List<string> _mdiHistory = new List<string>();
+        int _mdiHistCursor = -1, _mdiMsgTicks;
+        ProgressStrip _progress;
+        string _file, _spindleScanFile, _initText, _servoClampAdvice;
+        DateTime _fileMTime, _pendingReloadMTime, _spindleScanMTime;
+        bool _operatorTouchedProgram, _fileHasCut, _fileHasSpindleStart;
+        FileSystemWatcher _fileWatch;
+        volatile bool _fileChangedOnDisk;
+
+        // ---- travel bounds + gates ----
+        bool _hasBounds, _boundsStale, _lastGateWasOverride, _gateBusy;
+        double _minX, _minY, _minZ, _maxX, _maxY, _maxZ;
+        string _cautionAckSig;
+
+        // ---- overrides ----
+        FlatSlider _feedSlider, _rapidSlider, _spindleSlider;
+        HelmButton _lblFeedVal, _lblFeedActual, _lblRapidVal, _lblRapidActual, _lblSpindleVal, _lblSpindleActual;
+        int _feedOvrPct = 100;
+
+        // ---- run bar ----
+        readonly List<HelmButton> _userRunButtons = new List<HelmButton>(), _glowButtons = new List<HelmButton>();
+        readonly List<int> _userRunButtonIdx = new List<int>();
+        bool _runBarGrowthNoted, _lastVacuum, _lastDust, _lastLight, _spindleCcwArmed;
+        HelmButton _btnGo, _btnStop, _btnToolChange, _dirChip;
+        AuxToggle _togSpindle, _togVacuum, _togDust, _togLight;
+        EStopControl _btnEStop;
+        readonly Dictionary<Control, float> _lastGlow = new Dictionary<Control, float>();
+
+        // ---- wind / scrub ----
+        WindSlider _windSlider;
+        bool _windShown, _windLiveMode, _windAtWall;
+        double _windRate, _scrubDeflect, _windStallX, _windStallY, _windStallZ;
+        int _windTickLast, _windEditorLine = -1, _windStallMs, _jobHighWater = -1;
+
+        // ---- job clock + ETA (seconds) ----
+        double _jobStart = -1, _jobEnd = -1;
+        int _currentLine, _etaSegPtr, _etaLastLine = -1, _lastEtaTick, _etaLeftSecs = -1;
+        List<PathSeg> _planSegs;
+        double _planFeedTotal, _planRapidTotal, _etaDoneFeed, _etaDoneRapid, _etaLineFeed, _etaLineRapid, _etaLineElapsed;
+        string _etaFinish = "";
+
+        // ---- tool change / M0 / lift ----
+        bool _lastToolChangeDue, _toolWaitIsPlainM0, _plainM0GoPending, _plainM0GoCancel, _plainM0AckContinue, _ackBusy, _liftBusy;
+        volatile bool _liftAbort;
+        double[] _toolHoldWork;
+        int _plainM0GoArmTick, _plainM0GoLine;
+        int _stepLine = -1;              // the line a STEP runs; -1 = no step in flight
+
+        // ---- resume ----
+        bool _resumeNeedsReapproach, _rflWaiting, _rflSilent, _reapproaching, _stopRestValid, _stopRestLineOk, _slrBusy;
+        readonly double[] _stopRestWork = new double[3];
+
+        // ---- E-stop and board notices ----
+        EStopRecoveryForm _estopForm;
+        int _estopNoticeSeen, _quietNoticeSeen, _quietInitSeen, _underflowAbortTick;
+
+        // ---- owned windows ----
+        ManualTuneForm _manualTuneForm;
+        AxisTuneForm _axisTuneForm;
+        ShepherdForm _shepherdScreen;
+        OffsetsJogForm _offsetsJog;
+        FixtureLibrary _fixLib;
+        bool _probeFlowBusy;
+
+        // ---- once-per-session + demo ----
+        bool _autoInitDone, _boardChoiceOffered, _firstRunOffered, _g92FoldDone, _demoRunning, _demoHeld, _demoPlanActive;
+        int _dlgScanTick, _refTick, _demoTick, _demoLineTicks;
+        List<PathSeg> _demoSavedPlan;
+
+        /// <summary>The main window. <paramref name="viewMode"/> = no machine behind this PC (the
+        /// controller refuses all motion); the reason is shown once.</summary>
+        public MainForm(HelmSettings cfg, IMotionController m, bool viewMode, string viewModeReason)
+        {
+            _cfg = cfg;
+            _m = m;
+            _kflop = m as KflopController;
+            _viewMode = viewMode;
+            _viewModeReason = viewModeReason;
+            _snap = _latestSnap = new MachineSnapshot();
+
+            Text = "TorveFen";
+            FormBorderStyle = FormBorderStyle.None;
+            StartPosition = FormStartPosition.Manual;
+            Bounds = Screen.PrimaryScreen.Bounds;
+            WindowState = FormWindowState.Maximized;
+            BackColor = Theme.BgApp;
+            DoubleBuffered = true;
+            KeyPreview = true;
+
+            _fixLib = new FixtureLibrary(_cfg.DataDir);
+            SuspendLayout();
+            BuildControls();
+            ResumeLayout(false);
+            Relayout();
+
+            Load += (a, b) => Relayout();
+            Resize += (a, b) => Relayout();
+            KeyDown += OnKey;
+            FormClosing += OnClosingForm;
+            // Board events arrive on engine threads; every handler runs on the UI thread.
+            _m.ExecLineChanged += line => SafeInvoke(() => OnExecLineChanged(line));
+            _m.RunCompleted += (kind, status, err) => SafeInvoke(() => OnRunCompleted(kind, status, err));
+            _m.PathUpdated += (segs, secs) => SafeInvoke(() => OnPathUpdated(segs, secs));
+            _m.RunFromLinePlanReady += (plan, err) => SafeInvoke(() => OnRflPlanReady(plan, err));
+            if (_kflop != null) _kflop.BoardError += OnBoardError;
+
+            _timer = new System.Windows.Forms.Timer { Interval = 100 };
+            _timer.Tick += OnTick;
+            if (_windSlider != null)
+            {
+                _frameTimer = new System.Windows.Forms.Timer { Interval = 33 };
+                _frameTimer.Tick += (a, b) => { if (!_closing) WindTick(); };
+            }
+            new Thread(PollLoop) { IsBackground = true, Name = "Poll" }.Start();
+            new Thread(StallWatchLoop) { IsBackground = true, Name = "StallWatch" }.Start();
+
+            // Work posted with SafeInvoke needs the window handle, so the restore waits for Shown.
+            Shown += (a, b) =>
+            {
+                _timer.Start();
+                if (_frameTimer != null) _frameTimer.Start();
+                RestoreLastFile();
+            };
+        }
+
+        /// <summary>Background status poll at ~10 Hz: the UI tick only ever reads the newest
+        /// snapshot, so a slow board never stalls the window.</summary>
+        void PollLoop()
+        {
+            while (!_closing)
+            {
+                int t0 = Environment.TickCount;
+                try
+                {
+                    MachineSnapshot s = _m.Poll();
+                    if (s != null) _latestSnap = s;
+                }
+                catch (Exception ex) { StartupLog.Write("poll failed: " + ex.Message); }
+                int took = Environment.TickCount - t0;
+                _pollMs = took;
+                Thread.Sleep(Math.Max(10, 100 - took));
+            }
+        }
+
+        /// <summary>Design px → device px at the current window scale.</summary>
+        int S(int v) { return (int)Math.Round(v * _s); }
+
+        /// <summary>Scale every laid-out control from its design rectangle to the window.</summary>
+        void Relayout()
+        {
+            Size cs = ClientSize;
+            if (cs.Width < 100 || cs.Height < 100) return;
+            _s = Math.Min(cs.Width / 1920.0, cs.Height / 1080.0);
+            float ux = (float)_s;
+            SuspendLayout();
+            foreach (Lay ly in _layout)
+            {
+                ly.C.Bounds = new Rectangle(S(ly.R.X), S(ly.R.Y), S(ly.R.Width), S(ly.R.Height));
+                if (ly.Px > 0)
+                {
+                    if (ly.C is HelmButton hb) hb.TextPx = ly.Px * ux;
+                    else if (ly.C is DarkTextBox tb) tb.SetFontPx(ly.Px * ux);
+                }
+            }
+            foreach (Control c in _uxControls)
+            {
+                if (c is HelmButton hb) hb.Ux = ux;
+                else if (c is DarkTextBox tb) tb.Ux = ux;
+                else if (c is EStopControl es) es.Ux = ux;
+                else if (c is AlarmBanner ab) ab.Ux = ux;
+                else if (c is ProgressStrip ps) ps.Ux = ux;
+                else if (c is ChipBase cb) cb.Ux = ux;
+            }
+            ResumeLayout(false);
+            Invalidate(true);
+        }
+
+        /// <summary>Name what the UI thread is doing for the stall watchdog; returns the previous
+        /// value so nested work can put it back.</summary>
+        string UiDoing(string what)
+        {
+            string prev = _uiDoing;
+            _uiDoing = what;
+            return prev;
+        }
+
         /// <summary>Stall watchdog: reports (once per stretch) when the UI thread has made no
         /// progress for 1.2 s — the window is then frozen or stuck in a handler.</summary>
         void StallWatchLoop()
