@@ -23,7 +23,7 @@ namespace TorveFen.Controls
         private double _minX, _minY, _minZ, _maxX, _maxY, _maxZ;
 
         // Camera: yaw about Z, pitch = elevation (90 = looking straight down), px per mm, target.
-        private double _yaw = 45, _pitch = 35.264, _scale = 2, _tx, _ty, _tz;
+        private double _yaw = -45, _pitch = 35.264, _scale = 2, _tx, _ty, _tz;
         private float _panX, _panY;
         private int _userViewStamp;
         private Point _dragAt;
@@ -83,7 +83,7 @@ namespace TorveFen.Controls
         public int UserViewStamp { get { return _userViewStamp; } }
         public void NoteUserView() { _userViewStamp++; }
 
-        public void ViewIso() { SetView(45, 35.264); }
+        public void ViewIso() { SetView(-45, 35.264); }   // from the front-right corner
         public void ViewTop() { SetView(0, 90); }
         public void ViewFront() { SetView(0, 0); }
         public void ViewSide() { SetView(-90, 0); }
@@ -313,7 +313,7 @@ namespace TorveFen.Controls
                     bool trail = _scrub ? i <= headSeg && s.Line >= TrailSeedLine
                                         : _execLine >= 0 && s.Line >= TrailSeedLine && s.Line <= _execLine;
                     if (trail) { head = b; haveHead = true; }
-                    g.DrawLine(trail ? done : s.Rapid ? rapid : cut, a, b);
+                    g.DrawLine(s.Rapid ? rapid : trail ? done : cut, a, b);
                     if (_arrows && !s.Rapid && !trail)
                     {
                         float dx = b.X - a.X, dy = b.Y - a.Y, len = (float)Math.Sqrt(dx * dx + dy * dy);
