@@ -453,6 +453,8 @@ namespace TorveFen.Controls
 			// The frame repaints on focus changes so its border colour follows the inner box.
 			_tb.GotFocus += (s, e) => Invalidate();
 			_tb.LostFocus += (s, e) => Invalidate();
+			// The frame's own TextChanged is what callers subscribe to; the edits happen in the inner box.
+			_tb.TextChanged += (s, e) => OnTextChanged(e);
 			// Enter in a single-line box drops the caret so the edit is committed.
 			_tb.KeyDown += (s, e) => OnKeyDown(e);
 			_tb.KeyDown += (s, e) =>
