@@ -248,9 +248,9 @@ namespace TorveFen
         {
             try
             {
-                string c = Path.Combine(installDir, @"KMotion\Data\GCodeConfigCNC.txt");
+                string c = Path.Combine(installDir, "KMotion", "Data", "GCodeConfigCNC.txt");
                 if (File.Exists(c)) return c;
-                string u = Path.Combine(installDir, @"KMotion\Data\GCodeConfig.txt");
+                string u = Path.Combine(installDir, "KMotion", "Data", "GCodeConfig.txt");
                 if (File.Exists(u)) return u;
             }
             catch { }
@@ -271,7 +271,7 @@ namespace TorveFen
             // The G-code folder is the directory of the first file listed in GFilesCNC.txt.
             try
             {
-                string gf = Path.Combine(installDir, @"KMotion\Data\GFilesCNC.txt");
+                string gf = Path.Combine(installDir, "KMotion", "Data", "GFilesCNC.txt");
                 if (File.Exists(gf)) r.GCodeDir = GCodeDirFromGFiles(File.ReadAllText(gf));
             }
             catch { }
@@ -280,7 +280,7 @@ namespace TorveFen
             {
                 if (r.InitFile.Length > 0)
                 {
-                    string cp = Path.Combine(installDir, @"C Programs", r.InitFile);
+                    string cp = Path.Combine(installDir, "C Programs", r.InitFile);
                     if (File.Exists(cp)) ParseInitC(File.ReadAllText(cp), r);
                     else r.Notes.Add("INIT program not found under C Programs (" + r.InitFile + ") — axis map kept as-is.");
                 }
@@ -648,7 +648,7 @@ namespace TorveFen
             // tool table + interpreter setup + emc.var (work offsets), copied next to Helm's settings
             try
             {
-                string kdata = Path.Combine(r.InstallDir, @"KMotion\Data");
+                string kdata = Path.Combine(r.InstallDir, "KMotion", "Data");
                 // One time-stamped folder per run, created only if some target file already
                 // exists, so a run that overwrites nothing leaves no empty backup folder.
                 string stamp = Path.Combine(dataDir, "import-backup-" + DateTime.Now.ToString("yyyyMMdd-HHmmss", Inv));

@@ -455,15 +455,7 @@ namespace TorveFen
             return v <= 0 ? null : "KOGNA-" + v.ToString(CultureInfo.InvariantCulture);
         }
 
-        private static string BoardString(int board)
-        {
-            // Values 0 to -15 are plain board indexes. Other values below 0x00FFFFFF are shown in
-            // hex. Everything else is shown as four dotted bytes from the high byte down.
-            if (board <= 0 && board >= -15) return "board " + board;
-            uint u = unchecked((uint)board);
-            if (u < 0x00FFFFFF) return "KFLOP 0x" + board.ToString("X", CultureInfo.InvariantCulture);
-            return string.Format(CultureInfo.InvariantCulture, "Kogna {0}.{1}.{2}.{3}", (u >> 24) & 0xFF, (u >> 16) & 0xFF, (u >> 8) & 0xFF, u & 0xFF);
-        }
+        private static string BoardString(int board) { return BoardSelection.Describe(board); }
 
         public void SetAxisJog(int axis, double inchPerSec, JogSource source)
         {
