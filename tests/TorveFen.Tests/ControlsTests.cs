@@ -150,6 +150,41 @@ namespace TorveFen.Tests
         }
 
         [Fact]
+        public void ChooseBoardForm_ReturnsThePickedBoard()
+        {
+            int kogna = unchecked((int)0xC0A80117);
+            using (var f = new ChooseBoardForm(new[] { 0x1A2B, kogna }, 0x1A2B, new Rectangle(0, 0, 1280, 800)))
+            {
+                WithDialog(() => f.ShowDialog(), d => Tap(Buttons(d).Single(b => b.Text.StartsWith("MACHINE 2"))));
+                Assert.Equal(kogna, f.SelectedBoardId);
+                Assert.Equal(DialogResult.OK, f.DialogResult);
+            }
+        }
+
+        [Fact]
+        public void HelmTip_ShowsAfterHoveringUnderMono()
+        {
+            using (var f = new Form { ClientSize = new Size(300, 120) })
+            {
+                var b = new HelmButton { Text = "APPLY", Bounds = new Rectangle(20, 20, 120, 40) };
+                f.Controls.Add(b);
+                f.Show();
+                HelmTip.Set(b, "Writes the settings to the board now.");
+                try
+                {
+                    // The pointer rests on the button; the tip's own timer must show it, with no
+                    // user32 call failing on the way (App.config maps them on Mono).
+                    Cursor.Position = b.PointToScreen(new Point(30, 20));
+                    var until = DateTime.UtcNow.AddSeconds(2);
+                    while (!HelmTip.DebugVisible && DateTime.UtcNow < until) { Application.DoEvents(); System.Threading.Thread.Sleep(20); }
+                    Assert.True(HelmTip.DebugVisible);
+                    Assert.Equal("Writes the settings to the board now.", HelmTip.DebugText);
+                }
+                finally { HelmTip.DebugHide(); HelmTip.Clear(b); }
+            }
+        }
+
+        [Fact]
         public void FlatSlider_RaisesValueChangedOnlyOnRealChanges()
         {
             var s = new FlatSlider();
