@@ -338,7 +338,8 @@ namespace KMotion_dotNet
                 {
                     if (Dest[ch] <= plate)
                     {
-                        Persist[latch] = (int)Math.Round(Dest[ch]);
+                        Dest[ch] = plate;   // the tool stops on the plate
+                        Persist[latch] = (int)Math.Round(plate);
                         _jog[ch] = 0;
                         Persist[result] = 1;
                         _target[ch] = Dest[ch] + lift;
