@@ -33,10 +33,16 @@ namespace TorveFen.Tests
             cfg.KMotionInstallDir = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "KMotionSim");
             string init = Path.Combine(_tmp, "Init.c");
             File.WriteAllText(init, "#include \"KMotionDef.h\"\nmain()\n{\n    EnableAxis(0);\n    EnableAxis(1);\n    EnableAxis(2);\n}\n");
-            cfg.Mcodes.Add(new McodeAction { Index = 11, ActionType = 4, P0 = 1, File = init, Name = "INIT" });
+            Action(cfg, 11, 4, 1, 0, init);
             // A fresh variables file: every test starts at fixture G54 with zero offsets.
             File.Delete(Path.Combine(cfg.DataDir, "emc.var"));
             return cfg;
+        }
+
+        static void Action(HelmSettings cfg, int index, int type, double p0, double p1, string file = "")
+        {
+            McodeAction a = cfg.FindMcode(index);
+            a.ActionType = type; a.P0 = p0; a.P1 = p1; a.File = file;
         }
 
         KflopController Connect(HelmSettings cfg, bool init = true)
@@ -141,7 +147,7 @@ namespace TorveFen.Tests
         public void Home_OneAxisThenAll_AxesEndHomedAtZero()
         {
             var cfg = Settings();
-            cfg.HomeBit[0] = 136; cfg.HomeBit[1] = 137; cfg.HomeBit[2] = 138;
+            for (int a = 0; a < 3; a++) { cfg.HomeAxisEnabled[a] = true; cfg.HomeBit[a] = 136 + a; }
             var k = Connect(cfg);
             var log = new RunLog(k);
             k.StepMove(0, 1, 5.0);
@@ -212,7 +218,9 @@ namespace TorveFen.Tests
             PollUntil(x => x.MachPos[0] > 1, "motion started");
 
             Assert.True(k.FeedHoldToggle());
-            MachineSnapshot held = PollUntil(x => x.StopImmediateState != 0, "held");
+            PollUntil(x => x.StopImmediateState != 0, "held");
+            Thread.Sleep(100);
+            MachineSnapshot held = k.Poll();
             Thread.Sleep(300);
             Assert.Equal(held.MachPos[0], k.Poll().MachPos[0], 6);
             Assert.True(k.FeedHoldToggle());
@@ -254,7 +262,9 @@ namespace TorveFen.Tests
         [Fact]
         public void RunFromLine_PlansTheStateAtTheLineThenRunsFromThere()
         {
-            var k = Connect(Settings());
+            var cfg = Settings();
+            cfg.SpindleSpinupSec = 0;
+            var k = Connect(cfg);
             var log = new RunLog(k);
             RunFromLinePlan plan = null;
             string planErr = null;
@@ -284,9 +294,9 @@ namespace TorveFen.Tests
         public void SpindleOutputsAndActions_ShowInTheSnapshot_OverridesReadBack()
         {
             var cfg = Settings();
-            cfg.Mcodes.Add(new McodeAction { Index = 3, ActionType = 1, P0 = cfg.BitSpindleOn, P1 = 1 });
-            cfg.Mcodes.Add(new McodeAction { Index = 5, ActionType = 1, P0 = cfg.BitSpindleOn, P1 = 0 });
-            cfg.Mcodes.Add(new McodeAction { Index = 12, ActionType = 1, P0 = cfg.BitDust, P1 = 1, Name = "DUST" });
+            Action(cfg, 3, 1, cfg.BitSpindleOn, 1);
+            Action(cfg, 5, 1, cfg.BitSpindleOn, 0);
+            Action(cfg, 12, 1, cfg.BitDust, 1);
             var k = Connect(cfg);
 
             k.SpindleToggle(false, false);
