@@ -29,7 +29,7 @@ namespace TorveFen.Support
         /// A sortable, file-name-safe report id: UTC time plus a random tail.
         public static string NewId()
         {
-            return DateTime.UtcNow.ToString("yyyyMMdd-HHmmss") + "-" + Guid.NewGuid().ToString("N").Substring(0, 6);
+            return DateTime.UtcNow.ToString("yyyyMMdd-HHmmss-fff") + "-" + Guid.NewGuid().ToString("N").Substring(0, 6);
         }
 
         /// The machine's TorveFen.ini text, "" when there is none.

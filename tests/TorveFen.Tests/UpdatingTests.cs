@@ -1,11 +1,16 @@
 using System;
 using System.Collections.Generic;
+using System.Drawing;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
+using System.Windows.Forms;
+using TorveFen.Controls;
 using TorveFen.Licensing;
 using TorveFen.Support;
 using TorveFen.Updating;
@@ -188,24 +193,64 @@ namespace TorveFen.Tests
             public void Dispose() { try { _l.Stop(); _l.Close(); } catch { } }
         }
 
+        static IEnumerable<Control> All(Control root)
+        {
+            foreach (Control c in root.Controls) { yield return c; foreach (var d in All(c)) yield return d; }
+        }
+
+        static readonly MethodInfo WndProc = typeof(Control).GetMethod("WndProc", BindingFlags.NonPublic | BindingFlags.Instance);
+        static void Tap(Control c)
+        {
+            foreach (int msg in new[] { 0x201, 0x202 })   // left button down, up
+                WndProc.Invoke(c, new object[] { Message.Create(c.Handle, msg, (IntPtr)(msg == 0x201 ? 1 : 0), (IntPtr)((5 << 16) | 5)) });
+        }
+
+        static void PumpUntil(Func<bool> done)
+        {
+            for (DateTime until = DateTime.UtcNow.AddSeconds(15); !done() && DateTime.UtcNow < until; Thread.Sleep(20)) Application.DoEvents();
+        }
+
         [Fact]
-        public void ReportOutbox_DeliversQueuedReports_AndKeepsThemWhenTheEndpointFails()
+        public void SupportScreen_ReportIsQueuedKeptOnFailureDeliveredWithTicket_StatusShowsCounts()
         {
             using (var ep = new Endpoint())
             {
-                ep.Status = 503;
-                ReportOutbox.Queue(_dir, ReportOutbox.Compose("bug", "spindle stalls", "", false, AppVersion.Current, "", "", "stable", "", "r1"), "r1");
-                var log = new List<string>();
-                Assert.Equal(0, ReportOutbox.TrySendPending(_dir, ep.Url, ReportOutbox.Post, log.Add));
-                Assert.Equal(1, ReportOutbox.PendingCount(_dir));
-                Assert.Contains(log, l => l.Contains("kept queued"));
+                string ini = Path.Combine(_dir, "TorveFen.ini");
+                File.WriteAllText(ini, "SupportReportEndpoint=" + ep.Url + "\n");
+                HelmSettings cfg = HelmSettings.Load(ini);
+                string outbox = ReportOutbox.OutboxDir(cfg.DataDir);
+                if (Directory.Exists(outbox)) Directory.Delete(outbox, true);
+                try
+                {
+                    using (var f = new SupportScreenForm(null, cfg, () => "board KFLOP", () => "", new Rectangle(0, 0, 1280, 800), null))
+                    {
+                        f.Show();
+                        HelmButton B(string text) => All(f).OfType<HelmButton>().First(b => b.Text == text);
+                        var words = All(f).OfType<DarkTextBox>().First(t => t.Multiline);
+                        HelmButton status = All(f).OfType<HelmButton>().First(b => b.Parent == B("SEND REPORT").Parent && b.IsLabel && b.Text.Length == 0);
+                        Tap(B("REPORT"));
 
-                ep.Status = 200;
-                Assert.Equal(1, ReportOutbox.TrySendPending(_dir, ep.Url, ReportOutbox.Post, null));
-                Assert.Equal(0, ReportOutbox.PendingCount(_dir));
-                Assert.Equal(1, ReportOutbox.SentCount(_dir));
-                Assert.Equal("1002", ReportOutbox.LastRef(_dir));
-                Assert.Contains("spindle stalls", ep.Bodies[1]);
+                        ep.Status = 503;
+                        words.Text = "the spindle stalls at 18000 rpm";
+                        Tap(B("SEND REPORT"));
+                        Assert.Equal("", words.Text);
+                        PumpUntil(() => status.Text.Contains("waiting"));
+                        Assert.Equal("queued — delivery will retry in the background. 1 waiting · 0 delivered", status.Text);
+
+                        ep.Status = 200;
+                        words.Text = "and the probe plate reads 0.1 mm high";
+                        Tap(B("SEND REPORT"));
+                        PumpUntil(() => status.Text.Contains("waiting"));
+                        Assert.Equal("delivered — your ticket is #1003. 0 waiting · 2 delivered", status.Text);
+                        Assert.Contains("18000 rpm", ep.Bodies[1]);
+
+                        Tap(B("STATUS"));
+                        HelmButton outboxLabel = B("OUTBOX");
+                        Assert.Contains(All(outboxLabel.Parent).OfType<HelmButton>(), b => b.Text == "0 waiting · 2 delivered");
+                        Assert.Contains(All(outboxLabel.Parent).OfType<HelmButton>(), b => b.Text == ep.Url);
+                    }
+                }
+                finally { try { Directory.Delete(outbox, true); } catch { } }
             }
         }
 
