@@ -1,6 +1,11 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
+using System.Reflection;
+using System.Threading;
+using System.Windows.Forms;
 using TorveFen;
+using TorveFen.Controls;
 using Xunit;
 
 namespace TorveFen.Tests
@@ -164,6 +169,81 @@ namespace TorveFen.Tests
             HelmSettings back = HelmSettings.Load(Path.Combine(_dir, "TorveFen.ini"));
             Assert.Equal("InitMine.c", back.FindMcode(11).File);
             Assert.Equal(4, back.FindMcode(11).ActionType);
+        }
+
+        [Fact]
+        public void ViewMode_NoKMotionLibrariesGivesTheNullControllerWhichRefusesMotion()
+        {
+            HelmSettings cfg = HelmSettings.Load(Ini("KMotionInstallDir=" + _dir));
+            string err;
+            Assert.Null(ControllerFactory.Create(cfg, out err));
+            Assert.Contains("KMotion libraries were not found", err);
+            Assert.Contains(cfg.ReleaseDir, err);
+
+            cfg.ControllerType = "GRBL";
+            Assert.Null(ControllerFactory.Create(cfg, out err));
+            Assert.Contains("Unknown controller type \"GRBL\"", err);
+
+            IMotionController m = new NullController();
+            m.StopAllJogs(); m.Halt(); m.EStop(); m.SetAxisJog(0, 1, JogSource.Panel);
+            Assert.Null(m.LastError);
+            Assert.False(m.Run(Path.Combine(_dir, "a.nc"), 0, RunKind.Job));
+            Assert.Equal(NullController.Refusal, m.LastError);
+            Assert.False(m.HomeAll());
+        }
+
+        [Fact]
+        public void DemoMode_ReadsTheSimulatedBoardButRefusesMotion()
+        {
+            HelmSettings cfg = HelmSettings.Load(Ini("FirstRun=0", "ControllerType=kogna",
+                "KMotionInstallDir=" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "KMotionSim")));
+            string err;
+            IMotionController real = ControllerFactory.Create(cfg, out err);
+            Assert.True(real is KflopController, err);
+            using (var demo = new DemoGuardController(real))
+            {
+                int t0 = Environment.TickCount;
+                MachineSnapshot s;
+                while (!(s = demo.Poll()).Connected) { Assert.True(Environment.TickCount - t0 < 10000, "board never connected"); Thread.Sleep(50); }
+                Assert.Equal("KFLOP 0x11", s.BoardId);
+
+                demo.StepMove(0, 1, 5);
+                demo.SetAxisJog(1, 1, JogSource.Panel);
+                Assert.False(demo.RunGCodeLine("G0 X10"));
+                Assert.StartsWith("DEMO MODE", demo.LastError);
+            }
+        }
+
+        static readonly MethodInfo WndProc = typeof(Control).GetMethod("WndProc", BindingFlags.NonPublic | BindingFlags.Instance);
+
+        static IEnumerable<Control> All(Control root)
+        {
+            foreach (Control c in root.Controls) { yield return c; foreach (Control d in All(c)) yield return d; }
+        }
+
+        [Fact]
+        public void SetupForm_EditOnTheMachineTabThenApplySavesTheIni()
+        {
+            string ini = Ini("FirstRun=0", "SpindleMaxRpm=24000");
+            HelmSettings cfg = HelmSettings.Load(ini);
+            using (var f = new SetupForm(cfg, new NullController(), 1.0, 1))
+            {
+                f.Show();
+                TextBox rpm = null;
+                HelmButton apply = null;
+                foreach (Control c in All(f))
+                {
+                    if (c is TextBox && c.Visible && c.Text == "24000") rpm = (TextBox)c;
+                    if (c is HelmButton && c.Text == "APPLY") apply = (HelmButton)c;
+                }
+                Assert.False(apply.Enabled);
+                rpm.Text = "18000";
+                Assert.True(apply.Enabled);
+                foreach (int msg in new[] { 0x201, 0x202 })
+                    WndProc.Invoke(apply, new object[] { Message.Create(apply.Handle, msg, (IntPtr)(msg == 0x201 ? 1 : 0), (IntPtr)((5 << 16) | 5)) });
+                Assert.False(apply.Enabled);
+            }
+            Assert.Equal(18000, HelmSettings.Load(ini).SpindleMaxRpm);
         }
 
         [Fact]
