@@ -200,10 +200,14 @@ namespace KMotion_dotNet
                     if (t >= 0 && t < _programs.Length) { _programs[t] = null; _threadActive &= ~(1 << t); }
         }
 
+        // Relative program names are found in the stand-in's own install, KMotionSim beside this library
+        // (CodeBase: where it was loaded from, even when a test runner shadow-copies it).
+        static readonly string ProgramsDir = Path.Combine(Path.GetDirectoryName(new Uri(typeof(SimBoard).Assembly.CodeBase).LocalPath), "KMotionSim", "C Programs");
+
         internal void Execute(int thread, string file)
         {
             string c;
-            try { c = File.ReadAllText(file); }
+            try { c = File.ReadAllText(Path.IsPathRooted(file) ? file : Path.Combine(ProgramsDir, file)); }
             catch { Raise("Error Loading " + file); return; }
             if (thread < 0 || thread >= _programs.Length) return;
             lock (Sync)

@@ -12,7 +12,7 @@ namespace TorveFen.Tests
     /// <summary>
     /// The controller's jobs on the simulated board, joined as the program joins them: settings with
     /// KMotionInstallDir at the stand-in's KMotionSim folder, KflopController.Create, then the calls the
-    /// screens make. Axes power up disabled; INIT (action 11, a C program enabling X/Y/Z) enables them.
+    /// screens make. Axes power up disabled; INIT (action 11, the stand-in install's Init.c) enables them.
     /// </summary>
     public class KflopControllerTests : IDisposable
     {
@@ -31,9 +31,7 @@ namespace TorveFen.Tests
         {
             var cfg = new HelmSettings();
             cfg.KMotionInstallDir = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "KMotionSim");
-            string init = Path.Combine(_tmp, "Init.c");
-            File.WriteAllText(init, "#include \"KMotionDef.h\"\nmain()\n{\n    EnableAxis(0);\n    EnableAxis(1);\n    EnableAxis(2);\n}\n");
-            Action(cfg, 11, 4, 1, 0, init);
+            Action(cfg, 11, 4, 1, 0, "Init.c");   // the simulated machine's own INIT, under KMotionSim/C Programs
             // A fresh variables file: every test starts at fixture G54 with zero offsets.
             File.Delete(Path.Combine(cfg.DataDir, "emc.var"));
             return cfg;
