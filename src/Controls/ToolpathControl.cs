@@ -38,7 +38,7 @@ namespace TorveFen.Controls
         private double[] _home;
         private bool _homeValid;
 
-        private bool _perspective, _arrows = true, _showLimits, _showOrigin = true, _showHome, _limitsLive, _liveRun, _windScrub;
+        private bool _perspective, _arrows, _showLimits, _showOrigin = true, _showHome, _limitsLive, _liveRun, _windScrub;
         private string _units = "mm", _wcs = "";
 
         public ToolpathControl()

@@ -2,7 +2,10 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Text;
+using System.Windows.Forms;
+using TorveFen.Controls;
 using TorveFen.Engrave;
 using TorveFen.GCode;
 using Xunit;
@@ -293,6 +296,144 @@ namespace TorveFen.Tests
             string noPack = Path.Combine(Path.GetTempPath(), "no-ai-" + Guid.NewGuid().ToString("N"));
             Assert.False(DepthNet.PackPresent(noPack));
             Assert.StartsWith("The 3D AI pack is not installed", DepthNet.Availability(noPack));
+        }
+
+        // ------------------------------------------------------------ the ENGRAVE screen
+
+        private static void Click(Control c)
+        {
+            typeof(Control).GetMethod("OnClick", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(c, new object[] { EventArgs.Empty });
+        }
+
+        private static IEnumerable<Control> All(Control root)
+        {
+            foreach (Control c in root.Controls)
+            {
+                yield return c;
+                foreach (Control d in All(c)) yield return d;
+            }
+        }
+
+        private static HelmButton Button(Control root, string text)
+        {
+            return All(root).OfType<HelmButton>().First(b => b.Text == text);
+        }
+
+        /// <summary>Runs <paramref name="step"/> on the UI loop (also inside modal dialogs) until it returns true.</summary>
+        private static Timer Driver(Func<bool> step)
+        {
+            var t = new Timer { Interval = 50 };
+            t.Tick += (s, e) => { if (step()) t.Stop(); };
+            t.Start();
+            return t;
+        }
+
+        [Fact]
+        public void EngraveForm_TakesTextArtPreviewsAndSendsTheProgramToTheCallback()
+        {
+            var got = new List<string>();
+            string dir = Path.Combine(Path.GetTempPath(), "engrave-screen-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            HelmSettings cfg = HelmSettings.Load(Path.Combine(dir, "TorveFen.ini"));
+            using (var form = new EngraveForm(null, cfg, new FixtureLibrary(dir), () => 1, p => got.Add(p), new System.Drawing.Rectangle(0, 0, 1500, 900)))
+            {
+                form.Show();
+                Application.DoEvents();
+                string notInstalled = null;
+                // The text dialog: the default font (Arial) is not on this machine, so GENERATE first
+                // says so; then pick an installed font from the FONT list and generate.
+                Timer t = Driver(() =>
+                {
+                    TextArtDialog dlg = Application.OpenForms.OfType<TextArtDialog>().FirstOrDefault();
+                    if (dlg == null) return false;
+                    All(dlg).OfType<DarkTextBox>().First().Text = "OAK";
+                    Click(Button(dlg, "GENERATE OUTLINES"));
+                    notInstalled = All(dlg).OfType<HelmButton>().Select(b => b.Text).FirstOrDefault(x => x.Contains("is not installed"));
+                    Click(All(dlg).OfType<HelmButton>().First(b => b.Text == dlg.ChosenFamily));
+                    Form pop = Application.OpenForms.Cast<Form>().Last();
+                    Click(Button(pop, InstalledFont()));
+                    Click(Button(dlg, "GENERATE OUTLINES"));
+                    return true;
+                });
+                Click(Button(form, "TEXT…"));
+                t.Dispose();
+                if (!TextArt.InstalledFamilies().Contains("Arial")) Assert.Contains("\"Arial\" is not installed", notInstalled);
+
+                Assert.StartsWith("text-OAK · ", All(form).OfType<HelmButton>().First(b => b.Text.StartsWith("text-")).Text);
+                Click(Button(form, "PREVIEW TOOLPATH"));
+                ToolpathControl viewer = All(form).OfType<ToolpathControl>().Single();
+                Assert.True(viewer.SegmentCount > 100);
+                Assert.StartsWith("VCARVE · cut ", All(form).OfType<HelmButton>().First(b => b.Text.StartsWith("VCARVE")).Text);
+
+                string body = null;
+                HelmDialog.Mirror = (c, h, b, tone) => body = b;
+                t = Driver(() =>
+                {
+                    Form confirm = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Text == "TORVEFEN — ENGRAVE");
+                    if (confirm == null) return false;
+                    Click(Button(confirm, "SEND"));
+                    return true;
+                });
+                try { Click(Button(form, "SEND TO WORKSPACE")); }
+                finally { t.Dispose(); HelmDialog.Mirror = null; }
+                Assert.Contains("MODE    VCARVE", body);
+                string sentPath = Assert.Single(got);
+                Assert.Equal(Path.Combine(dir, "Fixtures", "G54", "engrave-text-OAK.nc"), sentPath);
+                string gcode = File.ReadAllText(sentPath);
+                Assert.StartsWith("%", gcode);
+                Assert.Contains("S18000 M3", gcode);
+                Assert.Contains("M2", gcode);
+            }
+            File.Delete(Path.Combine(Path.GetTempPath(), "engrave-text-OAK.nc"));
+            Directory.Delete(dir, true);
+        }
+
+        [Fact]
+        public void EngraveForm_PicturePreviewShowsTheRelief_AiStyleWithoutItsPackBlocksTheSend()
+        {
+            string dir = Path.Combine(Path.GetTempPath(), "engrave-pic-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            string png = Path.Combine(dir, "logo.png");
+            using (var bmp = new System.Drawing.Bitmap(80, 60))
+            using (var g = System.Drawing.Graphics.FromImage(bmp))
+            {
+                g.Clear(System.Drawing.Color.White);
+                g.FillEllipse(System.Drawing.Brushes.Black, 20, 10, 40, 40);
+                bmp.Save(png, System.Drawing.Imaging.ImageFormat.Png);
+            }
+            var got = new List<string>();
+            var headings = new List<string>();
+            HelmSettings cfg = HelmSettings.Load(Path.Combine(dir, "TorveFen.ini"));
+            using (var form = new EngraveForm(null, cfg, null, () => 1, p => got.Add(p), new System.Drawing.Rectangle(0, 0, 1500, 900)))
+            {
+                form.Show();
+                form.LoadPictureFile(png);
+                Assert.Equal("logo · 80 × 60 px", Button(form, "logo · 80 × 60 px").Text);
+                All(form).OfType<DarkTextBox>().First(b => b.Text == "200").Text = "40";   // CARVE WIDTH
+                Click(Button(form, "PREVIEW TOOLPATH"));
+                Assert.StartsWith("PICTURE · 40 × 30 mm · finish ", All(form).OfType<HelmButton>().First(b => b.Text.StartsWith("PICTURE ·")).Text);
+                Assert.True(Button(form, "RELIEF").Latched);
+                Assert.True(All(form).OfType<ToolpathControl>().Single().SegmentCount > 0);
+
+                SegmentedToggle style = All(form).OfType<SegmentedToggle>().First(s => s.Items.Contains("AI"));
+                style.SelectedIndex = Array.IndexOf(style.Items, "AI");
+                Click(Button(form, "PREVIEW TOOLPATH"));
+                Assert.Contains(All(form).OfType<HelmButton>(), b => b.Text.StartsWith("The 3D AI pack is not installed"));
+
+                HelmDialog.Mirror = (c, h, b, tone) => headings.Add(h);
+                Timer t = Driver(() =>
+                {
+                    Form alert = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Text == "TORVEFEN — ENGRAVE");
+                    if (alert == null) return false;
+                    Click(Button(alert, "OK"));
+                    return true;
+                });
+                try { Click(Button(form, "SEND TO WORKSPACE")); }
+                finally { t.Dispose(); HelmDialog.Mirror = null; }
+            }
+            Assert.Equal(new[] { "Preview first" }, headings);
+            Assert.Empty(got);
+            Directory.Delete(dir, true);
         }
     }
 }
