@@ -1,5 +1,5 @@
 // STAND-IN (see KMotion.cs): the G-code interpreter of the simulated board. Interpret runs a file
-// line by line on its own thread: G0-G4, G17-19, G20/21, G90/91, G54-G59.3, G92/G92.1, F, S, T,
+// line by line on its own thread: G0-G4, G17-19, G20/21, G43/G49, G53, G90/91, G54-G59.3, G92/G92.1, F, S, T,
 // M0-M9 (M-code actions) and M2/M30. Each move raises the trajectory callback in absolute machine
 // inches, then (unless simulating) drives the board's channels at the feed or rapid rate.
 using System;
@@ -205,6 +205,8 @@ namespace KMotion_dotNet
         {
             if (u == _sp.LengthUnits) return;
             double k = u == CANON_UNITS.CANON_UNITS_MM ? 25.4 : 1 / 25.4;
+            // Offsets and the stored homes, G92 and fixture parameters read in the current units.
+            for (int n = 5161; n < _sp.Params.Length; n++) if (n != 5220) _sp.Params[n] *= k;
             for (int i = 0; i < 6; i++) { _sp.Pos[i] *= k; _sp.Origin[i] *= k; _sp.Offset[i] *= k; }
             _sp.ToolLengthOffset *= k; _sp.ToolXOffset *= k; _sp.ToolYOffset *= k;
             _sp.FeedRate *= k;
@@ -310,7 +312,7 @@ namespace KMotion_dotNet
                     _sp.SpindleDirection = mc == 3 ? CANON_DIRECTION.CANON_CLOCKWISE : mc == 4 ? CANON_DIRECTION.CANON_COUNTERCLOCKWISE : CANON_DIRECTION.CANON_STOPPED;
                 InvokeAction(mc, false);
             }
-            bool g92 = false;
+            bool g92 = false, g53 = false;
             foreach (double gc in g)
             {
                 int gi = (int)Math.Round(gc * 10);
@@ -322,9 +324,24 @@ namespace KMotion_dotNet
                 else if (gi >= 591 && gi <= 593) ChangeFixtureNumber(gi - 584);
                 else if (gi == 40) { if (w.TryGetValue('P', out val)) Wait(val); }
                 else if (gi == 920) g92 = true;
+                else if (gi == 530) g53 = true;
+                else if (gi == 430 || gi == 490)
+                {
+                    // G43 H<slot> takes that tool's length (tool table inches); G49 cancels it.
+                    double len = 0;
+                    if (gi == 430)
+                        lock (_sp.Tools)
+                        {
+                            int i = w.TryGetValue('H', out val) ? _sp.Tools.FindIndex(r => r[0] == val) : _sp.CurrentToolSlot;
+                            if (i < 0 || i >= _sp.Tools.Count) throw new Stopped(1, "G43: no such tool in the tool table");
+                            len = FromInches(_sp.Tools[i][2]);
+                        }
+                    _sp.Pos[2] -= len - _sp.ToolLengthOffset;
+                    _sp.ToolLengthOffset = len;
+                }
                 else if (gi == 921)
                     for (int i = 0; i < 6; i++) { _sp.Pos[i] += _sp.Offset[i]; _sp.Offset[i] = 0; _sp.Params[5211 + i] = 0; }
-                else if (gi != 400 && gi != 490 && gi != 800 && gi != 940 && gi != 610 && gi != 640)   // modes with nothing to do here
+                else if (gi != 400 && gi != 800 && gi != 940 && gi != 610 && gi != 640)   // modes with nothing to do here
                     throw new Stopped(1, "Unsupported G code G" + gc.ToString(Inv));
             }
             double[] target = (double[])_sp.Pos.Clone();
@@ -333,7 +350,7 @@ namespace KMotion_dotNet
                 if (w.TryGetValue(AxisLetters[i], out val))
                 {
                     any = true;
-                    target[i] = g92 || _sp.DistanceMode == DISTANCE_MODE.MODE_ABSOLUTE ? val : _sp.Pos[i] + val;
+                    target[i] = g53 ? val - Frame(i) : g92 || _sp.DistanceMode == DISTANCE_MODE.MODE_ABSOLUTE ? val : _sp.Pos[i] + val;
                 }
             if (g92)
             {
