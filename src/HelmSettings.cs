@@ -32,6 +32,8 @@ namespace TorveFen
         public int BoardId = 0;
         /// <summary>"" = the Data file decides where support reports go.</summary>
         public string SupportReportEndpoint = "";
+        /// <summary>Port of the phone pendant's read-only status page.</summary>
+        public int PendantPort = 8780;
         /// <summary>Free KFLOP threads (1..7) the host must not use, comma list.</summary>
         public string ThreadExclusions = "";
 
