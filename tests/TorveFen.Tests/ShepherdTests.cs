@@ -1,12 +1,61 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+using System.Windows.Forms;
 using TorveFen;
+using TorveFen.Controls;
 using Xunit;
 
 namespace TorveFen.Tests
 {
     public class ShepherdTests
     {
+        static void Click(Control root, string text)
+        {
+            var b = root.Controls.Cast<Control>().First(c => c.Text == text);
+            typeof(Control).GetMethod("OnClick", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(b, new object[] { EventArgs.Empty });
+        }
+
+        static T Field<T>(object o, string name)
+        {
+            return (T)o.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(o);
+        }
+
+        /// <summary>The forms' internal Debug* hooks, which exist for these tests.</summary>
+        static object Hook(object o, string name, params object[] args)
+        {
+            var flags = BindingFlags.NonPublic | BindingFlags.Instance;
+            var m = o.GetType().GetMethod(name, flags);
+            return m != null ? m.Invoke(o, args) : o.GetType().GetProperty(name, flags).GetValue(o);
+        }
+
+        [Fact]
+        public void ManualTune_WritesVerifiedValueAndStepTestShowsItsMetrics()
+        {
+            var rig = new SimShepherdRig();
+            var x = rig.Sim.Ch[0];
+            x.P = 0.5; x.D = 1.0; x.MaxOutput = 200; x.MaxErr = 350; x.MaxFollowingError = 320;
+            rig.EnableAxis(0);
+            // Default settings: X on channel 0, one motor; 500 counts/mm, so the 0.5 mm test step stays under the kill.
+            var cfg = new HelmSettings();
+            cfg.CountsPerInch[0] = 12700;
+            using (var f = new ManualTuneForm(null, cfg, 1.0, null, null, rig))
+            {
+                f.Show();
+                Assert.True((bool)Hook(f, "DebugSetAndCommit", "P", "0,45"));
+                Assert.Equal(0.45, rig.ReadParam(0, "P"), 9);
+                Assert.Equal("0.45", Hook(f, "DebugBoxText", "P"));
+                Assert.Contains("verified", (string)Hook(f, "DebugStatus"));
+
+                Click(f, "STEP +");
+                var metrics = Field<Label>(f, "_lMetrics").Text;
+                Assert.Contains("overshoot", metrics);
+                Assert.Contains("settle", metrics);
+                Assert.True(rig.IsEnabled(0));
+            }
+        }
+
         [Fact]
         public void InitFile_PatchesLinesCarriesSignFlipsAndReportsMissingLines()
         {
