@@ -1,0 +1,186 @@
+using System;
+using System.Collections.Generic;
+using System.Drawing;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Threading;
+using System.Windows.Forms;
+using TorveFen.Controls;
+using TorveFen.GCode;
+using Xunit;
+
+namespace TorveFen.Tests
+{
+    /// <summary>
+    /// The PARTS screen (surfacing + part library) and the DIAG switch read-out, driven through their
+    /// buttons as the operator does; DIAG runs on the simulated board.
+    /// </summary>
+    public class PartsDiagTests : IDisposable
+    {
+        readonly string _tmp = Path.Combine(Path.GetTempPath(), "tf-parts-" + Guid.NewGuid().ToString("N"));
+        readonly HelmSettings _cfg = new HelmSettings();
+        KflopController _k;
+
+        public PartsDiagTests()
+        {
+            Directory.CreateDirectory(_tmp);
+            _cfg.GCodeDir = _tmp;
+            DeleteLibrary();
+        }
+
+        public void Dispose()
+        {
+            if (_k != null) _k.Dispose();
+            DeleteLibrary();
+            try { Directory.Delete(_tmp, true); } catch { }
+        }
+
+        void DeleteLibrary() { try { Directory.Delete(Path.Combine(_cfg.DataDir, "QuickParts"), true); } catch { } }
+
+        static IEnumerable<Control> All(Control root)
+        {
+            foreach (Control c in root.Controls) { yield return c; foreach (var d in All(c)) yield return d; }
+        }
+
+        static readonly MethodInfo WndProc = typeof(Control).GetMethod("WndProc", BindingFlags.NonPublic | BindingFlags.Instance);
+        static void Tap(Control c)
+        {
+            foreach (int msg in new[] { 0x201, 0x202 })   // left button down, up
+                WndProc.Invoke(c, new object[] { Message.Create(c.Handle, msg, (IntPtr)(msg == 0x201 ? 1 : 0), (IntPtr)((5 << 16) | 5)) });
+        }
+
+        static void PumpUntil(Func<bool> done, string what)
+        {
+            for (DateTime until = DateTime.UtcNow.AddSeconds(15); !done(); Thread.Sleep(20))
+            {
+                Assert.True(DateTime.UtcNow < until, "timed out waiting for " + what);
+                Application.DoEvents();
+            }
+        }
+
+        static HelmButton B(Control f, string text) => All(f).OfType<HelmButton>().First(b => b.Text == text);
+
+        // The entry box right under its caption.
+        static DarkTextBox Box(Control f, string caption)
+        {
+            HelmButton l = B(f, caption);
+            return All(f).OfType<DarkTextBox>().Where(t => t.Left == l.Left && t.Top > l.Top).OrderBy(t => t.Top).First();
+        }
+
+        static HelmButton Result(Control f) => All(f).OfType<HelmButton>().First(b => b.IsLabel && b.Left == B(f, "GENERATE").Left && b.Top > B(f, "GENERATE").Bottom);
+
+        // The library list's rows.
+        static IEnumerable<Control> Rows(Control f) => All(f).OfType<Panel>().Single(p => p.AutoScroll).Controls.Cast<Control>();
+
+        QuickPartsForm Parts(Action<string> load = null) => new QuickPartsForm(_cfg, load ?? (p => { }), new Rectangle(0, 0, 1280, 800), null);
+
+        [Fact]
+        public void Parts_SurfacingA200By100Rectangle_IsWrittenToTheGCodeFolderAndLoaded()
+        {
+            string loaded = null;
+            using (var f = Parts(p => loaded = p))
+            {
+                f.Show();
+                Box(f, "WIDTH X (mm)").Text = "200";
+                Box(f, "HEIGHT Y (mm)").Text = "100";
+                Tap(B(f, "SAVE + LOAD"));
+                Assert.Equal(Path.Combine(_tmp, "surfacing-200x100.nc"), loaded);
+                Assert.StartsWith("1 pass ·", Result(f).Text);
+                string err;
+                List<PathSeg> segs = GCodeParser.Parse(File.ReadAllText(loaded), out err);
+                Assert.Null(err);
+                // The rows run one tool radius + 2 mm past both ends; the 25 mm tool's edge stays inside Y.
+                var cuts = segs.Where(s => !s.Rapid && Math.Abs(s.X1 - s.X0) > 100).ToList();
+                Assert.Equal(-14.5, cuts.Min(s => Math.Min(s.X0, s.X1)), 3);
+                Assert.Equal(214.5, cuts.Max(s => Math.Max(s.X0, s.X1)), 3);
+                Assert.Equal(12.5, cuts.Min(s => Math.Min(s.Y0, s.Y1)), 3);
+                Assert.Equal(87.5, cuts.Max(s => Math.Max(s.Y0, s.Y1)), 3);
+                Assert.Equal(17.5, cuts.Min(s => Math.Min(s.Z0, s.Z1)), 3);   // 18 mm stock, 0.5 mm off the top
+            }
+        }
+
+        [Fact]
+        public void Parts_RemovalDeeperThanTheStock_IsRefusedWithItsMessage()
+        {
+            string loaded = null;
+            using (var f = Parts(p => loaded = p))
+            {
+                f.Show();
+                Box(f, "REMOVE (mm)").Text = "20";
+                Tap(B(f, "SAVE + LOAD"));
+                Assert.Equal("Refused: removing more than the whole stock thickness.", Result(f).Text);
+                Assert.Null(loaded);
+                Assert.Empty(Directory.GetFiles(_tmp));
+            }
+        }
+
+        [Fact]
+        public void Parts_APartSavedToTheLibrary_ListsAfterReopening_AndFillsTheRectangle()
+        {
+            using (var f = Parts())
+            {
+                f.Show();
+                Box(f, "WIDTH X (mm)").Text = "200";
+                Box(f, "HEIGHT Y (mm)").Text = "100";
+                Box(f, "NAME").Text = "Drawer front";
+                Tap(B(f, "SAVE RECTANGLE AS PART"));
+            }
+            using (var f = Parts())
+            {
+                f.Show();
+                Assert.Equal("300", Box(f, "WIDTH X (mm)").Text);
+                Tap(Rows(f).Single());
+                Assert.Equal("Drawer front", Box(f, "NAME").Text);
+                Assert.Equal("200", Box(f, "WIDTH X (mm)").Text);
+                Assert.Equal("100", Box(f, "HEIGHT Y (mm)").Text);
+            }
+        }
+
+        [Fact]
+        public void Parts_ADxfPartFillsTheRectangleWithItsOutlineBounds()
+        {
+            string dxf = Path.Combine(_tmp, "plate.dxf");
+            File.WriteAllText(dxf, "0\nSECTION\n2\nHEADER\n9\n$INSUNITS\n70\n4\n0\nENDSEC\n0\nSECTION\n2\nENTITIES\n"
+                + "0\nLWPOLYLINE\n8\n0\n90\n4\n70\n1\n10\n5\n20\n5\n10\n125\n20\n5\n10\n125\n20\n85\n10\n5\n20\n85\n0\nENDSEC\n0\nEOF\n");
+            string err;
+            Assert.NotNull(new QuickPartsLibrary(Path.Combine(_cfg.DataDir, "QuickParts")).Save("Plate", QuickPartsLibrary.TypeDxf, 0, 0, dxf, out err));
+            using (var f = Parts())
+            {
+                f.Show();
+                Tap(Rows(f).Single());
+                Assert.Equal("120", Box(f, "WIDTH X (mm)").Text);
+                Assert.Equal("80", Box(f, "HEIGHT Y (mm)").Text);
+            }
+        }
+
+        [Fact]
+        public void Diag_ShowsTheBoardsSwitchInputs_AChangeOnTheNextRead_ClosingStopsTheProbe()
+        {
+            _cfg.KMotionInstallDir = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "KMotionSim");
+            _cfg.HomeBit[0] = 136; _cfg.HomeBit[1] = 137; _cfg.HomeBit[2] = 200;
+            string err;
+            _k = (KflopController)KflopController.Create(_cfg, out err);
+            Assert.True(_k != null, err);
+            PumpUntil(() => _k.Ready, "controller ready");
+            _k.SetIoBit(136, true);
+            _k.SetIoBit(137, false);
+            _k.SetIoBit(200, false);
+            var f = new SwitchProbeForm(_k, new Rectangle(0, 0, 1280, 800), null);
+            f.Show();
+            Func<int, string> row = ax => string.Join(" | ", All(f).OfType<HelmButton>()
+                .Where(b => b.Top == B(f, HelmSettings.AxisNames[ax]).Top).OrderBy(b => b.Left).Select(b => b.Text));
+            PumpUntil(() => All(f).OfType<HelmButton>().Any(b => b.Text == "Z"), "the axis rows");
+            Assert.Equal("X | 136 | HIGH · TRIPPED | HIGH · TRIPPED | 0", row(0));
+            Assert.Equal("Y | 137 | LOW · open | LOW · open | 0", row(1));
+            Assert.Equal("Z | 200 | LOW · open | — | 0", row(2));   // not a Kanalog input: the host cannot see it
+
+            _k.SetIoBit(137, true);
+            PumpUntil(() => row(1) == "Y | 137 | HIGH · TRIPPED | HIGH · TRIPPED | 1", "Y's switch on the next read");
+
+            f.Close();
+            Assert.False(_k.ProbeActive);
+            PumpUntil(() => (_k.ShepherdThreadMask() >> _cfg.HomeThread & 1) == 0, "the probe thread to end on the board");
+        }
+    }
+}
