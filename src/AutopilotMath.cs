@@ -271,6 +271,13 @@ namespace TorveFen
             }
             r.SettleSec = lastOut < 0 ? 0.0 : (lastOut - from + 1) * dt;
             r.Alternations = Math.Max(0, peaks.Count - 1);
+            // A lobe the stretch cuts off has no true peak yet; it does not count as decay.
+            var end = to > from ? err[to - 1] : 0.0;
+            if (peaks.Count > 3 && sign != 0 && (end > h ? 1 : end < -h ? -1 : 0) == sign)
+            {
+                peaks.RemoveAt(peaks.Count - 1);
+                at.RemoveAt(at.Count - 1);
+            }
             if (peaks.Count >= 2)
                 r.FirstRingPeak = peaks[1];
             if (peaks.Count >= 3)

@@ -13,7 +13,11 @@ namespace TorveFen.Tests
     {
         static void Click(Control root, string text)
         {
-            var b = root.Controls.Cast<Control>().First(c => c.Text == text);
+            Click(root.Controls.Cast<Control>().First(c => c.Text == text));
+        }
+
+        static void Click(Control b)
+        {
             typeof(Control).GetMethod("OnClick", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(b, new object[] { EventArgs.Empty });
         }
 
@@ -28,6 +32,177 @@ namespace TorveFen.Tests
             var flags = BindingFlags.NonPublic | BindingFlags.Instance;
             var m = o.GetType().GetMethod(name, flags);
             return m != null ? m.Invoke(o, args) : o.GetType().GetProperty(name, flags).GetValue(o);
+        }
+
+        static readonly string[] SnapParams =
+        {
+            "P", "I", "D", "FFVel", "FFAccel", "MaxI", "MaxErr", "MaxOutput", "MaxFollowingError",
+            "DeadBandGain", "DeadBandRange", "InputGain0", "OutputGain", "OutputOffset",
+            "Vel", "Accel", "Jerk", "MasterAxis", "SlaveGain"
+        };
+
+        /// <summary>One single-motor axis on channel 2, homed, 0..400 mm at 500 counts/mm.</summary>
+        static List<AutopilotAxisPlan> XPlan()
+        {
+            return new List<AutopilotAxisPlan>
+            {
+                new AutopilotAxisPlan { AxisIndex = 0, Name = "X", Ch = 2, CountsPerMm = 500, TravelMm = 400, Homed = true, LimitLoMm = 0, LimitHiMm = 400 }
+            };
+        }
+
+        static bool Pump(Func<bool> until, int ms)
+        {
+            var t0 = Environment.TickCount;
+            while (!until())
+            {
+                if (Environment.TickCount - t0 > ms) return false;
+                Application.DoEvents();
+                System.Threading.Thread.Sleep(5);
+            }
+            return true;
+        }
+
+        [Fact]
+        public void Autopilot_OnTheSimulatedRig_FinishesDoneWithTunedValues_AndAnAbortRollsEverythingBack()
+        {
+            var rig = new SimShepherdRig();
+            var journal = new ShepherdJournal(null);
+            var lines = new List<ShepherdJournal.Entry>();
+            journal.OnEntry += e => lines.Add(e);
+            var engine = new AutopilotEngine(rig, XPlan(), new AutopilotOptions(), journal, null);
+            Assert.True(engine.Run());
+            Assert.Equal(AutopilotState.Done, engine.State);
+            var r = engine.Results.Single();
+            Assert.True(r.Ok, r.FailWhy);
+            Assert.True(r.P > new AutopilotOptions().ProbeP, "P " + r.P);
+            Assert.True(r.D > 0 && r.FFVel > 0 && r.Vel > 0 && r.Accel > 0);
+            Assert.Equal(1.1 * r.MaxFollowingError, r.MaxErr, 6);
+            // A finished run leaves the tuned values on the board, axis parked.
+            Assert.Equal(r.P, rig.ReadParam(2, "P"));
+            Assert.Equal(r.MaxFollowingError, rig.ReadParam(2, "MaxFollowingError"));
+            Assert.False(rig.IsEnabled(2));
+            // EXPLAIN has an entry for every key the run wrote.
+            Assert.All(lines.Where(e => e.Knowledge != null), e => Assert.NotNull(ShepherdKnowledge.Get(e.Knowledge)));
+
+            rig = new SimShepherdRig();
+            var entry = SnapParams.ToDictionary(n => n, n => rig.ReadParam(2, n));
+            engine = new AutopilotEngine(rig, XPlan(), new AutopilotOptions(), null, null);
+            var aborting = engine;
+            engine.OnSwing = sw => aborting.Abort();      // the first ramp swing, long after the gains changed
+            Assert.False(engine.Run());
+            Assert.Equal(AutopilotState.Aborted, engine.State);
+            foreach (var kv in entry)
+                Assert.Equal(kv.Value, rig.ReadParam(2, kv.Key));
+            Assert.False(rig.IsEnabled(2));
+        }
+
+        [Fact]
+        public void Autopilot_ARingThatIgnoresStiffness_FailsTheAxisAndRestoresIt()
+        {
+            // A 300 Hz ring the loop does not cause: the witness walks P down and it stays.
+            var rig = new SimShepherdRig { InjectStepRingHz = 300, InjectStepRingCounts = 20 };
+            var engine = new AutopilotEngine(rig, XPlan(), new AutopilotOptions(), null, null);
+            Assert.False(engine.Run());
+            var r = engine.Results.Single();
+            Assert.False(r.Ok);
+            Assert.Contains("same frequency, same refusal to die", r.FailWhy);
+            Assert.Equal(0, rig.ReadParam(2, "P"));
+        }
+
+        [Fact]
+        public void CaptureAnalysis_ReadsOvershootDecayAndFrequency_RestRingIsNotQuantisationNoise()
+        {
+            // A step of 100 counts whose error rings at 200 Hz, shrinking by decay every half cycle (2.5 ms).
+            const double dt = 90e-6;
+            Func<double, ServoCapture> step = decay =>
+            {
+                double decayPerSec = -Math.Log(decay) / 0.0025;
+                int n = 4000, t0 = 400, t1 = 2400;
+                var cap = new ServoCapture { Cmd = new double[n], Pos = new double[n], Out = new double[n], Dt = dt, MaxOutput = 200 };
+                for (int i = 0; i < n; i++)
+                {
+                    cap.Cmd[i] = i >= t0 && i < t1 ? 100 : 0;
+                    double t = (i < t1 ? i - t0 : i - t1) * dt, amp = i < t0 ? 0 : 100 * Math.Exp(-decayPerSec * t) * Math.Cos(2 * Math.PI * 200 * t);
+                    cap.Pos[i] = cap.Cmd[i] - (i < t1 ? amp : -amp);
+                }
+                return cap;
+            };
+            var m = AutopilotMath.AnalyzeStep(step(0.4));
+            Assert.InRange(m.OvershootPct, 38, 45);
+            Assert.InRange(m.DecayRatio, 0.37, 0.43);
+            Assert.InRange(m.OscFreqHz, 195, 205);
+            Assert.True(m.Alternations >= 4);
+            Assert.False(m.SustainedOsc || m.Stalled || m.Diverged);
+            Assert.InRange(m.ReturnDecayRatio, 0.37, 0.43);
+            Assert.True(AutopilotMath.StepWitness(m, new AutopilotMath.GainTargets()).Action == AutopilotMath.GainAction.Accept);
+            m = AutopilotMath.AnalyzeStep(step(1.0));
+            Assert.True(m.SustainedOsc && m.ReturnSustained);
+            Assert.Equal(AutopilotMath.GainAction.BackOffP, AutopilotMath.StepWitness(m, new AutopilotMath.GainTargets()).Action);
+
+            var rnd = new Random(5);
+            var noise = Enumerable.Range(0, 8000).Select(i => (double)rnd.Next(-1, 2)).ToArray();
+            Assert.True(double.IsNaN(AutopilotMath.RestOscFreqHz(noise, dt)));
+            var ring = Enumerable.Range(0, 8000).Select(i => Math.Round(5 * Math.Sin(2 * Math.PI * 300 * i * dt)) + rnd.Next(-1, 2)).ToArray();
+            Assert.InRange(AutopilotMath.RestOscFreqHz(ring, dt), 290, 310);
+        }
+
+        [Fact]
+        public void ShepherdScreen_WithNoBoard_RunsTheSimulation_ExplainsAndWatchesWiggles()
+        {
+            var f = new ShepherdForm(null, new HelmSettings(), new System.Drawing.Rectangle(0, 0, 1600, 900), null, null, null, null);
+            try
+            {
+                f.Show();
+                Assert.StartsWith("SIMULATION", Field<HelmButton>(f, "_lMode").Text);
+                var card = Field<Panel>(f, "_card");
+                var first = Field<HelmButton[]>(f, "_cBtns")[0];
+                ShepherdGate answered = null;
+                Click(Field<HelmButton>(f, "_bStart"));
+                // Every gate the simulation asks gets its first answer (run it, pressed, yes, positive …).
+                Assert.True(Pump(() =>
+                {
+                    var g = Field<ShepherdGate>(f, "_gate");
+                    if (g != null && g != answered && card.Visible && first.Visible) { answered = g; Click(first); }
+                    var e = Field<AutopilotEngine>(f, "_engine");
+                    return e != null && !f.EngineActive && e.State != AutopilotState.Running;
+                }, 60000), "the simulated run did not finish");
+                Pump(() => false, 300);
+                Assert.Equal(AutopilotState.Done, Field<AutopilotEngine>(f, "_engine").State);
+                var axes = Field<HelmButton>(f, "_lAxes").Text;
+                Assert.Contains("X  ch2   TUNED", axes);
+                Assert.Contains("Y  ch0+1 (gantry)   TUNED", axes);
+                Assert.Contains("[FINALIZE] Y", Field<TextBox>(f, "_journalBox").Text);
+                Assert.Contains("ch1  SlaveGain", Field<TextBox>(f, "_ledgerBox").Text);
+                // The stage rail ends on its last step, not flagged.
+                var rail = Field<ShepherdStageRail>(f, "_rail");
+                Assert.Equal(ShepherdStageRail.Steps.Length - 1, Field<int>(rail, "_active"));
+                Assert.False(Field<bool>(rail, "_failed"));
+
+                string shown = null;
+                var t = new Timer { Interval = 50 };
+                t.Tick += (s, e) =>
+                {
+                    var dlg = Application.OpenForms.Cast<Form>().LastOrDefault(x => x.Modal);
+                    if (dlg == null) return;
+                    t.Stop();
+                    shown = string.Join("|", dlg.Controls.Cast<Control>().Select(c => c.Text));
+                    dlg.DialogResult = DialogResult.OK;
+                };
+                t.Start();
+                Click(Field<HelmButton>(f, "_bExplain"));
+                t.Dispose();
+                Assert.Contains(ShepherdKnowledge.Get("maxerr").Title, shown);
+
+                var wiggle = Field<HelmButton>(f, "_bWiggle");
+                Click(wiggle);
+                Assert.True(Pump(() => Field<TextBox>(f, "_journalBox").Text.Contains("[WIGGLE] Y  watching"), 5000));
+                Assert.Equal("STOP THE WIGGLE WATCH", wiggle.Text);
+                Click(wiggle);
+                Assert.True(Pump(() => !Field<bool>(f, "_wiggleActive"), 5000));
+                Pump(() => false, 200);
+                Assert.Contains("(stopped)", Field<TextBox>(f, "_journalBox").Text);
+            }
+            finally { f.Dispose(); }
         }
 
         [Fact]
