@@ -160,6 +160,12 @@ namespace TorveFen
             return r;
         }
 
+        /// <summary>The fastest the motor can drive axis a, mm/s; infinite while its figures are unknown.</summary>
+        public double MotorCeilMmS(int a)
+        {
+            return AxisTuneMath.MotorCeilingMmS(MotorMaxRpm[a], MotorCountsPerRev[a], CountsPerInch[a] / MmPerInch);
+        }
+
         /// <summary>A finite soft limit within a sane travel (100 m).</summary>
         public static bool PlausibleSoftLimitMm(double mm)
         {
