@@ -26,12 +26,16 @@ namespace TorveFen.Controls
             _settle = Lbl("", 18, 94, 1000, 26, 12, Theme.TextMutedC, 500);
             string[] heads = { "AXIS", "INPUT BIT", "BOARD READS", "HOST READS", "EDGES" };
             for (int c = 0; c < heads.Length; c++) Lbl(heads[c], 18 + c * 200, 140, 190, 22, 11, Theme.TextLabel, 700);
-            string err = _k.StartSwitchProbe();
-            if (err.Length > 0) SetLabel(_status, err, Theme.Red);
             FormClosed += delegate { _k.StopSwitchProbe(); };
         }
 
-        protected override void RefreshContent() { }
+        // Started on show, not in the constructor: a DIAG screen replacing an open one starts
+        // its probe after the old one's close has stopped it.
+        protected override void RefreshContent()
+        {
+            string err = _k.StartSwitchProbe();
+            if (err.Length > 0) SetLabel(_status, err, Theme.Red);
+        }
 
         protected override void OnTick()
         {

@@ -158,11 +158,17 @@ namespace TorveFen.Tests
         public void Diag_ShowsTheBoardsSwitchInputs_AChangeOnTheNextRead_ClosingStopsTheProbe()
         {
             _cfg.KMotionInstallDir = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "KMotionSim");
-            _cfg.HomeBit[0] = 136; _cfg.HomeBit[1] = 137; _cfg.HomeBit[2] = 200;
             string err;
             _k = (KflopController)KflopController.Create(_cfg, out err);
             Assert.True(_k != null, err);
             PumpUntil(() => _k.Ready, "controller ready");
+            using (var none = new SwitchProbeForm(_k, new Rectangle(0, 0, 1280, 800), null))
+            {
+                none.Show();   // no axis has a switch bit yet: the refusal shows, nothing runs
+                B(none, "No axis has a home SWITCH BIT set (HOMING tab).");
+                Assert.False(_k.ProbeActive);
+            }
+            _cfg.HomeBit[0] = 136; _cfg.HomeBit[1] = 137; _cfg.HomeBit[2] = 200;
             _k.SetIoBit(136, true);
             _k.SetIoBit(137, false);
             _k.SetIoBit(200, false);
