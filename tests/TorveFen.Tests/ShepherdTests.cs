@@ -206,6 +206,51 @@ namespace TorveFen.Tests
         }
 
         [Fact]
+        public void AxisTune_OnTheSimulatedBoard_SwingsEveryAxisAndSuggestsValues()
+        {
+            var cfg = new HelmSettings();
+            cfg.KMotionInstallDir = System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "KMotionSim");
+            var init = cfg.FindMcode(11);
+            init.ActionType = 4; init.P0 = 1; init.P1 = 0; init.File = "Init.c";
+            for (int a = 0; a < 3; a++)
+            {
+                cfg.HomeAxisEnabled[a] = true; cfg.HomeBit[a] = 136 + a; cfg.JogSpeed[a] = 40 / 25.4;
+                cfg.SoftLimitMinMm[a] = a == 2 ? -80 : -75; cfg.SoftLimitMaxMm[a] = a == 2 ? 0 : 75;
+            }
+            string err;
+            using (var k = (KflopController)KflopController.Create(cfg, out err))
+            {
+                Assert.True(k != null, err);
+                Assert.True(Pump(() => k.Ready, 10000), "board ready");
+                k.InvokeAction(11);
+                Assert.True(Pump(() => k.Poll().En[2], 10000), "INIT enabled the axes");
+                var homed = false;
+                k.RunCompleted += (kind, status, why) => homed = kind == RunKind.Homing;
+                Assert.True(k.HomeAll(), k.LastError);
+                Assert.True(Pump(() => homed, 20000), "homed");
+                // Z homes at its top; the confirmed height has to leave it room to stroke up.
+                k.StepMove(2, -1, 40.0);
+                Assert.True(Pump(() => k.Poll().MachPos[2] < -39.5, 10000), "Z lowered");
+
+                // The init program's limits: a kill with room to spare, and a board Vel under the jog speed.
+                var lims = KMotionImport.ParseServoLimits("ch0->MaxFollowingError=400; ch0->Vel=20000;\nch1->MaxFollowingError=400; ch1->Vel=20000;\nch2->MaxFollowingError=400; ch2->Vel=20000;");
+                using (var f = new AxisTuneForm(k, cfg, () => k.Poll(), lims, 1.0))
+                {
+                    f.Show();
+                    Click(Field<FlatButton>(f, "_bConfirm"));
+                    Assert.True(Pump(() => { var st = Field<object>(f, "_st").ToString(); return st == "Done" || st == "Aborted"; }, 90000), "the swings finished");
+                    Assert.Equal("Done", Field<object>(f, "_st").ToString());
+                    var report = Field<Label>(f, "_lReport").Text;
+                    foreach (var axis in new[] { "X: ", "Y: ", "Z: " })
+                        Assert.Contains(axis, report);
+                    Assert.Contains("suggested jog/MaxVel ≈ 60 mm/s", report);
+                    Assert.Contains("APPLY raises it to 70000", report);
+                    Assert.True(Field<FlatButton>(f, "_bApply").Visible);
+                }
+            }
+        }
+
+        [Fact]
         public void ManualTune_WritesVerifiedValueAndStepTestShowsItsMetrics()
         {
             var rig = new SimShepherdRig();
