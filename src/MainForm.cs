@@ -264,6 +264,17 @@ namespace TorveFen
             _s = Math.Min(cs.Width / 1920.0, cs.Height / 1080.0);
             float ux = (float)_s;
             SuspendLayout();
+            foreach (Control c in _uxControls)
+            {
+                if (c is HelmButton hb) hb.Ux = ux;
+                else if (c is DarkTextBox tb) tb.Ux = ux;
+                else if (c is EStopControl es) es.Ux = ux;
+                else if (c is AlarmBanner ab) ab.Ux = ux;
+                else if (c is ProgressStrip ps) ps.Ux = ux;
+                else if (c is FlatSlider fs) fs.Ux = ux;
+                else if (c is SegmentedToggle st) st.Ux = ux;
+                else if (c is ChipBase cb) cb.Ux = ux;
+            }
             foreach (Lay ly in _layout)
             {
                 ly.C.Bounds = new Rectangle(S(ly.R.X), S(ly.R.Y), S(ly.R.Width), S(ly.R.Height));
@@ -272,15 +283,6 @@ namespace TorveFen
                     if (ly.C is HelmButton hb) hb.TextPx = ly.Px * ux;
                     else if (ly.C is DarkTextBox tb) tb.SetFontPx(ly.Px * ux);
                 }
-            }
-            foreach (Control c in _uxControls)
-            {
-                if (c is HelmButton hb) hb.Ux = ux;
-                else if (c is DarkTextBox tb) tb.Ux = ux;
-                else if (c is EStopControl es) es.Ux = ux;
-                else if (c is AlarmBanner ab) ab.Ux = ux;
-                else if (c is ProgressStrip ps) ps.Ux = ux;
-                else if (c is ChipBase cb) cb.Ux = ux;
             }
             ResumeLayout(false);
             Invalidate(true);
