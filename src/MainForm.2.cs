@@ -710,8 +710,8 @@ namespace TorveFen
         {
             Lbl(x + 16, y + 6, 90, 18, 11, title, Theme.TextLabel, 700, 2, HAlign.Left, false);
             valueLbl = Lbl(x + 16, y + 24, 90, 32, 20, "", accent, 600, 0, HAlign.Left, true);
-            actualLbl = Lbl(x + 112, y + 4, w - 112 - 84, 20, 11, "", Theme.TextMutedC, 500, .5f, HAlign.Left, true);
-            Lbl(x + w - 76, y + 4, 64, 20, 10, maxCap, Theme.TextFaint, 600, .5f, HAlign.Right, false);
+            actualLbl = Lbl(x + 112, y + 4, w - 112 - 190, 20, 11, "", Theme.TextMutedC, 500, .5f, HAlign.Left, true);
+            Lbl(x + w - 186, y + 4, 174, 20, 10, maxCap, Theme.TextFaint, 600, .5f, HAlign.Right, false);
             s = new FlatSlider { Accent = accent };
             Place(s, x + 112, y + 26, w - 112 - 84, 28, 0);
             var rb = HelmButton.Grey("RESET");

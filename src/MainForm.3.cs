@@ -292,9 +292,12 @@ namespace TorveFen
                 if (useHome)
                 {
                     bool ho = s.Connected && s.Homed[i];
+                    Color was = _axisChip[i].TextN;
                     _axisChip[i].TextN = ho ? Theme.RunGreen : Theme.Amber;
                     _axisChip[i].TextH = _axisChip[i].TextN;
                     _axisChip[i].BackN = ho ? Theme.Over(Theme.BgPanel, Theme.RunGreen, 0.10) : Theme.Over(Theme.BgPanel, Theme.Amber, 0.10);
+                    // the colours are plain fields: a changed homed state repaints the chip
+                    if (was != _axisChip[i].TextN) _axisChip[i].Invalidate();
                 }
                 // Homable axes are clickable chips; the rest are plain labels.
                 bool isBtn = _m.AxisHomeSupported(i);

@@ -321,8 +321,11 @@ namespace TorveFen {
             _viewer.LiveRun = true;
             _viewer.TrailSeedLine = 0;
             RestoreFullPathIfLost();
+            // the job re-collects the program it runs, stopped short if it is: the viewer keeps the full path
+            _expectJobPathUpdate = JobPathGate.Next(_expectJobPathUpdate, JobPathEvent.Arm);
             StartupLog.Write("CYCLE START: " + Path.GetFileName(_file));
             if (!_m.Run(_file, 0, RunKind.Job, -1, BuildFinalGate())) {
+                _expectJobPathUpdate = JobPathGate.Next(_expectJobPathUpdate, JobPathEvent.Abort);
                 _viewer.LiveRun = false;
                 AlertRun("Program did not start", _m.LastError);
             }
@@ -413,7 +416,9 @@ namespace TorveFen {
             _currentLine = line;
             _resumeNeedsReapproach = false;
             _editor.SetExecutionLine(line, GCodeEditor.ExecTint.Green);
+            _expectJobPathUpdate = JobPathGate.Next(_expectJobPathUpdate, JobPathEvent.Arm);
             if (!_m.Run(_file, line, RunKind.Job, line)) {
+                _expectJobPathUpdate = JobPathGate.Next(_expectJobPathUpdate, JobPathEvent.Abort);
                 _stepLine = -1;
                 AlertRun("Step did not start", _m.LastError);
             }

@@ -709,6 +709,8 @@ namespace TorveFen
                 return;
             }
             if (kind != RunKind.Job) return;
+            // the job's own path (if it sent one) arrived before this; none is on its way any more
+            _expectJobPathUpdate = JobPathGate.Next(_expectJobPathUpdate, JobPathEvent.Abort);
             _viewer.LiveRun = false;
             _reapproaching = false;
             if (_stepLine >= 0) {
@@ -728,7 +730,8 @@ namespace TorveFen
             }
             // Stopped mid-job: the rest point and the line the head really reached become the
             // resume point for the next CYCLE START.
-            MachineSnapshot s = _latestSnap;
+            // a fresh read: the last poll can be a tenth of a second of travel behind the stop
+            MachineSnapshot s = _m.Poll() ?? _latestSnap;
             _stopRestWork[0] = s.Pos[0]; _stopRestWork[1] = s.Pos[1]; _stopRestWork[2] = s.Pos[2];
             _stopRestValid = s.Connected;
             _stopRestLineOk = true;

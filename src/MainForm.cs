@@ -36,7 +36,7 @@ namespace TorveFen
         const int OvY = 922;            // overrides row
 
         /// <summary>Screenshot mode (env TORVEFEN_UIDEMO): a synthetic machine, no motion.</summary>
-        static readonly bool UiDemo = Environment.GetEnvironmentVariable("TORVEFEN_UIDEMO") != null;
+        static bool UiDemo { get { return Environment.GetEnvironmentVariable("TORVEFEN_UIDEMO") != null; } }
 
         // ---- core ----
         readonly HelmSettings _cfg;

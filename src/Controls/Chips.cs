@@ -65,8 +65,16 @@ namespace TorveFen.Controls
             Tx.Prep(g);
             float m = U(30);
             HLogo.DrawMark(g, new RectangleF(U(4), (Height - m) / 2f, m, m), Theme.Amber);
-            using (Font f = Theme.OswaldPx(TextPx * Ux, 600))
-                Tx.DrawIn(g, "TORVEFEN", f, Theme.TextPrimary, new RectangleF(U(44), 0, Width - U(44), Height), HAlign.Left, U(3));
+            var rc = new RectangleF(U(44), 0, Width - U(44), Height);
+            float px = TextPx * Ux;
+            // Oswald is narrow; a wider fallback face shrinks to the room there is.
+            using (Font probe = Theme.OswaldPx(px, 600))
+            {
+                float w = Tx.Measure(g, "TORVEFEN", probe, U(3)).Width;
+                if (w > rc.Width) px *= rc.Width / w;
+            }
+            using (Font f = Theme.OswaldPx(px, 600))
+                Tx.DrawIn(g, "TORVEFEN", f, Theme.TextPrimary, rc, HAlign.Left, U(3));
         }
     }
 
@@ -89,11 +97,15 @@ namespace TorveFen.Controls
             float d = U(10);
             using (var b = new SolidBrush(lamp)) g.FillEllipse(b, U(12), (Height - d) / 2f, d, d);
             Tx.Prep(g);
-            using (Font f = Theme.BarlowPx(U(Text.Length > 18 ? 10 : 12), 700))
+            var rc = new RectangleF(U(30), 0, Width - U(36), Height);
+            float px = U(12);
+            using (Font probe = Theme.BarlowPx(px, 700))
             {
-                var rc = new RectangleF(U(30), 0, Width - U(36), Height);
-                Tx.DrawIn(g, Tx.Fit(g, Text, f, U(.5f), rc.Width), f, _conn ? Theme.TextPrimary : Theme.RedSoft, rc, HAlign.Left, U(.5f));
+                float w = Tx.Measure(g, Text, probe, U(.5f)).Width;
+                if (w > rc.Width) px = Math.Max(U(9), px * rc.Width / w);
             }
+            using (Font f = Theme.BarlowPx(px, 700))
+                Tx.DrawIn(g, Tx.Fit(g, Text, f, U(.5f), rc.Width), f, _conn ? Theme.TextPrimary : Theme.RedSoft, rc, HAlign.Left, U(.5f));
         }
     }
 

@@ -6,8 +6,9 @@ using System.Windows.Forms;
 namespace TorveFen.Controls
 {
     /// <summary>
-    /// The PROGRAM card's editor: the G-code text with a line-number gutter that marks the line the
-    /// machine is on (green running, amber winding/resume point, red E-stop anchor). Keeps its own
+    /// The PROGRAM card's editor: the G-code text, the line the machine is on selected in it, and a
+    /// side strip with that line's number in its state colour (green running, amber winding or
+    /// resume point, red E-stop anchor) — or the caret's line while nothing runs. Keeps its own
     /// undo history so Ctrl+Z works from anywhere in the window, and knows whether the text has
     /// unsaved edits.
     /// </summary>
@@ -17,11 +18,10 @@ namespace TorveFen.Controls
 
         readonly TextBox _tb;
         readonly Control _gutter;
-        readonly Timer _scrollWatch;
         readonly List<string> _undo = new List<string>(), _redo = new List<string>();
         string _last = "";
         bool _silent;
-        int _lastPushTick, _execLine = -1, _firstShown = -1;
+        int _lastPushTick, _execLine = -1;
         ExecTint _tint;
 
         /// <summary>True once the text was edited after the last load or save.</summary>
@@ -45,14 +45,12 @@ namespace TorveFen.Controls
                     e.Handled = e.SuppressKeyPress = true;
                 }
             };
-            _gutter = new GutterStrip(this);
+            // the strip shows the caret's line while nothing runs
+            _tb.KeyUp += (s, e) => { if (_execLine < 0) _gutter.Invalidate(); };
+            _tb.MouseUp += (s, e) => { if (_execLine < 0) _gutter.Invalidate(); };
+            _gutter = new LineStrip(this);
             Controls.Add(_tb);
             Controls.Add(_gutter);
-            // A text box raises no scroll event: follow its first visible line at a gentle rate.
-            _scrollWatch = new Timer { Interval = 150 };
-            _scrollWatch.Tick += (s, e) => { int f = FirstVisibleLine(); if (f != _firstShown) _gutter.Invalidate(); };
-            _scrollWatch.Start();
-            Disposed += (s, e) => _scrollWatch.Dispose();
             ApplyFont();
         }
 
@@ -96,7 +94,7 @@ namespace TorveFen.Controls
             Modified = true;
         }
 
-        /// <summary>Mark the machine's line and bring it into view with the caret on it.</summary>
+        /// <summary>Mark the machine's line: selected in the text, brought into view, the caret on it.</summary>
         public void SetExecutionLine(int line, ExecTint tint)
         {
             if (line == _execLine && tint == _tint) return;
@@ -105,9 +103,10 @@ namespace TorveFen.Controls
             string t = _tb.Text;
             if (line >= 0 && line <= CountLines(t, int.MaxValue))
             {
-                _tb.SelectionStart = StartOf(t, line);
-                _tb.SelectionLength = 0;
+                int start = StartOf(t, line), end = t.IndexOf('\r', start);
+                _tb.SelectionStart = start;
                 _tb.ScrollToCaret();
+                _tb.SelectionLength = (end < 0 ? t.Length : end) - start;
             }
             _gutter.Invalidate();
         }
@@ -116,6 +115,7 @@ namespace TorveFen.Controls
         {
             if (_execLine < 0) return;
             _execLine = -1;
+            _tb.SelectionLength = 0;
             _gutter.Invalidate();
         }
 
@@ -184,19 +184,12 @@ namespace TorveFen.Controls
             return i;
         }
 
-        int FirstVisibleLine()
-        {
-            if (!_tb.IsHandleCreated || _tb.TextLength == 0) return 0;
-            try { return _tb.GetLineFromCharIndex(_tb.GetCharIndexFromPosition(new Point(1, 1))); }
-            catch { return 0; }
-        }
-
-        /// <summary>Line numbers beside the text, in step with its scroll, and the machine's line.</summary>
-        sealed class GutterStrip : Control
+        /// <summary>The machine's line number (or the caret's) beside the text, in the state colour.</summary>
+        sealed class LineStrip : Control
         {
             readonly GCodeEditor _ed;
 
-            public GutterStrip(GCodeEditor ed)
+            public LineStrip(GCodeEditor ed)
             {
                 _ed = ed;
                 SetStyle(ControlStyles.UserPaint | ControlStyles.AllPaintingInWmPaint | ControlStyles.OptimizedDoubleBuffer, true);
@@ -207,29 +200,19 @@ namespace TorveFen.Controls
             {
                 Graphics g = e.Graphics;
                 g.Clear(BackColor);
-                int first = _ed.FirstVisibleLine();
-                _ed._firstShown = first;
-                Font f = _ed._tb.Font;
-                int lh = Math.Max(1, f.Height);
-                int count = _ed.LineCount;
-                Color mark = _ed._tint == ExecTint.Red ? Theme.Red : _ed._tint == ExecTint.Amber ? Theme.Amber : Theme.RunGreen;
-                using (var num = new Font(f.FontFamily, f.Size * 0.86f, GraphicsUnit.Pixel))
-                using (var faint = new SolidBrush(Theme.TextFaint))
-                using (var hot = new SolidBrush(mark))
+                bool exec = _ed._execLine >= 0;
+                Color c = !exec ? Theme.TextFaint : _ed._tint == ExecTint.Red ? Theme.Red
+                    : _ed._tint == ExecTint.Amber ? Theme.Amber : Theme.RunGreen;
+                if (exec)
+                    using (var b = new SolidBrush(c)) g.FillRectangle(b, 0, 0, Math.Max(2, (int)Math.Round(3 * _ed.Ux)), Height);
+                Tx.Prep(g);
+                float u = _ed.Ux;
+                using (Font cap = Theme.BarlowPx(9 * u, 700))
+                using (Font num = Theme.OswaldPx(15 * u, 600))
                 {
-                    var fmt = new StringFormat { Alignment = StringAlignment.Far, LineAlignment = StringAlignment.Center };
-                    int pad = (int)Math.Round(8 * _ed.Ux);
-                    for (int ln = first, y = 0; ln < count && y < Height; ln++, y += lh)
-                    {
-                        bool exec = ln == _ed._execLine;
-                        if (exec)
-                        {
-                            using (var band = new SolidBrush(Theme.Over(BackColor, mark, 0.18))) g.FillRectangle(band, 0, y, Width, lh);
-                            g.FillRectangle(hot, 0, y, Math.Max(2, (int)Math.Round(3 * _ed.Ux)), lh);
-                        }
-                        g.DrawString((ln + 1).ToString(), num, exec ? hot : faint, new RectangleF(0, y, Width - pad, lh), fmt);
-                    }
-                    fmt.Dispose();
+                    Tx.DrawIn(g, exec ? "LINE" : "LN", cap, c, new RectangleF(0, 6 * u, Width, 14 * u), HAlign.Center, u);
+                    int ln = (exec ? _ed._execLine : _ed.CurrentLine) + 1;
+                    Tx.DrawIn(g, ln.ToString(), num, exec ? c : Theme.TextLabel, new RectangleF(0, 20 * u, Width, 22 * u), HAlign.Center, 0);
                 }
             }
         }
