@@ -334,6 +334,9 @@ namespace TorveFen
                     double stopWork, contact;
                     error = _m.ProbeZDownAndWait(_cfg.ProbeMaxDistMm, _cfg.ProbeFeedMmMin,
                         out stopWork, out contact, () => _closing);
+                    // The probe moves are over: the controller refuses an offset write while a
+                    // probe sequence counts as executing.
+                    _m.ProbeSequenceActive = false;
                     if (string.IsNullOrEmpty(error))
                     {
                         contactWork = contact;
@@ -358,7 +361,7 @@ namespace TorveFen
                     {
                         _probeFlowBusy = false;
                         _btnTouchOff.Latched = false; _btnTouchOff.Invalidate();
-                        if (error == null)
+                        if (string.IsNullOrEmpty(error))
                             HelmDialog.Alert(this, "TORVEFEN — Z TOUCH OFF", "Z zero set at bed height",
                                 "Contact at work Z " + contactWork.ToString("0.###", System.Globalization.CultureInfo.InvariantCulture)
                                 + " → bed is now work Z0 (plate " + _cfg.ProbePlateThickMm.ToString("0.##", System.Globalization.CultureInfo.InvariantCulture)
