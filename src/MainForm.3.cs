@@ -7,6 +7,7 @@ using System.IO;
 using System.Windows.Forms;
 using TorveFen.Controls;
 using TorveFen.GCode;
+using TorveFen.Pendant;
 #pragma warning disable 169
 #pragma warning disable 414
 
@@ -352,6 +353,7 @@ namespace TorveFen
             else if (_jobStart >= 0 && _jobEnd >= _jobStart) elapsed = _jobEnd - _jobStart;
             _lblClock.Text = FmtClock((int)elapsed);
             UpdateEta(running, s);
+            try { PublishPendant(s, running, popHeld); } catch (Exception px) { StartupLog.Write("pendant: publish failed: " + px.Message); }
 
             // Aux buttons / live cluster (programmed RPM × spindle override;
             // the demo fakes an on state)
@@ -715,7 +717,7 @@ namespace TorveFen
                             UpdateStatusLine, FeatureScreenBounds(), StartupLog.Write), it.Label);
                         break;
                     case "PARTS":
-                        AlertRun("Quick Parts", "The QUICK PARTS screen is not part of this build yet.");
+                        ShowFeatureScreen(new QuickPartsForm(_cfg, p => LoadFile(p, true), FeatureScreenBounds(), StartupLog.Write), it.Label);
                         break;
                     case "DIAG":
                         OpenHomeSwitchGuide();
@@ -725,22 +727,60 @@ namespace TorveFen
             finally { UiDoing("idle"); }
         }
 
-        /// <summary>DIAG: the home/limit switch read-out (also AXIS TUNE's "HOME SWITCHES — GUIDED").</summary>
+        /// <summary>DIAG: the live home-switch read-out (also AXIS TUNE's "HOME SWITCHES — GUIDED" and
+        /// SETUP's switch probe). It owns the board's probe thread while open.</summary>
         private void OpenHomeSwitchGuide()
         {
-            AlertRun("Switch read-out", "The DIAG switch read-out screen is not part of this build yet.");
+            CloseFeatureScreen();
+            if (_kflop == null) { AlertRun("Switch read-out", "The switch read-out needs the KFLOP controller."); return; }
+            _probeForm = new SwitchProbeForm(_kflop, FeatureScreenBounds(), StartupLog.Write);
+            _probeForm.FormClosed += (a, b) => { _probeForm = null; if (!_closing) _rail.ActiveLabel = "CONTROL"; };
+            _rail.ActiveLabel = "DIAG";
+            _probeForm.Show(this);
         }
 
-        /// <summary>The rail's phone-pendant QR follows the pendant server's address; with no server
-        /// in this build there is no address and no QR.</summary>
+        /// <summary>The rail's phone-pendant block follows the pendant server's address; the QR is
+        /// made again only when the address changes.</summary>
         private void UpdateRailPendantQr()
         {
-            if (_pendant == null && _rail.PendantQr != null) _rail.PendantQr = null;
+            string url = _pendant != null ? _pendant.Url : null;
+            if (url == _rail.PendantUrl) return;
+            Image old = _rail.PendantQr;
+            _rail.PendantQr = url == null ? null : QrCode.Render(url, S(68));
+            _rail.PendantUrl = url;
+            if (old != null) old.Dispose();
         }
 
+        /// <summary>The pendant's address as a large QR for a phone to scan, with the address as
+        /// text (the text alone when it is too long for a QR).</summary>
         private void ShowConnectPhone()
         {
-            AlertRun("Phone pendant", "The phone pendant is not part of this build yet.");
+            if (_pendant == null) return;
+            using (var f = new PhoneQrForm(this, _pendant.Url)) f.ShowDialog(this);
+        }
+
+        /// <summary>What the phone pendant shows, from this tick's snapshot and readouts.</summary>
+        private void PublishPendant(MachineSnapshot s, bool running, bool held)
+        {
+            if (_pendant == null) return;
+            var p = new PendantStatus
+            {
+                Demo = UiDemo, Connected = s.Connected, LatencyMs = _pollMs, State = _statePill.Text,
+                Wcs = FixtureName(s.FixtureIndex), MetricDisplay = !Units.Inch,
+                Pos = (double[])s.Pos.Clone(), MachPos = (double[])s.MachPos.Clone(),
+                Homed = (bool[])s.Homed.Clone(), En = (bool[])s.En.Clone(),
+                Line = DisplayExecLine(), File = _file != null ? Path.GetFileName(_file) : "",
+                Progress = _progress.LastProgress, Eta = _progress.LastEta ?? "",
+                Running = running, Held = held, Alarm = _alarmTitle != null, AlarmText = _alarmTitle ?? "",
+                JogLocked = JogBlocked, MotionLocked = _viewMode || UiDemo,
+                FeedOverride = _feedOvrPct / 100.0, SpindleOverride = _m.GetSpindleOverride(),
+                SpindleOn = s.SpindleOn, Vacuum = s.Vacuum, Dust = s.Dust, BoardId = s.BoardId ?? "",
+                HomingSupported = _m.HomingSupported, InitAvailable = _cfg.ActionConfigured(11),
+                StepSizesMm = (double[])_cfg.StepSizesMm.Clone(), StepDisp = (double[])_cfg.StepSizesDisplay().Clone(),
+                LeftSecs = _etaLeftSecs, FinishAt = _etaFinish ?? "",
+                ToolChangeDue = s.ToolChangeDue, ToolChangeText = s.ToolChangeDue ? _btnToolChange.Text : ""
+            };
+            _pendant.Publish(p);
         }
 
         /// <summary>Screen rectangle right of the rail, between the top bar and the run bar.</summary>
@@ -772,6 +812,7 @@ namespace TorveFen
             _featureScreen = null;
             if (f != null && !f.IsDisposed) f.Close();
             if (_shepherdScreen != null && !_shepherdScreen.IsDisposed && _shepherdScreen.Visible) _shepherdScreen.Hide();
+            if (_probeForm != null && !_probeForm.IsDisposed) _probeForm.Close();
         }
 
         private void OpenShepherd()
@@ -786,19 +827,22 @@ namespace TorveFen
             _shepherdScreen.Show(this);
         }
 
-        /// <summary>SETUP on one tab (0 TOOL TABLE, 1 MACHINE, 3 M-CODES …); afterwards a tool probe
-        /// it asked for, and the jog slider and run bar re-read the settings.</summary>
+        /// <summary>SETUP on one tab (0 TOOL TABLE, 1 MACHINE, 3 M-CODES, 5 HOMING …); afterwards the tool
+        /// probe or switch read-out it asked for, and the jog slider and run bar re-read the settings.</summary>
         private void OpenSetup(int tab)
         {
             int probeSlot;
+            bool switchProbe;
             using (SetupForm f = new SetupForm(_cfg, _m, _s, tab))
             {
                 f.ShowDialog(this);
                 probeSlot = f.ToolProbeSlotRequested;
+                switchProbe = f.ProbeRequested;
             }
             ConfigureJogSlider(false);
             SyncRunBarButtons();
             if (probeSlot > 0) RunToolProbe(probeSlot);
+            if (switchProbe) OpenHomeSwitchGuide();
         }
     }
 }

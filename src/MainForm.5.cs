@@ -758,8 +758,7 @@ namespace TorveFen {
             if (!HelmDialog.Confirm(this, "TORVEFEN — HOMING", "No homing is configured yet",
                     "Set up which axes home and their limit switches in SETTINGS → HOMING " +
                     "(the KMotionCNC import doesn't carry homing). Open it now?", "OPEN SETTINGS", HelmDialog.Tone.Warn)) return;
-            using (SetupForm f = new SetupForm(_cfg, _m, _s, 5)) f.ShowDialog(this);
-            ConfigureJogSlider(false);   // the settings may have changed the axes
+            OpenSetup(5);   // the settings may have changed the axes; its switch probe opens DIAG
         }
         private void DoHomeAxis(int axis) {
             if (!_snap.Connected || _m.IsExecuting) { Beep(); return; }

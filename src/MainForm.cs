@@ -9,6 +9,7 @@ using TorveFen.Controls;
 using KMotion_dotNet;
 using System.Windows.Forms.VisualStyles;
 using TorveFen.GCode;
+using TorveFen.Pendant;
 
 namespace TorveFen
 {
@@ -56,7 +57,7 @@ namespace TorveFen
         readonly bool _viewMode;
         bool _viewModeExplained;
         readonly string _viewModeReason;
-        IDisposable _pendant;
+        PendantServer _pendant;
         Form _probeForm, _featureScreen;
 
         // ---- layout ----
@@ -231,6 +232,9 @@ namespace TorveFen
                 _timer.Start();
                 if (_frameTimer != null) _frameTimer.Start();
                 RestoreLastFile();
+                // The phone pendant: read-only, so a port already in use only costs the phone page.
+                try { _pendant = new PendantServer(_cfg.PendantPort); StartupLog.Write("pendant: " + _pendant.Url); }
+                catch (Exception ex) { StartupLog.Write("pendant: not started — " + ex.Message); }
             };
         }
 

@@ -24,7 +24,7 @@ namespace TorveFen.Controls
             _homing = homingSupported;
             _resumeLine = resumeLine;
             Lbl("EMERGENCY STOP", 24, 18, W - 48, 28, 16, Theme.RedSoft, 700, HAlign.Left, true);
-            Lbl("All motion stopped and the drives are off. Work through the steps — each one turns green by itself.",
+            Lbl("All motion stopped, the drives are off. Each step turns green by itself.",
                 24, 50, W - 48, 40, 11, Theme.TextSecondary);
             int n = homingSupported ? 4 : 3;
             _mark = new HelmButton[n];

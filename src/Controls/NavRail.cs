@@ -27,7 +27,7 @@ namespace TorveFen.Controls
     public sealed class NavRail : ChipBase
     {
         public readonly List<NavItem> Items = new List<NavItem>();
-        string _version = "", _active = "", _updateBand;
+        string _version = "", _active = "", _updateBand, _url;
         Image _qr;
         int _hover = -1;
 
@@ -41,7 +41,10 @@ namespace TorveFen.Controls
         /// <summary>Label of the screen on show.</summary>
         public string ActiveLabel { get { return _active; } set { Change(ref _active, value ?? ""); } }
 
-        /// <summary>QR of the phone pendant's address; null hides the block.</summary>
+        /// <summary>The phone pendant's address; null hides the block.</summary>
+        public string PendantUrl { get { return _url; } set { Change(ref _url, value); } }
+
+        /// <summary>QR of that address; null (an address too long for a QR) leaves a PHONE tile.</summary>
         public Image PendantQr { get { return _qr; } set { Change(ref _qr, value); } }
 
         /// <summary>Text of the amber update band (e.g. "UPDATE READY"); null or empty hides it.</summary>
@@ -75,7 +78,7 @@ namespace TorveFen.Controls
             if (e.Button != MouseButtons.Left) return;
             int i = HitItem(e.Location);
             if (i >= 0) { if (Items[i].Enabled) ItemClicked?.Invoke(Items[i]); return; }
-            if (_qr != null && QrRect.Contains(e.Location)) { PendantQrClicked?.Invoke(); return; }
+            if (_url != null && QrRect.Contains(e.Location)) { PendantQrClicked?.Invoke(); return; }
             if (!string.IsNullOrEmpty(_updateBand) && BandRect.Contains(e.Location)) UpdateBandClicked?.Invoke();
         }
 
@@ -106,11 +109,15 @@ namespace TorveFen.Controls
                     if (it.Soon)
                         Tx.DrawIn(g, "SOON", fs, Theme.AmberDim, new RectangleF(0, r.Y + r.Height * 0.82f, Width, r.Height * 0.16f), HAlign.Center, U(1));
                 }
-                if (_qr != null)
+                if (_url != null)
                 {
                     RectangleF q = QrRect;
-                    using (var w = new SolidBrush(Color.White)) g.FillRectangle(w, q.X - U(3), q.Y - U(3), q.Width + U(6), q.Height + U(6));
-                    g.DrawImage(_qr, q);
+                    if (_qr != null)
+                    {
+                        using (var w = new SolidBrush(Color.White)) g.FillRectangle(w, q.X - U(3), q.Y - U(3), q.Width + U(6), q.Height + U(6));
+                        g.DrawImage(_qr, q);
+                    }
+                    else using (var p = new Pen(Theme.BorderCol)) g.DrawRectangle(p, q.X, q.Y, q.Width - 1, q.Height - 1);
                     Tx.DrawIn(g, "PHONE", fs, Theme.TextLabel, new RectangleF(0, q.Bottom + U(4), Width, U(14)), HAlign.Center, U(1));
                 }
                 if (!string.IsNullOrEmpty(_updateBand))

@@ -23,7 +23,7 @@ namespace TorveFen.Controls
         readonly Timer _tick;
 
         public OffsetsJogForm(MainForm owner, HelmSettings cfg, FixtureLibrary lib, int axes, Func<MachineSnapshot> snap)
-            : base(owner, W, 196 + Math.Max(1, Math.Min(6, axes)) * 52 + 70)
+            : base(owner, W, 148 + Math.Max(1, Math.Min(6, axes)) * 52 + 72)
         {
             _owner = owner; _lib = lib; _snap = snap;
             _axes = Math.Max(1, Math.Min(6, axes));

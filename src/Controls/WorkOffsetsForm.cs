@@ -20,7 +20,7 @@ namespace TorveFen.Controls
         readonly HelmButton _msg;
 
         public WorkOffsetsForm(MainForm owner, IMotionController m, int axes, Func<int> activeFixture, FixtureLibrary lib)
-            : base(owner, 200 + axes * 124 + 24, 150 + Rows * 46 + 70)
+            : base(owner, 200 + axes * 124 + 24, 104 + Rows * 46 + 74)
         {
             _m = m;
             _axes = Math.Max(1, Math.Min(6, axes));

@@ -2,12 +2,15 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
 using TorveFen;
 using TorveFen.Controls;
 using TorveFen.GCode;
+using TorveFen.Pendant;
 using Xunit;
 using Timer = System.Windows.Forms.Timer;
 
@@ -96,6 +99,8 @@ namespace TorveFen.Tests
             typeof(Form).GetEvent("FormClosing").RemoveEventHandler(_f,
                 Delegate.CreateDelegate(typeof(FormClosingEventHandler), _f, "OnClosingForm"));
             Set("_closing", true);
+            PendantServer pendant = Get<PendantServer>("_pendant");
+            if (pendant != null) pendant.Dispose();
             _f.Dispose();
             _m.Dispose();
             _f = null;
@@ -450,6 +455,58 @@ namespace TorveFen.Tests
             Call("RunToolProbe", 2);
             Until(() => Shown("T2 measured"), "the tool probe");
             Assert.Equal(-12.7 / 25.4, ToolTableFile.Load(Path.Combine(_cfg.DataDir, "Tool.tbl")).Single().Length, 3);
+        }
+
+        [Fact]
+        public void Rail_OpensOneScreenAtATimeOverTheContent_HomeComesBack()
+        {
+            StartSim();
+            NavRail rail = Get<NavRail>("_rail");
+            Func<string, NavItem> item = l => rail.Items.Single(i => i.Label == l);
+            Assert.DoesNotContain(rail.Items, i => i.Label == "SHEPHERD");     // no licence: hidden
+            Assert.True(item("ENGRAVE").Soon && !item("ENGRAVE").Enabled);
+            Call("OnNavItem", item("PARTS"));
+            Assert.IsType<QuickPartsForm>(Get<Form>("_featureScreen"));
+            Assert.Equal("PARTS", rail.ActiveLabel);
+            Call("OnNavItem", item("SUPPORT"));
+            Assert.IsType<SupportScreenForm>(Get<Form>("_featureScreen"));
+            Call("OnNavItem", item("DIAG"));
+            Assert.IsType<SwitchProbeForm>(Get<Form>("_probeForm"));
+            Assert.Null(Get<Form>("_featureScreen"));
+            Until(() => ((KflopController)_m).ProbeActive, "the switch probe running");
+            Call("OnNavItem", item("HOME"));
+            Assert.Null(Get<Form>("_probeForm"));
+            Assert.False(((KflopController)_m).ProbeActive);
+            Assert.Equal("HOME", rail.ActiveLabel);
+            _onModal = setup => { Assert.IsType<SetupForm>(setup); setup.Close(); };
+            Call("OnNavItem", item("SETTINGS"));
+            Assert.Null(_onModal);
+        }
+
+        [Fact]
+        public void PhonePendant_StatusFollowsTheMachine_RailCarriesItsQr()
+        {
+            var l = new TcpListener(IPAddress.Loopback, 0);
+            l.Start();
+            int port = ((IPEndPoint)l.LocalEndpoint).Port;
+            l.Stop();
+            StartSim("PendantPort=" + port);
+            PendantServer pendant = null;
+            Until(() => (pendant = Get<PendantServer>("_pendant")) != null, "the pendant server");
+            Open(Gcode("pend.ngc", "G21 G90", "G0 X1"));
+            Assert.Null(Call("SubmitMdi", "G0 X4"));
+            var json = new System.Web.Script.Serialization.JavaScriptSerializer();
+            PendantStatus st = null;
+            Until(() => (st = json.Deserialize<PendantStatus>(new WebClient().DownloadString("http://127.0.0.1:" + port + "/status"))).Pos[0] == 4.0
+                && st.State == "IDLE", "the phone's status at X4");
+            Assert.Equal("pend.ngc", st.File);
+            Assert.True(st.Connected);
+            NavRail rail = Get<NavRail>("_rail");
+            Assert.Equal(pendant.Url, rail.PendantUrl);
+            System.Drawing.Image qr = rail.PendantQr;
+            Assert.NotNull(qr);
+            Pump(300);
+            Assert.Same(qr, rail.PendantQr);                       // made once for the address
         }
 
         [Fact]
