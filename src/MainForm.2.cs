@@ -666,7 +666,8 @@ namespace TorveFen
                 ly.C.BackColor = tint;
             }
         }
-            /// <summary>One XY jog pad: press jogs (or steps) along its direction, release stops.
+
+        /// <summary>One XY jog pad: press jogs (or steps) along its direction, release stops.
         /// Unlabelled pads are the diagonals.</summary>
         void AddPad(int x, int y, int w, int h, int dirX, int dirY, string label = null)
         {

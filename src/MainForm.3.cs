@@ -150,6 +150,8 @@ namespace TorveFen
                                   || _resumeNeedsReapproach || _liftBusy || _ackBusy
                                   || (_banner != null && _banner.Visible) || _updateBusy
                                   || (_shepherdScreen != null && _shepherdScreen.HoldsMachine);
+                // Once the board answers (again after INIT is re-wired): log whether INIT clamps a servo.
+                if (s.Connected && _servoClampAdvice == null) ServoClampAdvice();
                 // Notices are compared by sequence number, not by text. The same message repeated
                 // under a new sequence raises the alarm again, and an empty notice never raises
                 // one.
@@ -670,7 +672,8 @@ namespace TorveFen
             else if (s.QuietSleeping) _statePill.Set("RESTING", Glyph.Diamond, Theme.TextLabel, Theme.BgElement);
             else _statePill.Set("IDLE", Glyph.Diamond, Theme.TextLabel, Theme.BgElement);
         }
-            // ---------------- navigation rail ----------------
+
+        // ---------------- navigation rail ----------------
         /// <summary>The rail: HOME/CONTROL is the main screen; the feature screens open over the
         /// content area (the run bar with STOP and E-STOP stays visible); SETTINGS, TOOLS and MACROS
         /// are the SETUP dialog on their tab.</summary>
@@ -824,6 +827,10 @@ namespace TorveFen
             _shepherdScreen = new ShepherdForm(_m as KflopController, _cfg, FeatureScreenBounds(), StartupLog.Write,
                 OpenAxisTune, InitProgramText, InvokeActionButton) { OpenManualTune = OpenManualTune };
             _shepherdScreen.FormClosed += (a, b) => { _shepherdScreen = null; if (!_closing) _rail.ActiveLabel = "CONTROL"; };
+            // While the Autopilot holds the machine (its E-STOP drill included) the session owns the
+            // physical E-STOP input, not the host's handler.
+            if (_kflop != null)
+                _kflop.ShepherdSessionActive = () => { ShepherdForm sf = _shepherdScreen; return sf != null && !sf.IsDisposed && sf.HoldsMachine; };
             _shepherdScreen.Show(this);
         }
 

@@ -1020,7 +1020,8 @@ namespace TorveFen {
             if (_file == null || _editor.Modified) return DoSave(true);
             return true;
         }
-            // ---------------- toolpath preview ----------------
+
+        // ---------------- toolpath preview ----------------
         /// <summary>Ask for the loaded program's toolpath: the board's dry run once it is ready
         /// (OnTick starts it), or the local parser when no machine is behind this PC.</summary>
         private void RequestPreview() {

@@ -695,7 +695,8 @@ namespace TorveFen
             }
             return sb.ToString();
         }
-            // ---------------- controller events (UI thread, through SafeInvoke) ----------------
+
+        // ---------------- controller events (UI thread, through SafeInvoke) ----------------
         private void OnExecLineChanged(int line) {
             // previews report their lines too; only a job's line is the run caret
             if (_m.ActiveRun == RunKind.Job && line >= 0) _currentLine = line;
