@@ -299,19 +299,7 @@ namespace TorveFen {
                 StartRunFromLine(_currentLine, confirm);
                 return;
             }
-            if (!ProgramRunAllowed()) return;
-            if (_cfg.HomeRequired && _m.HomingSupported && !AllAxesHomed(_snap) &&
-                !HelmDialog.Confirm(this, "TORVEFEN — START", "Machine is NOT homed",
-                    "Positions may not match the fixture. Continue anyway?", "CONTINUE", HelmDialog.Tone.Warn))
-                return;
-            if (_gateBusy) { Beep(); return; }
-            _gateBusy = true;
-            try {
-                if (!TravelGatePassed(false)) return;
-                if (!SpindleGatePassed()) return;
-            } finally {
-                _gateBusy = false;
-            }
+            if (!ProgramRunAllowed() || !StartGatesPassed(false)) return;
             ResetProgressRun();
             _jobStart = Environment.TickCount / 1000.0;
             _jobEnd = -1;

@@ -363,26 +363,32 @@ namespace TorveFen
             StartRunFromLine(line, true);
         }
 
+        /// <summary>The checks every program start passes: the homed confirmation, then the travel
+        /// and spindle gates. <paramref name="resume"/> = a mid-cut resume, where a travel refusal
+        /// offers an override.</summary>
+        private bool StartGatesPassed(bool resume) {
+            if (_cfg.HomeRequired && _m.HomingSupported && !AllAxesHomed(_snap) &&
+                !HelmDialog.Confirm(this, "TORVEFEN — START", "Machine is NOT homed",
+                    "Positions may not match the fixture. Continue anyway?", "CONTINUE", HelmDialog.Tone.Warn))
+                return false;
+            // _gateBusy keeps the gates from running twice at once, for example from a second
+            // click while a dialog is open. The finally block always clears it.
+            if (_gateBusy) { Beep(); return false; }
+            _gateBusy = true;
+            try {
+                return TravelGatePassed(resume) && SpindleGatePassed();
+            } finally {
+                _gateBusy = false;
+            }
+        }
+
         private void StartRunFromLine(int line, bool interactive) {
             if (_snap.ToolChangeDue) { Beep(); return; }
             if (interactive && !ProgramRunAllowed()) return;
             // An interactive start drops any stored stop position, so an exact-rest re-approach is
             // used only for non-interactive resumes.
             if (interactive) _stopRestValid = false;
-            if (_cfg.HomeRequired && _m.HomingSupported && !AllAxesHomed(_snap) &&
-                !HelmDialog.Confirm(this, "TORVEFEN — START", "Machine is NOT homed",
-                    "Positions may not match the fixture. Continue anyway?", "CONTINUE", HelmDialog.Tone.Warn))
-                return;
-            // _gateBusy keeps the gates from running twice at once, for example from a second
-            // click while a dialog is open. The finally block always clears it.
-            if (_gateBusy) { Beep(); return; }
-            _gateBusy = true;
-            try {
-                if (!TravelGatePassed(true)) return;
-                if (!SpindleGatePassed()) return;
-            } finally {
-                _gateBusy = false;
-            }
+            if (!StartGatesPassed(true)) return;
             double safeZ;
             // Safe Z comes from the preview bounds. Without them the re-approach has no clearance
             // height, so the resume is refused.
