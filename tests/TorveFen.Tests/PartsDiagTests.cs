@@ -19,8 +19,12 @@ namespace TorveFen.Tests
     public class PartsDiagTests : IDisposable
     {
         readonly string _tmp = Path.Combine(Path.GetTempPath(), "tf-parts-" + Guid.NewGuid().ToString("N"));
+        static readonly string Bin = AppDomain.CurrentDomain.BaseDirectory;
+        const BindingFlags Any = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance;
         readonly HelmSettings _cfg = new HelmSettings();
         KflopController _k;
+        MainForm _main;
+        IMotionController _m;
 
         public PartsDiagTests()
         {
@@ -32,11 +36,44 @@ namespace TorveFen.Tests
         public void Dispose()
         {
             if (_k != null) _k.Dispose();
+            if (_main != null)
+            {
+                // Closed as the main window's own tests close it: without OnClosingForm's process exit.
+                typeof(Form).GetEvent("FormClosing").RemoveEventHandler(_main,
+                    Delegate.CreateDelegate(typeof(FormClosingEventHandler), _main, "OnClosingForm"));
+                typeof(MainForm).GetField("_closing", Any).SetValue(_main, true);
+                var pendant = Field<IDisposable>("_pendant");
+                if (pendant != null) pendant.Dispose();
+                _main.Dispose();
+                _m.Dispose();
+                File.Delete(Path.Combine(_cfg.DataDir, "LastFile.txt"));
+            }
             DeleteLibrary();
             try { Directory.Delete(_tmp, true); } catch { }
         }
 
         void DeleteLibrary() { try { Directory.Delete(Path.Combine(_cfg.DataDir, "QuickParts"), true); } catch { } }
+
+        /// <summary>The main window on the simulated board, started as Program.Main starts it, with the
+        /// README's sample settings and the G-code folder in the test's own folder.</summary>
+        void Main()
+        {
+            string repo = Path.GetFullPath(Path.Combine(Bin, "..", "..", "..", "..", ".."));
+            string ini = Path.Combine(_tmp, "TorveFen.ini");
+            File.WriteAllText(ini, File.ReadAllText(Path.Combine(repo, "stubs", "TorveFen.ini")).Replace("@REPO@", repo)
+                + "\nKMotionInstallDir=" + Path.Combine(Bin, "KMotionSim") + "\nConfirmExit=0\nGCodeDir=" + _tmp + "\n");
+            HelmSettings cfg = HelmSettings.Load(ini);
+            Units.Bind(cfg);
+            File.Delete(Path.Combine(cfg.DataDir, "LastFile.txt"));   // no program restored at start
+            string err;
+            _m = ControllerFactory.Create(cfg, out err);
+            Assert.True(_m != null, err);
+            _main = new MainForm(cfg, _m, false, null);
+            _main.Show();
+            PumpUntil(() => Field<MachineSnapshot>("_snap").Connected, "the link to the board");
+        }
+
+        T Field<T>(string name) { return (T)typeof(MainForm).GetField(name, Any).GetValue(_main); }
 
         static IEnumerable<Control> All(Control root)
         {
@@ -76,28 +113,29 @@ namespace TorveFen.Tests
         QuickPartsForm Parts(Action<string> load = null) => new QuickPartsForm(_cfg, load ?? (p => { }), new Rectangle(0, 0, 1280, 800), null);
 
         [Fact]
-        public void Parts_SurfacingA200By100Rectangle_IsWrittenToTheGCodeFolderAndLoaded()
+        public void Parts_SurfacingA200By100Rectangle_IsWrittenToTheGCodeFolderAndLoadedIntoTheMainWindow()
         {
-            string loaded = null;
-            using (var f = Parts(p => loaded = p))
-            {
-                f.Show();
-                Box(f, "WIDTH X (mm)").Text = "200";
-                Box(f, "HEIGHT Y (mm)").Text = "100";
-                Tap(B(f, "SAVE + LOAD"));
-                Assert.Equal(Path.Combine(_tmp, "surfacing-200x100.nc"), loaded);
-                Assert.StartsWith("1 pass ·", Result(f).Text);
-                string err;
-                List<PathSeg> segs = GCodeParser.Parse(File.ReadAllText(loaded), out err);
-                Assert.Null(err);
-                // The rows run one tool radius + 2 mm past both ends; the 25 mm tool's edge stays inside Y.
-                var cuts = segs.Where(s => !s.Rapid && Math.Abs(s.X1 - s.X0) > 100).ToList();
-                Assert.Equal(-14.5, cuts.Min(s => Math.Min(s.X0, s.X1)), 3);
-                Assert.Equal(214.5, cuts.Max(s => Math.Max(s.X0, s.X1)), 3);
-                Assert.Equal(12.5, cuts.Min(s => Math.Min(s.Y0, s.Y1)), 3);
-                Assert.Equal(87.5, cuts.Max(s => Math.Max(s.Y0, s.Y1)), 3);
-                Assert.Equal(17.5, cuts.Min(s => Math.Min(s.Z0, s.Z1)), 3);   // 18 mm stock, 0.5 mm off the top
-            }
+            Main();
+            typeof(MainForm).GetMethod("OnNavItem", Any).Invoke(_main, new object[] { Field<NavRail>("_rail").Items.Single(i => i.Label == "PARTS") });
+            var f = Field<QuickPartsForm>("_featureScreen");
+            Box(f, "WIDTH X (mm)").Text = "200";
+            Box(f, "HEIGHT Y (mm)").Text = "100";
+            Tap(B(f, "SAVE + LOAD"));
+            string path = Path.Combine(_tmp, "surfacing-200x100.nc");
+            Assert.Equal(path, Field<string>("_file"));
+            Assert.StartsWith("1 pass ·", Result(f).Text);
+            string err, program = Field<GCodeEditor>("_editor").Text2;
+            Assert.Contains("200 x 100 mm", program);
+            List<PathSeg> segs = GCodeParser.Parse(program, out err);
+            Assert.Null(err);
+            // The rows run one tool radius + 2 mm past both ends; the 25 mm tool's edge stays inside Y.
+            var cuts = segs.Where(s => !s.Rapid && Math.Abs(s.X1 - s.X0) > 100).ToList();
+            Assert.Equal(-14.5, cuts.Min(s => Math.Min(s.X0, s.X1)), 3);
+            Assert.Equal(214.5, cuts.Max(s => Math.Max(s.X0, s.X1)), 3);
+            Assert.Equal(12.5, cuts.Min(s => Math.Min(s.Y0, s.Y1)), 3);
+            Assert.Equal(87.5, cuts.Max(s => Math.Max(s.Y0, s.Y1)), 3);
+            Assert.Equal(17.5, cuts.Min(s => Math.Min(s.Z0, s.Z1)), 3);   // 18 mm stock, 0.5 mm off the top
+            PumpUntil(() => Field<ToolpathControl>("_viewer").SegmentCount > 0, "the program's toolpath in the viewer");
         }
 
         [Fact]
