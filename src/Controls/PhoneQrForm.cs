@@ -20,7 +20,9 @@ namespace TorveFen.Controls
                 Controls.Add(pic);
                 FormClosed += (s, e) => qr.Dispose();
             }
-            Lbl(url, 24, qr != null ? 420 : 120, 372, 40, 13, Theme.Amber, 600, HAlign.Center, true);
+            // Without a QR the address takes its room. No letter spacing: a label wraps a long word
+            // by its plain width, and a spaced line would lose characters to an ellipsis.
+            Lbl(url, 24, qr != null ? 416 : 88, 372, qr != null ? 60 : 320, 13, Theme.Amber, 600, HAlign.Center, true).SpacingEm = 0;
             Btn(HelmButton.Grey("CLOSE"), 420 - 24 - 120, 480, 120, 40, 11, Close);
         }
     }
