@@ -436,12 +436,12 @@ namespace TorveFen {
             MachineSnapshot s = _snap;
             if (!ToolChangeArmed(s.ToolChangeDue, _m.ActiveRun) || _ackBusy) { Beep(); return; }
             if (_toolWaitIsPlainM0) {
-                _plainM0GoPending = true;
+                // M0 stops the program once its pause lets go; that stop (OnRunCompleted) arms the continue.
                 _plainM0GoLine = _currentLine;
                 _plainM0GoArmTick = Environment.TickCount;
                 _plainM0GoCancel = false;
                 _plainM0AckContinue = true;
-                StartupLog.Write("program pause (M0): continue armed at line " + _plainM0GoLine);
+                StartupLog.Write("program pause (M0): acknowledged at line " + _plainM0GoLine);
                 _m.ToolChangeAck();
                 return;
             }

@@ -733,6 +733,13 @@ namespace TorveFen
             if (status == 0) {
                 _resumeNeedsReapproach = false;
                 _stopRestValid = false;
+                // An acknowledged plain M0 ends the run at the line after it: the continue picks up
+                // there (the board's stop line), not at the M0, which would pause again.
+                if (_plainM0AckContinue && _m.LastCompletionLine <= _plainM0GoLine + 1) {
+                    _plainM0GoPending = true;
+                    _currentLine = _plainM0GoLine = _m.LastCompletionLine;
+                }
+                _plainM0AckContinue = false;
                 return;
             }
             // Stopped mid-job: the rest point and the line the head really reached become the

@@ -1,7 +1,8 @@
 // STAND-IN (see KMotion.cs): the G-code interpreter of the simulated board. Interpret runs a file
 // line by line on its own thread: G0-G4, G17-19, G20/21, G43/G49, G53, G90/91, G54-G59.3, G92/G92.1, F, S, T,
-// M0-M9 (M-code actions) and M2/M30. Each move raises the trajectory callback in absolute machine
-// inches, then (unless simulating) drives the board's channels at the feed or rapid rate.
+// M0-M9 (M-code actions; M0 then stops the program) and M2/M30. Each move raises the trajectory callback
+// in absolute machine inches, then (unless simulating) drives the board's channels at the feed or rapid
+// rate. A Program-wait(-sync) action holds the program until its thread ends; a dry run skips actions.
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -299,18 +300,19 @@ namespace KMotion_dotNet
             }
             double val;
             if (w.TryGetValue('F', out val)) _sp.FeedRate = val;
-            if (w.TryGetValue('S', out val)) { _sp.SpindleSpeed = val; InvokeAction(10, false); }
+            if (w.TryGetValue('S', out val)) { _sp.SpindleSpeed = val; Action(10); }
             if (w.TryGetValue('T', out val))
                 lock (_sp.Tools) { int i = _sp.Tools.FindIndex(r => r[0] == val); if (i < 0) throw new Stopped(1, "Tool " + val + " is not in the tool table"); _sp.SelectedToolSlot = i; }
             bool end = false;
             foreach (int mc in m)
             {
                 if (mc == 2 || mc == 30) { end = true; continue; }
+                if (mc == 0) end = true;   // program stop once its action is done: the run ends before the next line
                 if (mc < 0 || mc > 9) throw new Stopped(1, "Unsupported M code M" + mc);
                 if (mc == 6) _sp.CurrentToolSlot = _sp.SelectedToolSlot;
                 if (mc >= 3 && mc <= 5)
                     _sp.SpindleDirection = mc == 3 ? CANON_DIRECTION.CANON_CLOCKWISE : mc == 4 ? CANON_DIRECTION.CANON_COUNTERCLOCKWISE : CANON_DIRECTION.CANON_STOPPED;
-                InvokeAction(mc, false);
+                Action(mc);
             }
             bool g92 = false, g53 = false;
             foreach (double gc in g)
@@ -365,6 +367,20 @@ namespace KMotion_dotNet
             else if (any || (_motion >= 2 && (w.ContainsKey('I') || w.ContainsKey('J') || w.ContainsKey('K') || w.ContainsKey('R'))))
                 Move(_motion, target, seq, w);
             return !end;
+        }
+
+        // A program's own M-code or S action. A Program-wait(-sync) action holds the program until its
+        // thread ends (a tool-change program waiting for its acknowledge); a dry run switches nothing.
+        void Action(int index)
+        {
+            if (_cm.IsSimulation) return;
+            InvokeAction(index, false);
+            if (_actType[index] != MCODE_TYPE.ProgramWait && _actType[index] != MCODE_TYPE.ProgramWaitSync) return;
+            while (Board.ThreadActive((int)_actP[index][0]))
+            {
+                if (_stop) throw new Stopped(1005, "GCode Aborted");
+                Thread.Sleep(10);
+            }
         }
 
         void Wait(double sec)

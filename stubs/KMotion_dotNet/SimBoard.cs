@@ -2,7 +2,7 @@
 // their destination exactly (no following error), a 10 ms tick moves jogs and velocity moves, and
 // C programs cannot run here: a program thread is simulated from what the program file is (the
 // jog watchdog, homing, Z probe and switch probe TorveFen generates), any other program applies
-// its enable/disable/bit calls and ends.
+// its enable/disable/bit calls and ends, after waiting for the input it loops on if it has one.
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -100,6 +100,8 @@ namespace KMotion_dotNet
                 };
             }
         }
+
+        internal bool ThreadActive(int thread) { lock (Sync) return thread >= 0 && thread < 32 && (_threadActive >> thread & 1) != 0; }
 
         internal void SetBit(int bit, bool on) { lock (Sync) if (bit >= 0 && bit < _bits.Length) _bits[bit] = on; }
 
@@ -243,7 +245,29 @@ namespace KMotion_dotNet
             if (c.Contains("#define P_LIVE")) return SwitchProbe(c);
             if (c.Contains("persist.UserData[190] = 16")) return Home(All(c, @"Zero\((\d+)\)"));
             if (c.Contains("contact latched")) return ZProbe(c);
+            // A program that loops until an input is set (a tool-change wait on its acknowledge bit)
+            // applies its calls before the loop, stays active until that bit is set, then applies
+            // the calls after the loop and ends.
+            Match w = Regex.Match(c, @"while\s*\(\s*!\s*ReadBit\s*\(\s*(\d+)\s*\)\s*\)");
+            if (w.Success)
+            {
+                int bit = int.Parse(w.Groups[1].Value, Inv);
+                Apply(c.Substring(0, w.Index));
+                return dt =>
+                {
+                    if (bit < _bits.Length && !_bits[bit]) return true;
+                    Apply(c.Substring(w.Index + w.Length));
+                    return false;
+                };
+            }
             // Any other program: its enable/disable/bit/zero calls take effect, then it ends.
+            Apply(c);
+            double left = 0.1;
+            return dt => (left -= dt) > 0;
+        }
+
+        void Apply(string c)
+        {
             foreach (Match m in Regex.Matches(c, @"\b(EnableAxisDest|EnableAxis|DisableAxis|SetBit|ClearBit|Zero)\s*\(\s*(\d+)"))
             {
                 int n = int.Parse(m.Groups[2].Value, Inv);
@@ -253,8 +277,6 @@ namespace KMotion_dotNet
                 if (f == "Zero") Dest[n] = 0;
                 else { Enabled[n] = f != "DisableAxis"; _jog[n] = 0; _target[n] = double.NaN; }
             }
-            double left = 0.1;
-            return dt => (left -= dt) > 0;
         }
 
         // Jog dead-man: a heartbeat frozen non-zero past the timeout stops the jogs.

@@ -314,6 +314,42 @@ namespace TorveFen.Tests
         }
 
         [Fact]
+        public void ToolChange_M6_HoldsTheRun_TheAmberButtonContinuesItToItsEnd()
+        {
+            StartSim("HomeRequired=0");
+            Open(Gcode("tc.ngc", "G21 G90", "G0 X5", "M6", "G0 X9", "M30"));
+            Until(() => Viewer.SegmentCount > 0, "the preview");
+            Press("CYCLE START");
+            HelmButton tc = Get<HelmButton>("_btnToolChange");
+            Until(() => tc.Latched && tc.SubText == "PRESS TO RESUME", "the tool-change wait");
+            Assert.Equal("TOOL CHANGE", Get<HelmButton>("_btnGo").Text);
+            Pump(500);
+            Assert.Equal(RunKind.Job, _m.ActiveRun);               // held at the M6, X at the line before
+            Assert.Equal(5.0, Snap.Pos[0], 3);
+            Tap(tc);
+            Until(() => _m.ActiveRun == RunKind.None && Math.Abs(Snap.Pos[0] - 9) < 1e-6, "the run to its end");
+            Until(() => !tc.Latched, "the amber button released");
+        }
+
+        [Fact]
+        public void PlainM0_PausesTheRun_ItsAcknowledgementContinuesAfterTheM0()
+        {
+            StartSim("HomeRequired=0");
+            var lines = new List<int>();
+            _m.ExecLineChanged += l => { if (_m.ActiveRun == RunKind.Job) lock (lines) lines.Add(l); };
+            Open(Gcode("m0.ngc", "G21 G90", "G0 X5", "M0 (look at the part)", "G0 X9", "M30"));
+            Until(() => Viewer.SegmentCount > 0, "the preview");
+            Press("CYCLE START");
+            HelmButton tc = Get<HelmButton>("_btnToolChange");
+            Until(() => tc.Latched && tc.Text == "PAUSED  M0" && tc.SubText == "PRESS TO CONTINUE", "the M0 pause");
+            lock (lines) lines.Clear();
+            Tap(tc);
+            Until(() => _m.ActiveRun == RunKind.None && Math.Abs(Snap.Pos[0] - 9) < 1e-6 && !Get<bool>("_rflWaiting"), "the program continued to its end");
+            lock (lines) Assert.Equal(new[] { 3, 4 }, lines.Distinct());   // from the line after the M0, no second pause
+            Assert.False(Snap.ToolChangeDue);
+        }
+
+        [Fact]
         public void Jog_PadsAndSteps_Homing_WorkMach_ZeroSetGo()
         {
             StartSim();
