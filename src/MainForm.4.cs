@@ -336,8 +336,9 @@ namespace TorveFen {
                 {
                     int age = Environment.TickCount - _plainM0GoArmTick;
                     // Continue fires only when the line the continue was armed for is still the
-                    // current line, so a cursor move cannot resume somewhere else.
-                    if (PlainM0GoFires(true, false, _m.IsExecuting, _ackBusy, _plainM0GoCancel, age)
+                    // current line, so a cursor move cannot resume somewhere else, and once the poll
+                    // shows the wait released (StartRunFromLine refuses while it is due).
+                    if (PlainM0GoFires(true, s.ToolChangeDue, _m.IsExecuting, _ackBusy, _plainM0GoCancel, age)
                         && _currentLine == _plainM0GoLine)
                     {
                         _plainM0GoPending = false;                // one press → one resume
