@@ -191,7 +191,7 @@ namespace TorveFen.Controls
                     foreach (string raw in text.Replace("\r", "").Split('\n'))
                     {
                         if (_isLabel && Tx.Measure(g, raw, f, sp).Width > avail)
-                            foreach (string w in Tx.Wrap(g, raw, f, avail)) lines.Add(Tx.Fit(g, w, f, sp, avail));
+                            foreach (string w in Tx.Wrap(g, raw, f, avail, sp)) lines.Add(Tx.Fit(g, w, f, sp, avail));
                         else lines.Add(_isLabel ? raw : Tx.Fit(g, raw, f, sp, avail));
                     }
                 float lineH = Tx.Measure(g, "Ag", f, 0).Height;

@@ -103,10 +103,10 @@ namespace TorveFen.Controls
         }
 
         /// <summary>
-        /// Wraps s to maxW by measuring with the Fmt format — the same format Draw lays out
-        /// with. Words wider than maxW are hard-wrapped at the widest prefix that fits.
+        /// Wraps s to maxW by measuring with the Fmt format and the per-glyph spacing — the same
+        /// layout Draw uses. Words wider than maxW are hard-wrapped at the widest prefix that fits.
         /// </summary>
-        public static List<string> Wrap(Graphics g, string s, Font f, float maxW)
+        public static List<string> Wrap(Graphics g, string s, Font f, float maxW, float spacing = 0)
         {
             var result = new List<string>();
             if (string.IsNullOrEmpty(s) || maxW <= 0f) return result;
@@ -123,12 +123,12 @@ namespace TorveFen.Controls
                     // single spaces.
                     if (w.Length == 0) continue;
                     string cand = line.Length == 0 ? w : line + " " + w;
-                    if (Measure(g, cand, f, 0).Width <= maxW) { line = cand; continue; }
+                    if (Measure(g, cand, f, spacing).Width <= maxW) { line = cand; continue; }
                     if (line.Length > 0) { result.Add(line); line = ""; }
-                    if (Measure(g, w, f, 0).Width <= maxW) { line = w; continue; }
+                    if (Measure(g, w, f, spacing).Width <= maxW) { line = w; continue; }
                     // A word wider than the field: hard-wrap it at the widest prefix that fits.
                     string rest = w;
-                    while (rest.Length > 0 && Measure(g, rest, f, 0).Width > maxW)
+                    while (rest.Length > 0 && Measure(g, rest, f, spacing).Width > maxW)
                     {
                         // best starts at 1, so at least one character is always taken and the loop
                         // always progresses, even if a single character is wider than maxW.
@@ -136,7 +136,7 @@ namespace TorveFen.Controls
                         while (lo <= hi)
                         {
                             int mid = (lo + hi) / 2;
-                            if (Measure(g, rest.Substring(0, mid), f, 0).Width <= maxW) { best = mid; lo = mid + 1; }
+                            if (Measure(g, rest.Substring(0, mid), f, spacing).Width <= maxW) { best = mid; lo = mid + 1; }
                             else hi = mid - 1;
                         }
                         result.Add(rest.Substring(0, best));
