@@ -75,13 +75,7 @@ namespace TorveFen.Engrave
                 ? "(V-bit " + F(p.VAngleDeg) + " deg, max depth " + F(p.VMaxDepthMm) + " mm)\n"
                 : "(depth " + F(p.DepthMm) + " mm in " + passes + " pass" + (passes == 1 ? "" : "es") + (mode == "CENTERLINE" ? "" : ", tool dia " + F(p.ToolDiaMm) + " mm") + ")\n");
             sb.Append("(origin: work zero = artwork LOWER-LEFT; Z0 = stock BOTTOM/bed; top Z").Append(F(top)).Append(")\n");
-            sb.Append("G21 G90 G94\n");
-            if (p.SpindleRpm > 0)
-            {
-                sb.Append("(spindle: AUTO S").Append(p.SpindleRpm.ToString("0", Inv)).Append(" M3 + spin-up dwell; M5 at end)\n");
-                sb.Append("S").Append(p.SpindleRpm.ToString("0", Inv)).Append(" M3\n");
-                if (p.SpindleSpinupSec > 0.01) sb.Append("G4 P").Append(p.SpindleSpinupSec.ToString("0.#", Inv)).Append("\n");
-            }
+            ProgramStart(sb, p.SpindleRpm, p.SpindleSpinupSec);
             sb.Append("G0 Z").Append(F(safe)).Append("\n");
 
             double cutLen = 0, plungeLen = 0;
@@ -238,6 +232,19 @@ namespace TorveFen.Engrave
         private static string F(double v) { return v.ToString("0.###", Inv); }
 
         /// <summary>A name made safe inside a G-code comment, which cannot hold parentheses.</summary>
+        /// <summary>The units/modes line, then the spindle start and its spin-up dwell when the
+        /// program runs the spindle itself (rpm above 0).</summary>
+        internal static void ProgramStart(StringBuilder sb, double spindleRpm, double spinupSec)
+        {
+            sb.Append("G21 G90 G94\n");
+            if (spindleRpm > 0)
+            {
+                sb.Append("(spindle: AUTO S").Append(spindleRpm.ToString("0", Inv)).Append(" M3 + spin-up dwell; M5 at end)\n");
+                sb.Append("S").Append(spindleRpm.ToString("0", Inv)).Append(" M3\n");
+                if (spinupSec > 0.01) sb.Append("G4 P").Append(spinupSec.ToString("0.#", Inv)).Append("\n");
+            }
+        }
+
         internal static string Comment(string s)
         {
             return (s ?? "").Replace('(', '[').Replace(')', ']');

@@ -451,13 +451,7 @@ namespace TorveFen.Engrave
             sb.Append("(relief ").Append(hm.WidthMm.ToString("0.#", Inv)).Append(" x ").Append(hm.HeightMm.ToString("0.#", Inv))
               .Append(" mm, max depth ").Append(F(p.MaxDepthMm)).Append(" mm)\n");
             sb.Append("(origin: work zero = picture LOWER-LEFT; Z0 = stock BOTTOM/bed; top Z").Append(F(p.StockThicknessMm)).Append(")\n");
-            sb.Append("G21 G90 G94\n");
-            if (p.SpindleRpm > 0)
-            {
-                sb.Append("(spindle: AUTO S").Append(p.SpindleRpm.ToString("0", Inv)).Append(" M3 + spin-up dwell; M5 at end)\n");
-                sb.Append("S").Append(p.SpindleRpm.ToString("0", Inv)).Append(" M3\n");
-                if (p.SpindleSpinupSec > 0.01) sb.Append("G4 P").Append(p.SpindleSpinupSec.ToString("0.#", Inv)).Append("\n");
-            }
+            EngraveCam.ProgramStart(sb, p.SpindleRpm, p.SpindleSpinupSec);
             sb.Append("G0 Z").Append(F(safe)).Append("\n");
             return sb;
         }
