@@ -8,7 +8,6 @@ Routes:
   GET  /update/<name>    the file <name> from the --files folder (latest.txt, news.txt, installers), else 404
   POST /support/report   stores the JSON body as one line of <state>/reports.jsonl and answers
                          {"ref":"<n>"}; with --reports-down it answers 503 (the program keeps the report queued)
-  any  /license/...      403, always: this stand-in grants nothing
 At start it makes a throw-away CA and a certificate for "localhost" in <state> (openssl). Mono checks
 the chain, so trust that CA for the program's user only (see the README).
 """
@@ -53,15 +52,7 @@ class Handler(BaseHTTPRequestHandler):
         self.end_headers()
         self.wfile.write(data)
 
-    def licence(self):
-        if self.path.startswith("/license/"):
-            self.reply(403, "no licences are issued here\n")
-            return True
-        return False
-
     def do_GET(self):
-        if self.licence():
-            return
         name = self.path.split("?")[0][len("/update/"):] if self.path.startswith("/update/") else ""
         p = os.path.join(self.files, name)
         # a bare file name only: nothing outside the folder is served
@@ -71,8 +62,6 @@ class Handler(BaseHTTPRequestHandler):
             self.reply(200, f.read(), "application/octet-stream")
 
     def do_POST(self):
-        if self.licence():
-            return
         body = self.rfile.read(int(self.headers.get("Content-Length") or 0))
         if self.path != "/support/report":
             return self.reply(404, "not found\n")
@@ -88,8 +77,6 @@ class Handler(BaseHTTPRequestHandler):
             with open(path, "a", encoding="utf-8") as f:
                 f.write(body.decode("utf-8").replace("\n", " ") + "\n")
         self.reply(200, json.dumps({"ref": str(1001 + n)}), "application/json")
-
-    do_PUT = do_DELETE = do_POST
 
 
 def main():

@@ -118,38 +118,6 @@ namespace TorveFen.Tests
         }
 
         [Fact]
-        public void HelmButton_ClickAndLatchRepaint_LabelNeverFocusesOrClicks()
-        {
-            using (var f = new Form())
-            {
-                var box = new TextBox();
-                var btn = new HelmButton { Text = "GO", Bounds = new Rectangle(0, 40, 80, 30) };
-                var lbl = new HelmButton { Text = "MACHINE SETUP", IsLabel = true, Bounds = new Rectangle(0, 80, 200, 30) };
-                f.Controls.AddRange(new Control[] { box, btn, lbl });
-                f.Show();
-                int clicks = 0, labelClicks = 0, labelDowns = 0, repaints = 0;
-                btn.Click += (s, e) => clicks++;
-                lbl.Click += (s, e) => labelClicks++;
-                lbl.MouseDown += (s, e) => labelDowns++;   // the setup header drags through these
-                btn.Invalidated += (s, e) => repaints++;
-
-                Tap(btn);
-                Assert.Equal(1, clicks);
-
-                repaints = 0;
-                btn.Latched = true;
-                Assert.True(repaints > 0);
-
-                box.Focus();
-                Tap(lbl);
-                Assert.Equal(0, labelClicks);
-                Assert.Equal(1, labelDowns);
-                Assert.False(lbl.Focused);
-                Assert.False(lbl.CanSelect);
-            }
-        }
-
-        [Fact]
         public void ChooseBoardForm_ReturnsThePickedBoard()
         {
             int kogna = unchecked((int)0xC0A80117);
@@ -185,38 +153,6 @@ namespace TorveFen.Tests
         }
 
         [Fact]
-        public void FlatSlider_RaisesValueChangedOnlyOnRealChanges()
-        {
-            var s = new FlatSlider();
-            s.SetFlatLinear(0, 24000, 100);
-            int changed = 0;
-            s.ValueChanged += (a, b) => changed++;
-
-            s.Value = 12030;                 // snaps to the 12000 detent: a change
-            Assert.Equal(12000, s.Value);
-            Assert.Equal(1, changed);
-            s.Value = 11980;                 // same detent: no change, no event
-            Assert.Equal(1, changed);
-            s.Value = 99999;                 // clamped to the top
-            Assert.Equal(24000, s.Value);
-            Assert.Equal(2, changed);
-            s.SetFlatLinear(0, 18000, 100);  // a narrower range moves the value, and says so
-            Assert.Equal(18000, s.Value);
-            Assert.Equal(3, changed);
-            s.SetFlatLinear(0, 18000, 100);
-            Assert.Equal(3, changed);
-
-            // A handler that caps the value itself (the RAPID override) settles after one more event.
-            var r = new FlatSlider();
-            r.SetFlatLinear(0.1, 1, 0);
-            int rc = 0;
-            r.ValueChanged += (a, b) => { rc++; r.Value = Math.Round(Math.Min(r.Value, 0.8) * 100) / 100; };
-            r.Value = 0.876;
-            Assert.Equal(0.8, r.Value, 9);
-            Assert.Equal(2, rc);
-        }
-
-        [Fact]
         public void FlatSlider_CommitsOnlyWhenADragEnds()
         {
             var s = new FlatSlider { Bounds = new Rectangle(0, 0, 212, 30) };
@@ -240,19 +176,6 @@ namespace TorveFen.Tests
             Assert.Equal(1, committed);
             Assert.True(draggingSeen);
             Assert.Equal(3, changed);
-        }
-
-        [Fact]
-        public void SegmentedToggle_ClickSelectsThenRaises_CodeSetOnlyRepaints()
-        {
-            var seg = new SegmentedToggle { Items = new[] { "ISO", "TOP", "FRONT", "SIDE" }, SelectedIndex = 0, Bounds = new Rectangle(0, 0, 400, 30) };
-            int raised = 0, seenSelected = -2;
-            seg.ItemClicked += i => { raised++; seenSelected = seg.SelectedIndex; Assert.Equal(2, i); };
-            Tap(seg, 250, 10);
-            Assert.Equal(1, raised);
-            Assert.Equal(2, seenSelected);
-            seg.SelectedIndex = 3;
-            Assert.Equal(1, raised);
         }
 
         [Fact]

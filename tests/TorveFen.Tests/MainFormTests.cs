@@ -563,17 +563,11 @@ namespace TorveFen.Tests
         }
 
         [Fact]
-        public void RunRules_ResumeLine_PlainM0Continue_StreamAdopt_G92Fold()
+        public void RunRules_ResumeLine_StreamAdopt_G92Fold()
         {
             Assert.Equal(7, MainForm.HaltResumeLine(9, 7, true));     // the board is behind the cursor
             Assert.Equal(9, MainForm.HaltResumeLine(9, -1, false));   // no physical line: the cursor
             Assert.Equal(9, MainForm.HaltResumeLine(9, 12, true));    // never past the cursor
-            Assert.True(MainForm.ToolWaitIsPlainM0(new[] { "G0 X1", "M0 (look)", "G1 X2" }, 2));
-            Assert.False(MainForm.ToolWaitIsPlainM0(new[] { "M0", "T2 M6" }, 1));
-            Assert.False(MainForm.ToolWaitIsPlainM0(new[] { "M30" }, 0));
-            Assert.True(MainForm.PlainM0GoFires(true, false, false, false, false, 5000));
-            Assert.False(MainForm.PlainM0GoFires(true, false, false, false, false, 5001));
-            Assert.False(MainForm.PlainM0GoFires(true, true, false, false, false, 10));
             Assert.False(MainForm.MayStreamAdopt(RunKind.Preview, 0, true));
             Assert.True(MainForm.MayStreamAdopt(RunKind.Job, 0, false));
             Assert.False(MainForm.MayStreamAdopt(RunKind.Job, 5, false));

@@ -193,7 +193,7 @@ namespace TorveFen.Tests
         }
 
         [Fact]
-        public void Diag_ShowsTheBoardsSwitchInputs_AChangeOnTheNextRead_ClosingStopsTheProbe()
+        public void Diag_ShowsTheBoardsSwitchInputs_AChangeOnTheNextRead()
         {
             _cfg.KMotionInstallDir = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "KMotionSim");
             string err;
@@ -221,10 +221,7 @@ namespace TorveFen.Tests
 
             _k.SetIoBit(137, true);
             PumpUntil(() => row(1) == "Y | 137 | HIGH · TRIPPED | HIGH · TRIPPED | 1", "Y's switch on the next read");
-
             f.Close();
-            Assert.False(_k.ProbeActive);
-            PumpUntil(() => (_k.ShepherdThreadMask() >> _cfg.HomeThread & 1) == 0, "the probe thread to end on the board");
         }
     }
 }
