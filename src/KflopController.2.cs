@@ -222,7 +222,7 @@ namespace TorveFen
                             _lastMachMmTick = Environment.TickCount;
                         }
                         if (Cfg.BitSpindleDir >= 144 && Cfg.BitSpindleDir <= 167)
-                            s.SpindleCcw = (st.KanalogBitsStateOutputs >> (Cfg.BitSpindleDir - 144) & 1) != 0;
+                            s.SpindleCcw = _spindleCcw = (st.KanalogBitsStateOutputs >> (Cfg.BitSpindleDir - 144) & 1) != 0;
                         if (HomeDiagLog)
                         {
                             int inBits = st.KanalogBitsStateInputs;

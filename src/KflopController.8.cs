@@ -108,7 +108,7 @@ namespace TorveFen
                 {
                     _cm.SpindleRateOverride = factor;
                     _gi.InvokeAction(10, false);
-                    if (spindleRunning) _gi.InvokeAction(3, false);
+                    if (spindleRunning) _gi.InvokeAction(_spindleCcw ? 4 : 3, false);   // M4 / M3: keep the direction the output bit shows
                 }
             }
             catch (Exception ex) { LastError = Describe(ex); }

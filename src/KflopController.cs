@@ -169,6 +169,7 @@ namespace TorveFen
         private readonly object _limitGate = new object();
         private int _liftFenceTick = -1000000;
         private int _lastSnapshotCount = -1;
+        private volatile bool _spindleCcw;
 
         /// <summary>
         /// The line is recorded only while a job run is held. Outside a held job, or for negative

@@ -518,11 +518,13 @@ namespace TorveFen {
         }
 
         /// <summary>The spindle knob sets the speed of the next start; on a turning spindle with a
-        /// programmed S it becomes the spindle override.</summary>
+        /// programmed S it becomes the spindle override. On a stopped spindle the override goes back
+        /// to 1, so an old factor does not scale the next start.</summary>
         private void ApplySpindleRpm(double rpm) {
             _m.SpindleCmdRpm = rpm;
             double progS = _m.GetProgrammedS();
             if (_snap.SpindleOn && progS >= 1) _m.ApplySpindleOverride(rpm / progS, true);
+            else if (!_snap.SpindleOn && _m.GetSpindleOverride() != 1) _m.ApplySpindleOverride(1, false);
         }
 
         private void ResetSpindle() {

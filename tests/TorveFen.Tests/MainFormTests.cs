@@ -431,6 +431,45 @@ namespace TorveFen.Tests
         }
 
         [Fact]
+        public void SpindleSpeedChange_KeepsTheDirection()
+        {
+            StartSim();
+            var k = (KflopController)_m;
+            Press("CW");                                           // arm CCW
+            Tap(Get<AuxToggle>("_togSpindle"));
+            Until(() => Snap.SpindleOn && Snap.SpindleCcw, "the spindle on, CCW");
+            Call("ApplySpindleRpm", 6000.0);                       // the knob's commit while it turns
+            Pump(300);
+            Assert.Equal("1 1", k.ConsoleQuery("ReadBit153").Trim() + " " + k.ConsoleQuery("ReadBit154").Trim());
+            Assert.Equal("CCW", Get<HelmButton>("_dirChip").Text);
+            Tap(Get<AuxToggle>("_togSpindle"));
+            Until(() => !Snap.SpindleOn, "the spindle off");
+            Press("CCW");                                          // arm CW
+            Tap(Get<AuxToggle>("_togSpindle"));
+            Until(() => Snap.SpindleOn && !Snap.SpindleCcw, "the spindle on, CW");
+            Call("ApplySpindleRpm", 9000.0);
+            Assert.Equal("1 0", k.ConsoleQuery("ReadBit153").Trim() + " " + k.ConsoleQuery("ReadBit154").Trim());
+        }
+
+        [Fact]
+        public void SpindleResetWhileStopped_NextStartTurnsAtTheKnobsSpeed()
+        {
+            StartSim();
+            Call("ApplySpindleRpm", 10000.0);
+            Tap(Get<AuxToggle>("_togSpindle"));
+            Until(() => Snap.SpindleOn, "the spindle on");
+            Call("ApplySpindleRpm", 6000.0);                       // the knob while it turns: override 0.6
+            Press("STOP");
+            Until(() => !Snap.SpindleOn, "the spindle off");
+            Call("ResetSpindle");
+            Assert.Equal(10000.0, Get<FlatSlider>("_spindleSlider").Value, 3);
+            Tap(Get<AuxToggle>("_togSpindle"));
+            Until(() => Snap.SpindleOn, "the spindle on again");
+            Assert.Equal(1.0, _m.GetSpindleOverride(), 6);
+            Assert.Equal(10000.0, _m.GetProgrammedS(), 3);
+        }
+
+        [Fact]
         public void EStop_OpensTheRecoveryWindow_AlarmAndBell()
         {
             StartSim();
