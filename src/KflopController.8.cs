@@ -89,7 +89,8 @@ namespace TorveFen
                     if (currentlyOn) _gi.InvokeAction(5, false);   // M5
                     else
                     {
-                        // speed first - the M3/M4 actions carry no S
+                        // speed first - the M3/M4 actions carry no S; the knob's speed is the start's, unscaled
+                        if (_cm != null) _cm.SpindleRateOverride = 1;
                         _gi.SetupParams.SpindleSpeed = SpindleCmdRpm;
                         _gi.InvokeAction(10, false);               // S
                         _gi.InvokeAction(ccw ? 4 : 3, false);      // M4 / M3

@@ -463,10 +463,17 @@ namespace TorveFen.Tests
             Until(() => !Snap.SpindleOn, "the spindle off");
             Call("ResetSpindle");
             Assert.Equal(10000.0, Get<FlatSlider>("_spindleSlider").Value, 3);
+            Assert.Equal(1.0, _m.GetSpindleOverride(), 6);          // a program's S is not scaled either
             Tap(Get<AuxToggle>("_togSpindle"));
             Until(() => Snap.SpindleOn, "the spindle on again");
-            Assert.Equal(1.0, _m.GetSpindleOverride(), 6);
             Assert.Equal(10000.0, _m.GetProgrammedS(), 3);
+            Call("ApplySpindleRpm", 6000.0);
+            Press("STOP");
+            Until(() => !Snap.SpindleOn, "the spindle off again");
+            Tap(Get<AuxToggle>("_togSpindle"));                     // no RESET: the knob's 6000, unscaled
+            Until(() => Snap.SpindleOn, "the spindle on at 6000");
+            Assert.Equal(1.0, _m.GetSpindleOverride(), 6);
+            Assert.Equal(6000.0, _m.GetProgrammedS(), 3);
         }
 
         [Fact]
