@@ -30,6 +30,7 @@ namespace TorveFen
         private volatile bool _updateBusy;          // staging or applying
         private int _updateCheckBusy;
         private UpdateService _updateSvc;           // one instance: LastVerified + log de-duplication
+        private volatile string _updateOutcome;     // its last outcome line: offline / rejected (why) / up to date …
         private UpdateInfo _offeredFor;             // the check result a download was last tried for
         private string _stagedVersion, _stagedPath, _stagedSha; // verified installer on disk (Data\update.staged)
         private bool _stagedLoaded, _bootApplyDone, _prevTidied;
@@ -58,12 +59,30 @@ namespace TorveFen
                 {
                     string why;
                     var f = LicenseManager.Entitlements(dataDir, serial, LicenseManager.EmbeddedPublicKey, out why);
-                    _engraveEntitled = f.Contains("engrave");
-                    _shepherdEntitled = f.Contains("shepherd");
+                    SetEntitlements(f.Contains("engrave"), f.Contains("shepherd"));
                     if (why != _licWhy) { _licWhy = why; StartupLog.Write("licence: " + why); }
                 }
-                catch { _engraveEntitled = _shepherdEntitled = false; }
+                catch { SetEntitlements(false, false); }
                 finally { Interlocked.Exchange(ref _licBusy, 0); }
+            });
+        }
+
+        /// <summary>Take the gate's answer. The rail was built before the first refresh, so a
+        /// change brings its ENGRAVE and SHEPHERD items (as BuildControls makes them) in line.</summary>
+        private void SetEntitlements(bool engrave, bool shepherd)
+        {
+            if (engrave == _engraveEntitled && shepherd == _shepherdEntitled) return;
+            _engraveEntitled = engrave;
+            _shepherdEntitled = shepherd;
+            SafeInvoke(() =>
+            {
+                int i = _rail.Items.FindIndex(it => it.Label == "ENGRAVE");
+                _rail.Items[i] = EngraveEntitled() ? new NavItem("ENGRAVE", Glyph.Engrave, true)
+                    : new NavItem("ENGRAVE", Glyph.Engrave, false) { Soon = true };
+                _rail.Items.RemoveAll(it => it.Label == "SHEPHERD");
+                if (ShepherdEntitled())
+                    _rail.Items.Insert(_rail.Items.FindIndex(it => it.Label == "VISION") + 1, new NavItem("SHEPHERD", Glyph.Shepherd, true));
+                _rail.Invalidate();
             });
         }
 
@@ -90,7 +109,7 @@ namespace TorveFen
                     if (!_prevTidied) { _prevTidied = true; SelfApply.TidyPrevStrays(exeDir); }
                     if (_updateSvc == null)
                         _updateSvc = new UpdateService(UpdateService.ResolveManifestUrl(dataDir), LicenseManager.EmbeddedPublicKey,
-                                                       UpdateHttp.GetText, UpdateHttp.Download, StartupLog.Write);
+                                                       UpdateHttp.GetText, UpdateHttp.Download, l => { _updateOutcome = l; StartupLog.Write(l); });
                     UpdateInfo info = _updateSvc.Check(UpdateService.RollbackFloor(dataDir));
                     SupportChannel.Sync(dataDir, _updateSvc.LastVerified, UpdateHttp.GetText, LicenseManager.EmbeddedPublicKey, StartupLog.Write);
                     // Queued reports retry here; only deliveries are logged (a down endpoint would
@@ -263,7 +282,7 @@ namespace TorveFen
             if (_updateBusy) return "working on an update…";
             if (StagedReady()) return "version " + _stagedVersion + " is ready — it installs at the next start.";
             return _updateInfo == null ? "" : _updateInfo.Available ? "version " + _updateInfo.Version + " found — staging it quietly."
-                : "up to date (" + AppVersion.Current + ").";
+                : _updateOutcome.Substring("update: ".Length) + ".";
         }
     }
 }

@@ -520,6 +520,21 @@ namespace TorveFen.Tests
         }
 
         [Fact]
+        public void Rail_FollowsTheEntitlements_WhenARefreshChangesThem()
+        {
+            Start(null);
+            Until(() => Get<string>("_licWhy") != null, "the first licence refresh");
+            NavRail rail = Get<NavRail>("_rail");
+            Func<NavItem> engrave = () => rail.Items.Single(i => i.Label == "ENGRAVE");
+            Call("SetEntitlements", true, true);
+            Until(() => rail.Items.Any(i => i.Label == "SHEPHERD"), "SHEPHERD on the rail");
+            Assert.True(engrave().Enabled && !engrave().Soon);
+            Call("SetEntitlements", false, false);
+            Until(() => rail.Items.All(i => i.Label != "SHEPHERD"), "SHEPHERD off the rail");
+            Assert.True(engrave().Soon && !engrave().Enabled);
+        }
+
+        [Fact]
         public void PhonePendant_StatusFollowsTheMachine_RailCarriesItsQr()
         {
             var l = new TcpListener(IPAddress.Loopback, 0);
