@@ -465,8 +465,9 @@ namespace KMotion_dotNet
             return p;
         }
 
-        // Moves the board's channels along the path over `secs` at the override rate, pausing
-        // while the feed hold is latched. A disabled axis or a soft limit aborts the program.
+        // Moves the board's channels along the path over `secs` at the override rate. While the feed
+        // hold is latched only a wind rate (SetFROTemp) moves them, back no further than the start of
+        // this move (the retrace buffer's start). A disabled axis or a soft limit aborts the program.
         void Drive(Func<double, double[]> at, double[] endIn, double secs, string kind)
         {
             if (_cm.IsSimulation) return;
@@ -498,7 +499,7 @@ namespace KMotion_dotNet
                     double now = sw.Elapsed.TotalSeconds, dt = now - last;
                     last = now;
                     if (_stop) throw new Stopped(1005, "GCode Aborted");
-                    if (Board.StopState != 0) continue;
+                    if (Board.StopState != 0 && Board.FroTemp == 0) continue;
                     double rate = Board.FroTemp != 0 ? Board.FroTemp : kind == "Rapid" ? _cm.FeedRateRapidOverride : _cm.FeedRateOverride;
                     s = secs <= 0 ? 1 : Math.Max(0, Math.Min(1, s + dt * rate / secs));
                     double[] mi = MachIn(at(s));

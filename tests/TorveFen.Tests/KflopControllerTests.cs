@@ -232,6 +232,45 @@ namespace TorveFen.Tests
         }
 
         [Fact]
+        public void WindWhileHeld_GoesOnAlongThePathBackToTheMoveStart_ResumeFinishes()
+        {
+            var k = Connect(Settings());
+            var log = new RunLog(k);
+            string file = Gcode("wind.ngc", "G21 G90", "G1 X10 F600", "G1 Y20", "M30");
+            Assert.True(k.Run(file, 0, RunKind.Job), k.LastError);
+            PollUntil(x => x.MachPos[0] > 1, "motion started");
+            Assert.True(k.FeedHoldToggle());
+            PollUntil(x => x.StopImmediateState != 0, "held");
+
+            // Forward wind runs on through the program: X's move ends and the Y line starts.
+            Assert.True(k.SetWindRate(1.0), k.LastError);
+            PollUntil(x => x.MachPos[1] > 3, "wound on into the next line");
+            Assert.True(k.SetWindRate(0), k.LastError);
+            Thread.Sleep(100);
+            MachineSnapshot s = k.Poll();
+            Thread.Sleep(300);
+            Assert.Equal(s.MachPos[1], k.Poll().MachPos[1], 6);
+            Assert.Equal(10.0, s.MachPos[0], 4);
+            lock (log.Lines) Assert.Contains(2, log.Lines);
+
+            // Reverse wind retraces the Y move and stops at its start.
+            Assert.True(k.SetWindRate(-1.0), k.LastError);
+            PollUntil(x => Math.Abs(x.MachPos[1]) < 1e-3, "wound back to the move's start");
+            Thread.Sleep(300);
+            s = k.Poll();
+            Assert.Equal(0.0, s.MachPos[1], 3);
+            Assert.Equal(10.0, s.MachPos[0], 4);
+            Assert.True(k.SetWindRate(0), k.LastError);
+
+            Assert.True(k.FeedHoldToggle());
+            Until(() => log.Done, "job completion");
+            Assert.Equal(0, log.Status);
+            s = k.Poll();
+            Assert.Equal(10.0, s.MachPos[0], 4);
+            Assert.Equal(20.0, s.MachPos[1], 4);
+        }
+
+        [Fact]
         public void Mdi_MovesTheMachine_WorkOffsetsAndFixturesChangeTheWorkPosition()
         {
             var k = Connect(Settings());
