@@ -71,7 +71,8 @@ namespace TorveFen.Controls
             {
                 FixtureEntry e = _lib != null ? _lib.Get(_sel) : null;
                 string path = e != null && _prog >= 0 && _prog < e.Programs.Count ? e.Programs[_prog].Path : null;
-                if (path != null && e != null) e.LastSelected = path;
+                // saved now, so the fixture still offers its program after a restart
+                if (path != null && e != null) { e.LastSelected = path; _lib.Save(); }
                 Finish(new FixturePickResult { Fixture = _sel, LoadPath = path });
             });
             Refill();

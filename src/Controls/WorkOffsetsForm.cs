@@ -52,10 +52,12 @@ namespace TorveFen.Controls
         {
             var failed = new StringBuilder();
             int wrote = 0;
+            var v = new double[Rows][];
+            var changed = new bool[Rows];
+            // every cell is read before any row is written, so a bad cell leaves the board untouched
             for (int r = 0; r < Rows; r++)
             {
-                double[] v = (double[])_orig[r].Clone();
-                bool changed = false;
+                v[r] = (double[])_orig[r].Clone();
                 for (int a = 0; a < _axes; a++)
                 {
                     double mm;
@@ -65,11 +67,14 @@ namespace TorveFen.Controls
                         return;
                     }
                     // only a difference the display can show counts as an edit
-                    if (Units.Len(mm, 4, 3) != Units.Len(_orig[r][a], 4, 3)) { v[a] = mm; changed = true; }
+                    if (Units.Len(mm, 4, 3) != Units.Len(_orig[r][a], 4, 3)) { v[r][a] = mm; changed[r] = true; }
                 }
-                if (!changed) continue;
-                bool ok = r < 6 ? _m.SetFixtureOffsetsMm(r + 1, v) : _m.SetAxisOffsetsMm(v);
-                if (ok) { _orig[r] = v; wrote++; }
+            }
+            for (int r = 0; r < Rows; r++)
+            {
+                if (!changed[r]) continue;
+                bool ok = r < 6 ? _m.SetFixtureOffsetsMm(r + 1, v[r]) : _m.SetAxisOffsetsMm(v[r]);
+                if (ok) { _orig[r] = v[r]; wrote++; }
                 else failed.Append(RowName(r)).Append(": ").Append(_m.LastError).Append("  ");
             }
             if (failed.Length > 0) SetLabel(_msg, failed.ToString(), Theme.RedSoft);

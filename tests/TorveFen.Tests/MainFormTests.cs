@@ -53,7 +53,7 @@ namespace TorveFen.Tests
             _answerer.Start();
             // The Data folder beside the exe is shared: start with no remembered program, fresh offsets.
             Directory.CreateDirectory(Path.Combine(Bin, "Data"));
-            foreach (string f in new[] { "LastFile.txt", "emc.var", "Tool.tbl" }) File.Delete(Path.Combine(Bin, "Data", f));
+            foreach (string f in new[] { "LastFile.txt", "emc.var", "Tool.tbl", "fixtures.txt" }) File.Delete(Path.Combine(Bin, "Data", f));
         }
 
         public void Dispose()
@@ -491,6 +491,71 @@ namespace TorveFen.Tests
             Call("RunToolProbe", 2);
             Until(() => Shown("T2 measured"), "the tool probe");
             Assert.Equal(-12.7 / 25.4, ToolTableFile.Load(Path.Combine(_cfg.DataDir, "Tool.tbl")).Single().Length, 3);
+        }
+
+        [Fact]
+        public void OffsetsTable_ABadCellSavesNoRow_TheCorrectedSaveWritesBoth()
+        {
+            StartSim();
+            double g55z = double.NaN, g56y = double.NaN;
+            bool refused = false, saved = false;
+            _onModal = table =>
+            {
+                List<DarkTextBox> cells = table.Controls.OfType<DarkTextBox>().ToList();
+                string g57x = cells[3 * 3].Text;
+                cells[1 * 3 + 2].Text = "1";     // G55 Z
+                cells[2 * 3 + 1].Text = "5";     // G56 Y
+                cells[3 * 3].Text = "abc";       // G57 X
+                PressIn(table, "SAVE");
+                refused = table.Controls.OfType<HelmButton>().Any(b => b.Text == "Not a number: G57 X — nothing was saved.");
+                g55z = _m.GetFixtureOffsetsMm(2)[2];
+                g56y = _m.GetFixtureOffsetsMm(3)[1];
+                cells[3 * 3].Text = g57x;
+                PressIn(table, "SAVE");
+                saved = table.Controls.OfType<HelmButton>().Any(b => b.Text == "Saved 2 rows.");
+                PressIn(table, "CLOSE");
+            };
+            Call("ShowOffsetsTable", _f);
+            Assert.True(refused);
+            Assert.Equal(0.0, g55z, 6);
+            Assert.Equal(0.0, g56y, 6);
+            Assert.True(saved);
+            Assert.Equal(1.0, _m.GetFixtureOffsetsMm(2)[2], 6);
+            Assert.Equal(5.0, _m.GetFixtureOffsetsMm(3)[1], 6);
+        }
+
+        [Fact]
+        public void FixturePick_ItsProgramIsOfferedAgainAfterARestart()
+        {
+            StartSim();
+            string err;
+            FixtureProgram prog = Get<FixtureLibrary>("_fixLib").AddProgram(2, Gcode("g55job.nc", "G0 X1"), "G55 JOB", out err);
+            _onModal = picker =>
+            {
+                Tap(picker.Controls.OfType<HelmButton>().First(b => b.Text.StartsWith("G55")));
+                Tap(picker.Controls.OfType<HelmButton>().First(b => b.Text.StartsWith("G55 JOB")));
+                PressIn(picker, "USE");
+            };
+            Tap(Get<WcsChip>("_wcsChip"));
+            Until(() => Snap.FixtureIndex == 2 && Get<string>("_file") == prog.Path, "G55 active, its program loaded");
+
+            Stop();
+            StartSim();
+            Until(() => Get<string>("_file") == prog.Path, "the program restored at start");
+            Open(Gcode("other.nc", "G0 X2"));
+            foreach (string g in new[] { "G54", "G55" })
+            {
+                _onModal = picker =>
+                {
+                    Tap(picker.Controls.OfType<HelmButton>().First(b => b.Text.StartsWith(g)));
+                    PressIn(picker, "USE");
+                };
+                Until(() => !Get<bool>("_previewPending") && !_m.IsExecuting, "the preview done: the picker switches only while nothing runs");
+                Tap(Get<WcsChip>("_wcsChip"));
+                Until(() => FixtureLibrary.GName(Snap.FixtureIndex) == g, g + " active");
+            }
+            Until(() => Get<string>("_file") == prog.Path, "the offered G55 program loaded");
+            Assert.True(Shown("Load this fixture's G-code?"));
         }
 
         [Fact]
