@@ -20,6 +20,8 @@ namespace TorveFen
             if (!Ready) { LastError = "Controller not initialized yet."; return false; }
             // Axis map mid-push: axes would move on defaults before the board heard its config.
             if (_axisDefsPending) { LastError = "Axis map not on the board yet."; return false; }
+            // Resting motors are woken before the enable check below, as Run wakes them.
+            QuietWakeForMotion("program start");
             // A disabled axis would fail the resumed run, so the resume is refused outright.
             int isolated = -1;
             try

@@ -332,7 +332,8 @@ namespace TorveFen {
                 AlertRun("EMERGENCY STOP is pressed", "Release and reset the E-STOP, run INIT, then start again.");
                 return false;
             }
-            if (!InstalledAxesEnabled()) {
+            // resting motors are disabled on purpose: the start wakes them before it moves
+            if (!s.QuietSleeping && !InstalledAxesEnabled()) {
                 string dis = DisabledAxisNames(0, 1, 2, 3, 4, 5);
                 AlertRun("Axis disabled", AxisDisabledMsg(dis.Length > 0 ? dis : "An"));
                 return false;

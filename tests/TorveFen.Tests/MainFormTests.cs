@@ -314,6 +314,19 @@ namespace TorveFen.Tests
         }
 
         [Fact]
+        public void CycleStart_WhileTheMotorsRest_WakesThemAndRunsTheProgram()
+        {
+            StartSim("HomeRequired=0", "QuietIdleEnabled=1", "QuietIdleMinutes=0.1");
+            Open(Gcode("r.ngc", "G21 G90", "G0 X5", "G0 Y7", "M30"));
+            Until(() => Viewer.SegmentCount > 0, "the preview");
+            Until(() => Snap.QuietSleeping && !Snap.En[0], "the motors resting", 20000);
+            Press("CYCLE START");
+            Until(() => _m.ActiveRun == RunKind.None && Math.Abs(Snap.Pos[1] - 7) < 1e-6, "the program run to its end");
+            Assert.Equal(5.0, Snap.Pos[0], 3);
+            Assert.False(Shown("Axis disabled"));
+        }
+
+        [Fact]
         public void ToolChange_M6_HoldsTheRun_TheAmberButtonContinuesItToItsEnd()
         {
             StartSim("HomeRequired=0");
