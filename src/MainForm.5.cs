@@ -65,7 +65,9 @@ namespace TorveFen {
             if (dt < 0 || dt > 200) dt = 33;     // paused process / first frame
 
             if (_windShown && _windLiveMode && _windRate != 0.0) {
-                // LIVE wind: the editor follows the line the trail is on.
+                // LIVE wind: the trail follows the head along the path, and the editor the line
+                // the trail is on.
+                _viewer.FollowHead(_snap.WorkX, _snap.WorkY, _snap.WorkZ);
                 int vl = _viewer.TrailLine;
                 if (vl >= 0) {
                     _m.ReportWindLine(vl);

@@ -193,6 +193,38 @@ namespace TorveFen.Controls
             }
         }
 
+        /// <summary>
+        /// Live wind: puts the trail head on the line of the segment the machine is on (work mm).
+        /// The search goes outward from the current trail segment and a segment further off wins
+        /// only when clearly nearer, so where the path crosses or retraces itself the pass being
+        /// wound keeps the line.
+        /// </summary>
+        public void FollowHead(double x, double y, double z)
+        {
+            if (_segs.Count == 0) return;
+            int k = 0;
+            while (k < _segs.Count - 1 && _segs[k].Line < _execLine) k++;
+            int best = k;
+            double bestD = SegDist(_segs[k], x, y, z);
+            // Within 0.01 mm the head counts as on the segment, and nothing can be clearly nearer.
+            for (int d = 1; d < _segs.Count && bestD > 0.01; d++)
+                for (int i = k - d; i <= k + d; i += 2 * d)
+                {
+                    if (i < 0 || i >= _segs.Count || _segs[i].Line < TrailSeedLine) continue;
+                    double e = SegDist(_segs[i], x, y, z);
+                    if (e < bestD - 0.01) { best = i; bestD = e; }
+                }
+            SetExecutedLine(_segs[best].Line);
+        }
+
+        private static double SegDist(PathSeg s, double x, double y, double z)
+        {
+            double dx = s.X1 - s.X0, dy = s.Y1 - s.Y0, dz = s.Z1 - s.Z0, len2 = dx * dx + dy * dy + dz * dz;
+            double t = len2 > 0 ? Math.Max(0, Math.Min(1, ((x - s.X0) * dx + (y - s.Y0) * dy + (z - s.Z0) * dz) / len2)) : 0;
+            dx = s.X0 + t * dx - x; dy = s.Y0 + t * dy - y; dz = s.Z0 + t * dz - z;
+            return Math.Sqrt(dx * dx + dy * dy + dz * dz);
+        }
+
         public bool ScrubActive { get { return _scrub; } }
 
         /// <summary>Starts scrubbing at the start of <paramref name="line"/>.</summary>

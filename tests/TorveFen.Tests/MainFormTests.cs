@@ -292,6 +292,24 @@ namespace TorveFen.Tests
         }
 
         [Fact]
+        public void Pause_LiveWindForward_TheEditorLineFollowsTheHead_ResumeFinishes()
+        {
+            StartSim("HomeRequired=0");
+            Open(Gcode("wind.ngc", "G21 G90", "G1 X20 F600", "G1 Y30", "M30"));
+            Until(() => Viewer.SegmentCount > 0, "the preview");
+            Press("CYCLE START");
+            Until(() => Snap.Pos[0] > 1, "the X move under way");
+            Tap(Get<HelmButton>("_btnGo"));                       // TAP TO PAUSE
+            Until(() => Get<bool>("_windShown"), "the live wind slider");
+            Call("OnWindDeflection", 1.0);                        // held right: the board winds on
+            Until(() => Snap.Pos[1] > 3, "the head wound on into the Y line");
+            Until(() => Get<int>("_windEditorLine") == 2 && _m.PhysExecLine == 2, "the editor and resume line on the Y line");
+            Call("OnWindDeflection", 0.0);
+            Tap(Get<HelmButton>("_btnGo"));                       // TAP TO RESUME
+            Until(() => _m.ActiveRun == RunKind.None && Math.Abs(Snap.Pos[1] - 30) < 1e-3, "the job to finish at its last point");
+        }
+
+        [Fact]
         public void Step_Rewind_AndFromLine_WithItsPlanConfirmation()
         {
             StartSim("HomeRequired=0");
