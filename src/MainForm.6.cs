@@ -715,6 +715,9 @@ namespace TorveFen
                 if (status != 0) MdiMessage("MDI stopped: " + (string.IsNullOrEmpty(err) ? "status " + status : err), true);
                 return;
             }
+            // a failed homing or dry run says why on screen, not only in the log
+            if (kind == RunKind.Homing && status != 0) AlertRun("Homing failed", err);
+            if (kind == RunKind.Preview && status != 0) MdiMessage("Preview stopped: " + (string.IsNullOrEmpty(err) ? "status " + status : err), true);
             if (kind != RunKind.Job) return;
             // the job's own path (if it sent one) arrived before this; none is on its way any more
             _expectJobPathUpdate = JobPathGate.Next(_expectJobPathUpdate, JobPathEvent.Abort);

@@ -453,6 +453,20 @@ namespace TorveFen.Tests
         }
 
         [Fact]
+        public void APreviewWithABadLine_AndAHomingWithTheDrivesOff_SayWhyOnScreen()
+        {
+            StartSim();
+            Open(Gcode("bad.ngc", "G21 G90", "G0 X10", "G77 X5", "M30"));
+            Until(() => Get<HelmButton>("_lblFileInfo").Text.StartsWith("Preview stopped: ") && Get<HelmButton>("_lblFileInfo").Text.Contains("G77"), "the preview's reason");
+
+            Tap(Get<EStopControl>("_btnEStop"));
+            Until(() => Application.OpenForms.OfType<EStopRecoveryForm>().Any() && !Snap.En[0], "the drives off");
+            Application.OpenForms.OfType<EStopRecoveryForm>().First().Close();
+            Press("HOME");
+            Until(() => Shown("Homing failed"), "the homing worker's refusal");
+        }
+
+        [Fact]
         public void Fixtures_PickG55_OffsetsWindows_ZTouchOff_ToolProbe()
         {
             StartSim("HomeRequired=0", "ProbeFeedMmMin=1200");
