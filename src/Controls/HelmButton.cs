@@ -73,7 +73,7 @@ namespace TorveFen.Controls
 
         /// <summary>
         /// A label paints like a button (fill, border, icon, bar) but has no hover, press or
-        /// disabled look, never takes focus and never raises Click. Long lines wrap.
+        /// disabled look, never takes focus and never raises Click. Long lines of words wrap.
         /// </summary>
         public bool IsLabel
         {
@@ -185,18 +185,19 @@ namespace TorveFen.Controls
                 float pad = _isLabel ? 0f : (float)Math.Round(8 * Ux) + Math.Max(0, BorderPx);
                 float avail = rc.Width - 2 * pad - bar - isz - gap;
 
-                // Buttons keep their lines and ellipsize them; labels wrap long lines.
+                // Labels wrap long lines of words; a button's line or a single word (a DRO number
+                // must never split) stays whole and is drawn scaled down to its room.
                 var lines = new List<string>();
                 if (text.Length > 0)
                     foreach (string raw in text.Replace("\r", "").Split('\n'))
                     {
-                        if (_isLabel && Tx.Measure(g, raw, f, sp).Width > avail)
+                        if (_isLabel && raw.IndexOf(' ') >= 0 && Tx.Measure(g, raw, f, sp).Width > avail)
                             foreach (string w in Tx.Wrap(g, raw, f, avail, sp)) lines.Add(Tx.Fit(g, w, f, sp, avail));
-                        else lines.Add(_isLabel ? raw : Tx.Fit(g, raw, f, sp, avail));
+                        else lines.Add(raw);
                     }
                 float lineH = Tx.Measure(g, "Ag", f, 0).Height;
                 float textW = 0;
-                foreach (string l in lines) textW = Math.Max(textW, Tx.Measure(g, l, f, sp).Width);
+                foreach (string l in lines) textW = Math.Max(textW, Math.Min(avail, Tx.Measure(g, l, f, sp).Width));
 
                 Font sf = null;
                 float subH = 0, subGap = 0;
@@ -231,9 +232,18 @@ namespace TorveFen.Controls
                 }
                 foreach (string l in lines)
                 {
-                    float w = Tx.Measure(g, l, f, sp).Width;
+                    float lw = Tx.Measure(g, l, f, sp).Width, w = Math.Min(avail, lw);
                     float lx = Align == HAlign.Left ? tx0 : Align == HAlign.Right ? tx0 + textW - w : tx0 + (textW - w) / 2f;
-                    Tx.Draw(g, l, f, txt, lx, y, sp);
+                    if (lw <= avail) Tx.Draw(g, l, f, txt, lx, y, sp);
+                    else if (avail > 0)
+                    {
+                        float k = avail / lw;
+                        var st = g.Save();
+                        g.TranslateTransform(lx, y + lineH * (1 - k) / 2f);
+                        g.ScaleTransform(k, k);
+                        Tx.Draw(g, l, f, txt, 0, 0, sp);
+                        g.Restore(st);
+                    }
                     y += lineH;
                 }
                 if (sf != null)
