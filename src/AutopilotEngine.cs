@@ -1127,7 +1127,11 @@ namespace TorveFen
             _rig.GuardStop();
             foreach (var ch in AllChannels())
                 _rig.DisableAxis(ch);
-            ArmGuard(stageCAxis);
+            if (!ArmGuard(stageCAxis))
+            {
+                _abort = true;
+                throw new InvalidOperationException("the board-side guard could not be re-armed");
+            }
         }
 
         /// <summary>
