@@ -822,7 +822,11 @@ namespace TorveFen.Controls
                 // If the spindle re-latched during the wait, switch it off again and restart the wait.
                 if (s.SpindleOn)
                 {
-                    SpindleOffForRun();
+                    if (!SpindleOffForRun())
+                    {
+                        Abort("the controller refused the spindle-off command");
+                        return;
+                    }
                     _phaseTick = 0;
                     StartupLog.Write("axis tune: spindle re-latched during the coast-down wait — re-asserted off, wait restarted");
                 }
@@ -854,7 +858,11 @@ namespace TorveFen.Controls
                         return;
                     }
                     // Continue this pass without confirming again: spindle off, envelope re-armed.
-                    SpindleOffForRun();
+                    if (!SpindleOffForRun())
+                    {
+                        Abort("the controller refused the spindle-off command after INIT");
+                        return;
+                    }
                     // The stored envelope is dropped before re-arming. The next arm then captures
                     // the values INIT just loaded rather than restoring older ones.
                     if (_env != null) _env.Forget();
