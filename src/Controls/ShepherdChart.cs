@@ -139,7 +139,7 @@ namespace TorveFen.Controls
                 using (var penFe = new Pen(Theme.RedSoft, 1.2f))
                 {
                     // connected line segments: adjacent columns exist → segments drawn (continuous)
-                    float pcm = -1, pme = -1, pfe = -1, pov = -1;
+                    float pcm = -1, pme = -1, pfe = -1, pov = -1, ppx = -1;
                     for (int i = 0; i < w; i++)
                     {
                         // A column that received no samples still has min above max and is
@@ -158,12 +158,12 @@ namespace TorveFen.Controls
                         g.DrawLine(penMeas, x, mn[1, i] - 0.4f, x, mx[1, i] + 0.4f);
                         if (i > 0 && pcm > -1)
                         {
-                            g.DrawLine(penOut, x - 1, pov, x, ov);
-                            g.DrawLine(penFe, x - 1, pfe, x, fe);
-                            g.DrawLine(penCmd, x - 1, pcm, x, cm);
-                            g.DrawLine(penMeas, x - 1, pme, x, me);
+                            g.DrawLine(penOut, ppx, pov, x, ov);
+                            g.DrawLine(penFe, ppx, pfe, x, fe);
+                            g.DrawLine(penCmd, ppx, pcm, x, cm);
+                            g.DrawLine(penMeas, ppx, pme, x, me);
                         }
-                        pcm = cm; pme = me; pfe = fe; pov = ov;
+                        pcm = cm; pme = me; pfe = fe; pov = ov; ppx = x;
                     }
                 }
                 g.SmoothingMode = smooth;
