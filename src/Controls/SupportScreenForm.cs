@@ -180,7 +180,16 @@ namespace TorveFen.Controls
         private void RebuildNews()
         {
             _newsPanel.SuspendLayout();
+            var old = new List<Control>();
+            foreach (Control c in _newsPanel.Controls) old.Add(c);
             _newsPanel.Controls.Clear();
+            foreach (var c in old)
+            {
+                // Every label here was given its own font, which the label itself does not dispose.
+                Font f = c is Label ? c.Font : null;
+                c.Dispose();
+                if (f != null) f.Dispose();
+            }
             // The scroll position is reset before children are added, so new labels use the top as
             // their origin and don't inherit an old offset.
             _newsPanel.AutoScrollPosition = new Point(0, 0);
