@@ -104,6 +104,22 @@ namespace TorveFen.GCode
                 return left <= right ? new[] { left, right } : null;
             };
 
+            // bandSpan — stock u-extent over the whole cutter width (v-r .. v+r), so the lead also clears slanted edges
+            Func<double, double[]> bandSpan = (vv) =>
+            {
+                double[] s = spanAtV(vv);
+                if (s == null || p.SpoilboardMode) return s;
+                double left = s[0], right = s[1];
+                foreach (double vb in new[] { vv - r, vv + r })
+                {
+                    var e = spanAtV(vb);
+                    if (e != null) { left = Math.Min(left, e[0]); right = Math.Max(right, e[1]); }
+                }
+                for (int i = 0; i < 4; i++)
+                    if (pv[i] > vv - r && pv[i] < vv + r) { left = Math.Min(left, pu[i]); right = Math.Max(right, pu[i]); }
+                return new[] { left, right };
+            };
+
             // raster v rows: keep the tool edge (r) inside the stock (v = vMin+r .. vMax-r), rows spaced by stepover
             double vStart = vMin + r, vEnd = vMax - r;
             int rows;
@@ -144,7 +160,7 @@ namespace TorveFen.GCode
 
             double cutLen = 0;
             bool dirPos = true;
-            double[] firstSpan = spanAtV(vs[0]) ?? new[] { uMin, uMax };
+            double[] firstSpan = bandSpan(vs[0]) ?? new[] { uMin, uMax };
             // Before the first plunge the tool is positioned one lead past the start edge of the
             // first row, so the plunge lands outside the stock.
             sb.AppendLine("G0 " + M(firstSpan[0] - lead, vs[0]));
@@ -162,7 +178,7 @@ namespace TorveFen.GCode
                 for (int j = 0; j < rows; j++)
                 {
                     double v = vs[j];
-                    var span = spanAtV(v);
+                    var span = bandSpan(v);
                     if (span == null) continue;
                     double lo = span[0] - lead, hi = span[1] + lead;
                     if (j > 0 && prev != null)
