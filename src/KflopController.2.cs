@@ -198,7 +198,7 @@ namespace TorveFen
                             s.MachPos[4] = (b5 + sp.B_OriginOffset + sp.B_AxisOffset) * toMm;
                             s.MachPos[5] = (c6 + sp.C_OriginOffset + sp.C_AxisOffset) * toMm;
                         }
-                        catch { for (int i = 0; i < 6; i++) s.MachPos[i] = s.Pos[i]; } // offsets transiently unreadable → assume none
+                        catch { double[] w = { x, y, z, a4, b5, c6 }; for (int i = 0; i < 6; i++) s.MachPos[i] = w[i] * toMm; } // offsets transiently unreadable → assume none
                         s.Pos[0] = x * toMm; s.Pos[1] = y * toMm; s.Pos[2] = z * toMm;
                         s.Pos[3] = a4 * toMm; s.Pos[4] = b5 * toMm; s.Pos[5] = c6 * toMm; // interp positions in user units; display in mm
                         // PollPositions reads this flag because it does not query the units
