@@ -148,8 +148,9 @@ namespace TorveFen
                 psi.RedirectStandardError = true;
                 using (var p = System.Diagnostics.Process.Start(psi))
                 {
-                    string output = p.StandardOutput.ReadToEnd() + p.StandardError.ReadToEnd();
+                    var outTask = p.StandardOutput.ReadToEndAsync(); var errTask = p.StandardError.ReadToEndAsync();
                     if (!p.WaitForExit(15000)) { try { p.Kill(); } catch { } return "compiler timed out"; }
+                    string output = outTask.Result + errTask.Result;
                     if (p.ExitCode != 0) return output.Trim().Length > 0 ? output.Trim() : ("compiler exit code " + p.ExitCode);
                 }
                 return null;
