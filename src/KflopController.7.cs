@@ -262,14 +262,18 @@ namespace TorveFen
             new Thread(() =>
             {
                 try { lock (_kmLock) { _gi.Halt(); } } catch { }
-                if (CompleteRun(kind, status, reason, seq))
+                lock (_completeGate)
+                {
+                    // The owed count is raised before classifying, so a board callback arriving
+                    // meanwhile is consumed; it is taken back if this path did not classify.
+                    _owedCallbacks++;
+                    _forcedAtTick = Environment.TickCount;
+                }
+                if (!CompleteRun(kind, status, reason, seq))
                 {
                     lock (_completeGate)
                     {
-                        // A stale callback is owed only when this forced path did the classifying;
-                        // otherwise the board's own callback is still the live one.
-                        _owedCallbacks++;
-                        _forcedAtTick = Environment.TickCount;
+                        if (_owedCallbacks > 0) _owedCallbacks--;
                     }
                 }
             }) { IsBackground = true, Name = "ForceComplete" }.Start();
