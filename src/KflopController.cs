@@ -512,12 +512,14 @@ namespace TorveFen
             if (!_axisDefsPending || _axisDefsApplying || _cm == null) return;
             _axisDefsApplying = true;
             new Thread(() => {
-                // Pending is cleared only after SetAxisDefinitions returns. A failure leaves it
-                // set so a later call can retry, and _kmLock serialises the call with other board
-                // access.
-                try { lock (_kmLock) { _cm.SetAxisDefinitions(Cfg.AxisChannel[0], Cfg.AxisChannel[1], Cfg.AxisChannel[2], Cfg.AxisChannel[3], Cfg.AxisChannel[4], Cfg.AxisChannel[5]); } _axisDefsPending = false; }
-                catch (Exception ex) { LastError = Describe(ex); }
+                // Pending is cleared before SetAxisDefinitions runs, so a request arriving meanwhile
+                // sets it again and is applied afterwards. A failure sets it back so a later call
+                // can retry, and _kmLock serialises the call with other board access.
+                bool ok = false;
+                try { _axisDefsPending = false; lock (_kmLock) { _cm.SetAxisDefinitions(Cfg.AxisChannel[0], Cfg.AxisChannel[1], Cfg.AxisChannel[2], Cfg.AxisChannel[3], Cfg.AxisChannel[4], Cfg.AxisChannel[5]); } ok = true; }
+                catch (Exception ex) { _axisDefsPending = true; LastError = Describe(ex); }
                 finally { _axisDefsApplying = false; }
+                if (ok) ApplyAxisDefsAsync();
             }) { IsBackground = true, Name = "KflopAxisDefs" }.Start();
         }
         volatile bool _axisDefsPending, _axisDefsApplying;
