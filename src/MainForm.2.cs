@@ -434,7 +434,7 @@ namespace TorveFen
 
             BuildOverrideCell(ColRX + ovW + 1, OvY, ovW, "RAPID", "MAX 100%", Theme.RapidViolet,
                 out _rapidSlider, out _lblRapidVal, out _lblRapidActual,
-                () => { _rapidSlider.Value = 1; _m.SetRapidOverride(1); });
+                () => { _rapidSlider.Value = Math.Min(1, _cfg.MaxRapidFRO); _m.SetRapidOverride(_rapidSlider.Value); });
             _rapidSlider.SetFlatLinear(0.1, 1, 0);
             _rapidSlider.Value = 1;
             _rapidSlider.ValueChanged += (a, b) =>
