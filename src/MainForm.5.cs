@@ -935,6 +935,8 @@ namespace TorveFen {
                 AlertRun("Load refused", "A program is running — STOP it before loading another file.");
                 return;
             }
+            if (_editor.Modified && !HelmDialog.Confirm(this, "TORVEFEN — OPEN PROGRAM", "Discard unsaved changes?",
+                    "The current program has edits that have not been saved. They will be lost.", "OK", HelmDialog.Tone.Warn)) return;
             try {
                 // The path comparison ignores case, matching Windows path semantics.
                 bool sameFile = _file != null && string.Equals(path, _file, StringComparison.OrdinalIgnoreCase);
