@@ -69,8 +69,11 @@ namespace TorveFen
                 if (i > 0 && char.IsLetterOrDigit(upperLine[i - 1])) continue;
                 // The code is compared with ordinal comparison, so culture settings cannot change
                 // a match.
-                if (string.CompareOrdinal(upperLine, i + 1, digits, 0, digits.Length) != 0) continue;
-                int k = i + 1 + digits.Length;
+                int j = i + 1;
+                // Leading zeros are skipped, so G01 matches code 1.
+                while (j + 1 < upperLine.Length && upperLine[j] == '0' && char.IsDigit(upperLine[j + 1])) j++;
+                if (string.CompareOrdinal(upperLine, j, digits, 0, digits.Length) != 0) continue;
+                int k = j + digits.Length;
                 // A digit or '.' right after the code means it is a longer code: G1 is rejected
                 // inside G10 and inside G1.5.
                 if (k < upperLine.Length && (char.IsDigit(upperLine[k]) || upperLine[k] == '.')) continue;
