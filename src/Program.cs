@@ -122,7 +122,7 @@ namespace TorveFen
                 // Tokens after the new value are optional; if there is more than one mis= token,
                 // the last one is kept.
                 for (int k = 5; k < t.Length; k++)
-                    if (t[k].StartsWith("mis=")) double.TryParse(t[k].Substring(4), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out mis);
+                    if (t[k].StartsWith("mis=") && !double.TryParse(t[k].Substring(4), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out mis)) mis = double.NaN;
                 // Revert is set by an exact "revert" token anywhere on the line.
                 l.Add(new FFHistoryEntry { Channel = channel, Old = o, New = n, Mis = mis, Revert = Array.IndexOf(t, "revert") >= 0 });
             }
