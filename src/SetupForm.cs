@@ -1727,6 +1727,14 @@ namespace TorveFen
             {
                 _unitChangedPending = false;
                 Units.RaiseChanged();
+                // The pages that show lengths and speeds are built again, so their boxes and unit
+                // labels read the new unit and a later APPLY converts them with it.
+                int tab = Array.FindIndex(_tabs, t => t.Latched);
+                foreach (int i in new[] { 1, 2, 5, 6 }) _pages[i].Dispose();
+                _loading = true;
+                BuildMachinePage(); BuildOptionsPage(); BuildHomingPage(); BuildProbeLimitsPage();
+                SelectTab(tab);
+                _loading = false;
             }
             // Reloading the grids raises CellValueChanged. Setting _loading here keeps those
             // events from marking the freshly saved tabs dirty again.
