@@ -205,6 +205,11 @@ namespace TorveFen.Tests
             TextBox tb = Editor.Controls.OfType<TextBox>().Single();
             tb.AppendText("G0 X3");
             Assert.True(Editor.Modified);
+            _answer = h => h != "Discard unsaved changes?";
+            Open(Gcode("b.ngc", "G0 X2"));                        // declined: the edits stay
+            Assert.True(Shown("Discard unsaved changes?"));
+            Assert.Contains("G0 X3", Editor.Text2);
+            _answer = h => true;
             Press("SAVE");
             Assert.Contains("G0 X3", File.ReadAllText(p));
             Assert.False(Editor.Modified);
@@ -747,6 +752,9 @@ namespace TorveFen.Tests
             Assert.Equal(1.0, t.X);
             double[][] fold = FixtureOps.FoldG92(new[] { new double[] { 10, 0, -5 }, new double[3] }, new double[] { 1, 2, 3 });
             Assert.Equal(new double[] { 11, 2, -2 }, fold[0]);
+            bool cut, spindle;
+            MainForm.ProgramSpindleScan("G01 X10 F500\nM30", out cut, out spindle);   // a leading zero still cuts
+            Assert.True(cut && !spindle);
             Assert.Equal(new double[] { 1, 2, 3 }, fold[1]);
         }
     }

@@ -135,6 +135,11 @@ namespace TorveFen.Tests
             Assert.Equal(12.5, cuts.Min(s => Math.Min(s.Y0, s.Y1)), 3);
             Assert.Equal(87.5, cuts.Max(s => Math.Max(s.Y0, s.Y1)), 3);
             Assert.Equal(17.5, cuts.Min(s => Math.Min(s.Z0, s.Z1)), 3);   // 18 mm stock, 0.5 mm off the top
+            // At 45° the plunge also stands a tool radius off the slanted edges.
+            PathSeg plunge = GCodeParser.Parse(Surfacing.Generate(new Surfacing.Params { WidthMm = 200, HeightMm = 100, AngleDeg = 45 }).GCode, out err)
+                .First(s => s.Z1 < s.Z0 - 1e-6);
+            double dx = Math.Max(0, Math.Max(-plunge.X0, plunge.X0 - 200)), dy = Math.Max(0, Math.Max(-plunge.Y0, plunge.Y0 - 100));
+            Assert.True(Math.Sqrt(dx * dx + dy * dy) >= 12.5, "plunge at " + plunge.X0 + ", " + plunge.Y0);
             PumpUntil(() => Field<ToolpathControl>("_viewer").SegmentCount > 0, "the program's toolpath in the viewer");
         }
 

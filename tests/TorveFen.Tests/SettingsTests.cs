@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
@@ -237,13 +238,28 @@ namespace TorveFen.Tests
                     if (c is HelmButton && c.Text == "APPLY") apply = (HelmButton)c;
                 }
                 Assert.False(apply.Enabled);
+                Action<HelmButton> click = b =>
+                {
+                    foreach (int msg in new[] { 0x201, 0x202 })
+                        WndProc.Invoke(b, new object[] { Message.Create(b.Handle, msg, (IntPtr)(msg == 0x201 ? 1 : 0), (IntPtr)((5 << 16) | 5)) });
+                };
                 rpm.Text = "18000";
                 Assert.True(apply.Enabled);
-                foreach (int msg in new[] { 0x201, 0x202 })
-                    WndProc.Invoke(apply, new object[] { Message.Create(apply.Handle, msg, (IntPtr)(msg == 0x201 ? 1 : 0), (IntPtr)((5 << 16) | 5)) });
+                click(apply);
                 Assert.False(apply.Enabled);
+
+                // Switch to inches and keep the window open: a later APPLY keeps the jog speed.
+                var ok = new System.Windows.Forms.Timer { Interval = 50 };
+                ok.Tick += (s, e) => { Form d = Application.OpenForms.Cast<Form>().LastOrDefault(x => x.Modal); if (d != null) { ok.Stop(); d.DialogResult = DialogResult.OK; } };
+                click(All(f).OfType<HelmButton>().Single(b => b.Text == "INCH"));
+                ok.Start();
+                click(apply);
+                ok.Dispose();
+                All(f).OfType<TextBox>().First(c => c.Text == "18000").Text = "12000";
+                click(apply);
             }
-            Assert.Equal(18000, HelmSettings.Load(ini).SpindleMaxRpm);
+            Assert.Equal(12000, HelmSettings.Load(ini).SpindleMaxRpm);
+            Assert.Equal(1, HelmSettings.Load(ini).JogSpeed[0]);
         }
 
         [Fact]
