@@ -370,15 +370,15 @@ namespace TorveFen
             r.InitText = text ?? "";
 
             // DefineCoordSystem(x, y, z, a) or DefineCoordSystem6(x, y, z, a, b, c): channel per axis.
-            var mABm = Regex.Match(text,
+            var coordSys = Regex.Match(text,
                 @"DefineCoordSystem6?\s*\(\s*(-?\d+)\s*,\s*(-?\d+)\s*,\s*(-?\d+)\s*,\s*(-?\d+)(?:\s*,\s*(-?\d+)\s*,\s*(-?\d+))?\s*\)");
-            if (mABm.Success)
+            if (coordSys.Success)
             {
                 var map = new[] { -1, -1, -1, -1, -1, -1 };
                 // Groups 5 and 6 succeed only for the six-axis form; with four channels, B and C
                 // stay -1 (unmapped).
-                for (int i = 1; i <= 6 && i < mABm.Groups.Count; i++)
-                    if (mABm.Groups[i].Success) map[i - 1] = int.Parse(mABm.Groups[i].Value, Inv);
+                for (int i = 1; i <= 6 && i < coordSys.Groups.Count; i++)
+                    if (coordSys.Groups[i].Success) map[i - 1] = int.Parse(coordSys.Groups[i].Value, Inv);
                 r.AxisChannel = map;
             }
 
@@ -432,10 +432,10 @@ namespace TorveFen
                 if (a < 0 || double.IsNaN(r.CountsPerInch[a]) || r.CountsPerInch[a] <= 0) continue;
                 // Counts per inch over 25.4 gives counts per mm; 50800 counts at 2000 counts/inch
                 // is 50800 / (2000 / 25.4) = 645.16 mm.
-                double mm2 = counts / (r.CountsPerInch[a] / 25.4);
-                if (!HelmSettings.PlausibleSoftLimitMm(mm2)) continue;
-                if (mm.Groups[2].Value == "Pos") r.SoftLimitMaxMm[a] = Math.Round(mm2, 3);
-                else r.SoftLimitMinMm[a] = Math.Round(mm2, 3);
+                double limitMm = counts / (r.CountsPerInch[a] / 25.4);
+                if (!HelmSettings.PlausibleSoftLimitMm(limitMm)) continue;
+                if (mm.Groups[2].Value == "Pos") r.SoftLimitMaxMm[a] = Math.Round(limitMm, 3);
+                else r.SoftLimitMinMm[a] = Math.Round(limitMm, 3);
             }
         }
 

@@ -23,7 +23,7 @@ namespace TorveFen
             // Resting motors are woken before the enable check below, as Run wakes them.
             QuietWakeForMotion("program start");
             // A disabled axis would fail the resumed run, so the resume is refused outright.
-            int isolated = -1;
+            int disabledAxis = -1;
             try
             {
                 lock (_kmLock)
@@ -34,14 +34,14 @@ namespace TorveFen
                         var st = _km.GetStatus(false);
                         // Only the first disabled installed axis is reported; unmapped channels
                         // (negative) are skipped.
-                        for (int a = 0; a < 6 && isolated < 0; a++)
-                            if (Cfg.AxisChannel[a] >= 0 && st.GetAxisEnabled(Cfg.AxisChannel[a]) == 0) isolated = a;
+                        for (int a = 0; a < 6 && disabledAxis < 0; a++)
+                            if (Cfg.AxisChannel[a] >= 0 && st.GetAxisEnabled(Cfg.AxisChannel[a]) == 0) disabledAxis = a;
                     } finally { try { _km.ReleaseToken(); } catch { } } }
                 }
             }
             catch { }
-            if (isolated >= 0) {
-                LastError = HelmSettings.AxisNames[isolated] + " axis is disabled — run INIT to re-enable the drives, then CYCLE START to resume.";
+            if (disabledAxis >= 0) {
+                LastError = HelmSettings.AxisNames[disabledAxis] + " axis is disabled — run INIT to re-enable the drives, then CYCLE START to resume.";
                 return false;
             }
 
@@ -77,13 +77,13 @@ namespace TorveFen
                     // divided by this; in inch mode a 50.8 mm start X becomes 2.0.
                     double mmPerUnit = p.LengthUnits == CANON_UNITS.CANON_UNITS_MM ? 1.0 : 25.4;
                     // The plan's safe height in machine mm, turned into a work Z.
-                    double safeZLegacy = plan.SafeZMachineMm / mmPerUnit - p.Z_OriginOffset - p.Z_AxisOffset - p.ToolLengthOffset;
+                    double safeZ = plan.SafeZMachineMm / mmPerUnit - p.Z_OriginOffset - p.Z_AxisOffset - p.ToolLengthOffset;
 
                     // Legs the head already satisfies are skipped; a NaN position read refuses.
-                    double mxLegacy = 0.0, myLegacy = 0.0, mzLegacy = 0.0, magLegacy = 0.0, da1Legacy = 0.0, da2Legacy = 0.0;
-                    _gi.ReadCurInterpreterPosition(ref mxLegacy, ref myLegacy, ref mzLegacy, ref magLegacy, ref da1Legacy, ref da2Legacy);
-                    bool badReadLegacy = double.IsNaN(mxLegacy) || double.IsNaN(myLegacy) || double.IsNaN(mzLegacy);
-                    if (badReadLegacy)
+                    double mx = 0.0, my = 0.0, mz = 0.0, ma = 0.0, mb = 0.0, mc = 0.0;
+                    _gi.ReadCurInterpreterPosition(ref mx, ref my, ref mz, ref ma, ref mb, ref mc);
+                    bool badRead = double.IsNaN(mx) || double.IsNaN(my) || double.IsNaN(mz);
+                    if (badRead)
                     {
                         LastError = "The live position readback is NaN — the app's interpreter state is corrupted (the machine's own position is NOT lost: the board keeps its counts and the work offsets are saved on disk). " +
                                     "Close and reopen TorveFen, run HOME and INIT, then resume from the same line. Refusing to move blind.";
@@ -93,23 +93,23 @@ namespace TorveFen
                         _gi.CanResume = false;
                         return false;
                     }
-                    bool moveZLegacy, traverseLegacy, feedZLegacy;
-                    ResumeLegsNeeded(mxLegacy, myLegacy, mzLegacy,
-                        safeZLegacy, plan.StartXmm / mmPerUnit, plan.StartYmm / mmPerUnit, plan.StartZmm / mmPerUnit,
-                        0.05 / mmPerUnit, out moveZLegacy, out traverseLegacy, out feedZLegacy);
-                    if (!moveZLegacy || !traverseLegacy || !feedZLegacy)
+                    bool moveZ, traverse, feedZ;
+                    ResumeLegsNeeded(mx, my, mz,
+                        safeZ, plan.StartXmm / mmPerUnit, plan.StartYmm / mmPerUnit, plan.StartZmm / mmPerUnit,
+                        0.05 / mmPerUnit, out moveZ, out traverse, out feedZ);
+                    if (!moveZ || !traverse || !feedZ)
                         StartupLog.Write(string.Format(CultureInfo.InvariantCulture, "resume: head already at ({0:F2},{1:F2},{2:F2})mm — legs liftZ={3} traverseXY={4} feedZ={5}",
-                            mxLegacy * mmPerUnit, myLegacy * mmPerUnit, mzLegacy * mmPerUnit, moveZLegacy, traverseLegacy, feedZLegacy));
+                            mx * mmPerUnit, my * mmPerUnit, mz * mmPerUnit, moveZ, traverse, feedZ));
 
                     _gi.ResumeSafeRelAbs = 1;
-                    _gi.ResumeSafeZ = safeZLegacy;
-                    _gi.ResumeMoveToSafeZ = moveZLegacy;
-                    _gi.ResumeTraverseXY = traverseLegacy;
+                    _gi.ResumeSafeZ = safeZ;
+                    _gi.ResumeMoveToSafeZ = moveZ;
+                    _gi.ResumeTraverseXY = traverse;
                     _gi.ResumeTraverseSafeX = plan.StartXmm / mmPerUnit;
                     _gi.ResumeTraverseSafeY = plan.StartYmm / mmPerUnit;
                     _gi.ResumeSafeStartSpindle = plan.SpindleDir != 0;
                     _gi.ResumeSafeSpindleCWCCW = plan.SpindleDir < 0 ? 1 : 0;
-                    _gi.ResumeDoSafeFeedZ = feedZLegacy;
+                    _gi.ResumeDoSafeFeedZ = feedZ;
                     _gi.ResumeFeedSafeZ = plan.StartZmm / mmPerUnit;
                     _gi.ResumeZFeedRate = plan.PlungeFeedMmMin / mmPerUnit;
                     _gi.ResumeRestoreFeedRate = plan.FeedMmMin > 0.01;
@@ -523,11 +523,11 @@ namespace TorveFen
             QuietWakeForMotion("positioning move");
             int ch = Cfg.AxisChannel[axis];
             // Counts per mm is counts per inch over 25.4; 10160 counts/inch gives 400 counts/mm.
-            double counts = Cfg.CountsPerInch[axis] / 25.4;
-            double target = machineTargetMm * counts;
+            double countsPerMm = Cfg.CountsPerInch[axis] / 25.4;
+            double target = machineTargetMm * countsPerMm;
             // Velocity is in counts per second, with a floor of 1 so the board never gets a zero
             // speed.
-            double vel = Math.Max(1.0, velMmSec * counts);
+            double vel = Math.Max(1.0, velMmSec * countsPerMm);
             // Refuse a disabled axis before anything moves.
             int enabled = -1;
             try {

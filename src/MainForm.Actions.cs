@@ -810,8 +810,8 @@ namespace TorveFen {
                 bool[] hard; double[] lo, hi; EffectiveGateBounds(s, out hard, out lo, out hi);
                 // With only the Z floor armed, X and Y are not bounded.
                 if (!HomedWithArmedLimits(s)) { hard[0] = false; hard[1] = false; }   // Z floor only: X and Y are not bounded
-                string yard = TargetGateCheck(abs, hard, lo, hi);
-                if (yard != null) { AlertRun("GO refused — outside machine travel", yard); return; } }
+                string refusal = TargetGateCheck(abs, hard, lo, hi);
+                if (refusal != null) { AlertRun("GO refused — outside machine travel", refusal); return; } }
             string line = "G21 G90 G0";
             for (int ax = 0; ax < _axes; ax++)
                 if ((mask & (1 << ax)) != 0) line += " " + HelmSettings.AxisNames[ax] + targetsMm[ax].ToString("F4", System.Globalization.CultureInfo.InvariantCulture);
@@ -940,7 +940,7 @@ namespace TorveFen {
             try {
                 // The path comparison ignores case, matching Windows path semantics.
                 bool sameFile = _file != null && string.Equals(path, _file, StringComparison.OrdinalIgnoreCase);
-                _editor.Text2 = File.ReadAllText(path);
+                _editor.ProgramText = File.ReadAllText(path);
                 // The path is stored before the state is reset; a failed store is ignored so the
                 // load still happens.
                 try { File.WriteAllText(LastFileStore, path); } catch { }
@@ -983,7 +983,7 @@ namespace TorveFen {
         private void DoNew() {
             if (_editor.Modified && !HelmDialog.Confirm(this, "TORVEFEN — NEW PROGRAM", "Discard unsaved changes?",
                     "The current program has edits that have not been saved. They will be lost.", "OK", HelmDialog.Tone.Warn)) return;
-            _editor.Text2 = "";
+            _editor.ProgramText = "";
             _file = null; _operatorTouchedProgram = true;
             _lblFileInfo.Text = "(new)";
             _currentLine = 0; _jobHighWater = -1;
@@ -1001,7 +1001,7 @@ namespace TorveFen {
                 }
             }
             try {
-                File.WriteAllText(_file, _editor.Text2);
+                File.WriteAllText(_file, _editor.ProgramText);
                 _editor.MarkSaved();
                 _fileMTime = File.GetLastWriteTime(_file);
                 UpdateFileInfo();
@@ -1024,7 +1024,7 @@ namespace TorveFen {
             if (!_viewMode) { _previewPending = true; return; }
             string err = null;
             List<PathSeg> segs = null;
-            try { segs = GCodeParser.Parse(_editor.Text2, out err); } catch (Exception ex) { err = ex.Message; }
+            try { segs = GCodeParser.Parse(_editor.ProgramText, out err); } catch (Exception ex) { err = ex.Message; }
             if (segs == null) { StartupLog.Write("preview: local parse failed — " + err); return; }
             AdoptPath(segs);
         }

@@ -841,7 +841,7 @@ namespace TorveFen
         /// <summary>True when the program line is an arc move: G2/G3 on it, or modal from an earlier
         /// line, with axis words on the line itself.</summary>
         private bool LineIsArc(int line) {
-            string[] lines = _editor.Text2.Split('\n');
+            string[] lines = _editor.ProgramText.Split('\n');
             if (line < 0 || line >= lines.Length) return false;
             string u0 = StripMdiComments(lines[line]).ToUpperInvariant();
             double v;

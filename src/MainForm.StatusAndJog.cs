@@ -303,7 +303,7 @@ namespace TorveFen {
             if (due && !_lastToolChangeDue)
             {
                 // the board's line from the poll that saw the wait (the caret's event can still be queued)
-                _toolWaitIsPlainM0 = ToolWaitIsPlainM0(_editor.Text2.Split('\n'), DisplayExecLine());
+                _toolWaitIsPlainM0 = ToolWaitIsPlainM0(_editor.ProgramText.Split('\n'), DisplayExecLine());
                 // A plain M0 pause is not a tool change, so tool length is not marked as changed.
                 if (!_toolWaitIsPlainM0)
                     ToolLengthState.MarkToolChanged();

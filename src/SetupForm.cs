@@ -1423,7 +1423,7 @@ namespace TorveFen
 
             bool[] en = new bool[6]; int[] bit = new int[6], dir = new int[6]; int[] slave = new int[6];
             string[] prog = new string[6];
-            double[] fgv = new double[6], sgv = new double[6], smax = new double[6];
+            double[] fastMmS = new double[6], slowMmS = new double[6], smax = new double[6];
             for (int a = 0; a < 6; a++)
             {
                 DataGridViewRow r = _hgrid.Rows[a];
@@ -1433,21 +1433,21 @@ namespace TorveFen
                 prog[a] = (Convert.ToString(r.Cells[8].Value) ?? "").Trim();
                 string bs = (Convert.ToString(r.Cells[2].Value) ?? "").Trim();
                 string ds = (Convert.ToString(r.Cells[3].Value) ?? "").Trim();
-                string ss2 = (Convert.ToString(r.Cells[4].Value) ?? "").Trim();
+                string slaveText = (Convert.ToString(r.Cells[4].Value) ?? "").Trim();
                 string fs = (Convert.ToString(r.Cells[5].Value) ?? "").Trim();
-                string gs = (Convert.ToString(r.Cells[6].Value) ?? "").Trim();
+                string slowText = (Convert.ToString(r.Cells[6].Value) ?? "").Trim();
                 string ms = (Convert.ToString(r.Cells[7].Value) ?? "").Trim();
-                fgv[a] = 0; sgv[a] = 0; smax[a] = 0;
-                if (fs.Length > 0 && !(Units.TryNum(fs, out fgv[a]) && fgv[a] > 0)) { HErr(HelmSettings.AxisNames[a] + ": FAST mm/s must be a positive number (or blank to use the shared speed)."); return false; }
-                if (gs.Length > 0 && !(Units.TryNum(gs, out sgv[a]) && sgv[a] > 0)) { HErr(HelmSettings.AxisNames[a] + ": SLOW mm/s must be a positive number (or blank to use the shared speed)."); return false; }
+                fastMmS[a] = 0; slowMmS[a] = 0; smax[a] = 0;
+                if (fs.Length > 0 && !(Units.TryNum(fs, out fastMmS[a]) && fastMmS[a] > 0)) { HErr(HelmSettings.AxisNames[a] + ": FAST mm/s must be a positive number (or blank to use the shared speed)."); return false; }
+                if (slowText.Length > 0 && !(Units.TryNum(slowText, out slowMmS[a]) && slowMmS[a] > 0)) { HErr(HelmSettings.AxisNames[a] + ": SLOW mm/s must be a positive number (or blank to use the shared speed)."); return false; }
                 if (ms.Length > 0 && !(Units.TryNum(ms, out smax[a]) && smax[a] > 0)) { HErr(HelmSettings.AxisNames[a] + ": MAX SEEK must be a positive distance in mm (or blank = auto from the soft limits)."); return false; }
                 // Per-axis SLOW may not exceed FAST, but only when both are given.
-                if (fgv[a] > 0 && sgv[a] > 0 && sgv[a] > fgv[a]) { HErr(HelmSettings.AxisNames[a] + ": SLOW must not be faster than FAST — the second pass is the accurate one."); return false; }
+                if (fastMmS[a] > 0 && slowMmS[a] > 0 && slowMmS[a] > fastMmS[a]) { HErr(HelmSettings.AxisNames[a] + ": SLOW must not be faster than FAST — the second pass is the accurate one."); return false; }
                 // Any "-" in the SEEK DIR text means downward. Everything else, blank included,
                 // means upward.
                 dir[a] = ds.Contains("-") ? -1 : 1;   // "DRO +" default
                 slave[a] = -1;
-                if (ss2.Length > 0 && !int.TryParse(ss2, out slave[a])) { HErr(HelmSettings.AxisNames[a] + ": SLAVE CH must be an integer (-1 for none)."); return false; }
+                if (slaveText.Length > 0 && !int.TryParse(slaveText, out slave[a])) { HErr(HelmSettings.AxisNames[a] + ": SLAVE CH must be an integer (-1 for none)."); return false; }
                 bit[a] = -1;
                 if (bs.Length > 0)
                 {
@@ -1480,8 +1480,8 @@ namespace TorveFen
                 _cfg.HomeDir[a] = dir[a];
                 _cfg.HomeSlaveCh[a] = slave[a];
                 _cfg.HomeProgram[a] = prog[a];
-                _cfg.HomeFastMmSecAxis[a] = fgv[a];
-                _cfg.HomeSlowMmSecAxis[a] = sgv[a];
+                _cfg.HomeFastMmSecAxis[a] = fastMmS[a];
+                _cfg.HomeSlowMmSecAxis[a] = slowMmS[a];
                 _cfg.HomeSeekMaxMm[a] = smax[a];
             }
             _cfg.HomeSwitchActiveLow = _homeActiveLow.Latched;

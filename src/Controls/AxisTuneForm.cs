@@ -1149,7 +1149,7 @@ namespace TorveFen.Controls
 
             // Speed suggestion: when the peak is above 60% of the limit, scale the fastest
             // measured speed down (by at most half), capped at the motor ceiling.
-            double sped = double.NaN;
+            double suggestedMmS = double.NaN;
             if (!double.IsNaN(v.PeakPctOfLimit) && v.PeakPctOfLimit > 60.0)
             {
                 double measuredPeak = _speedRun[a][_fracs.Length - 1] > 0
@@ -1161,20 +1161,20 @@ namespace TorveFen.Controls
                     // with a floor of 0.5. Example: a 75% peak gives 0.663, so 200 mm/s becomes
                     // 132.6, floored to 130. A 200% peak would give 0.406 and is clamped to 0.5.
                     double factor = Math.Max(0.5, Math.Sqrt(33.0 / pkm));
-                    sped = Math.Max(10.0, Math.Floor(measuredPeak * factor / 5.0) * 5.0);
+                    suggestedMmS = Math.Max(10.0, Math.Floor(measuredPeak * factor / 5.0) * 5.0);
                     double motorCeil = _cfg.MotorCeilMmS(a);
-                    if (sped > motorCeil)
-                        sped = Math.Max(5.0, Math.Floor(motorCeil / 5.0) * 5.0);
+                    if (suggestedMmS > motorCeil)
+                        suggestedMmS = Math.Max(5.0, Math.Floor(motorCeil / 5.0) * 5.0);
                 }
             }
             bool haveSugg = !double.IsNaN(_sugVel[a]) || !double.IsNaN(_sugFF[a])
-                || !double.IsNaN(_sugVelCounts[a]) || !double.IsNaN(sped);
+                || !double.IsNaN(_sugVelCounts[a]) || !double.IsNaN(suggestedMmS);
 
             // The last pass never applies. With MaxPass = 3, passes 1 and 2 may apply and pass 3
             // only reports.
             if (haveSugg && _pass < MaxPass)
             {
-                if (!double.IsNaN(sped)) _sugVel[a] = sped;
+                if (!double.IsNaN(suggestedMmS)) _sugVel[a] = suggestedMmS;
                 _autoLog.AppendLine(HelmSettings.AxisNames[a] + " pass " + _pass + ": " + row + "  → applying"
                     + (!double.IsNaN(_sugVel[a]) ? " speed " + _sugVel[a].ToString("0", CultureInfo.InvariantCulture) + " mm/s" : "")
                     + (!double.IsNaN(_sugFF[a]) ? " FFVel " + _sugFF[a].ToString("0.######", CultureInfo.InvariantCulture) : "")
@@ -1217,11 +1217,11 @@ namespace TorveFen.Controls
             int ch = _cfg.AxisChannel[a];
             KMotionImport.ServoLimits lim; _lims.TryGetValue(ch, out lim);
             // Counts per mm, converting counts per inch by 25.4.
-            double counts = _cfg.CountsPerInch[a] / 25.4;
+            double countsPerMm = _cfg.CountsPerInch[a] / 25.4;
             speeds = (double[])_speedRun[a].Clone();
             for (int i = 0; i < 3; i++)
                 if (speeds[i] <= 0) speeds[i] = _cfg.JogSpeed[a] * 25.4 * _fracs[i];
-            var v = AxisTuneMath.Conclude(HelmSettings.AxisNames[a], counts,
+            var v = AxisTuneMath.Conclude(HelmSettings.AxisNames[a], countsPerMm,
                 speeds[2], speeds, _peak[a], _cruise[a], _cruiseV[a],
                 lim, _cfg.HomeSlaveCh[a] >= 0 ? _slavePeak[a] : double.NaN, _cruiseTicks[a],
                 _cfg.MotorCeilMmS(a));
@@ -1229,7 +1229,7 @@ namespace TorveFen.Controls
             _ffMisAtSuggest[a] = _cruiseTicks[a] >= 0 && _cruiseTicks[a] < 5
                 ? double.NaN
                 : AxisTuneMath.FFImpliedMismatch(
-                    lim != null ? lim.P : double.NaN, _cruise[a], _cruiseV[a] * counts);
+                    lim != null ? lim.P : double.NaN, _cruise[a], _cruiseV[a] * countsPerMm);
             _ffIsRevert[a] = false;
             var hist = ReadFFHistory(ch);
             var last = hist.Count > 0 ? hist[hist.Count - 1] : null;
@@ -1643,11 +1643,11 @@ namespace TorveFen.Controls
         // or the configured MaxAccel if that is smaller; NaN when neither is known.
         private double AxisAccelMmS2(int ax)
         {
-            double counts = _cfg.CountsPerInch[ax] / 25.4;
+            double countsPerMm = _cfg.CountsPerInch[ax] / 25.4;
             double mapped = double.NaN;
             if (_lims.TryGetValue(_cfg.AxisChannel[ax], out var lim)
-                && !double.IsNaN(lim.Accel) && lim.Accel > 0 && counts > 0)
-                mapped = lim.Accel / counts;
+                && !double.IsNaN(lim.Accel) && lim.Accel > 0 && countsPerMm > 0)
+                mapped = lim.Accel / countsPerMm;
             double typedRaw = _cfg.MaxAccel[ax] * 25.4;   // operator knowledge
             // Values of 1 mm/s² or below count as not set. When both values are known, the smaller
             // one wins.

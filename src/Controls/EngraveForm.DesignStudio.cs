@@ -36,8 +36,8 @@ namespace TorveFen.Controls
         private string _lastFontFamily;
         private int _bitSlot = -1;
 
-        private HelmButton _lblArt;
-        private HelmButton _lblArt2;
+        private HelmButton _lblArtName;
+        private HelmButton _lblArtStats;
         private HelmButton _btnBit;
         private HelmButton _lblStats;
         private HelmButton _lblError;
@@ -233,8 +233,8 @@ namespace TorveFen.Controls
             Btn(this, "PICTURE…", 262d, 78d, 98d, 32d, 9.5f, "amber")
                 .Click += (s, e) => DoLoadPicture();
 
-            _lblArt = Lbl(this, "no source loaded", 20d, 116d, 340d, 18d, 9.5f, Theme.TextSecondary, 600);
-            _lblArt2 = Lbl(this, "", 20d, 136d, 340d, 18d, 8.5f, Theme.TextMutedC);
+            _lblArtName = Lbl(this, "no source loaded", 20d, 116d, 340d, 18d, 9.5f, Theme.TextSecondary, 600);
+            _lblArtStats = Lbl(this, "", 20d, 136d, 340d, 18d, 8.5f, Theme.TextMutedC);
 
             Lbl(this, "BIT", 20d, 166d, 120d, 18d, 9.5f, Theme.TextLabel, 700, 1.5f);
             _btnBit = Btn(this, "MANUAL — type the numbers", 20d, 188d, 320d, 32d, 9.5f, "grey");
@@ -556,10 +556,10 @@ namespace TorveFen.Controls
 
         private void SetSourceLabels(string a, string b)
         {
-            _lblArt.Text = a;
-            _lblArt.Invalidate();
-            _lblArt2.Text = b;
-            _lblArt2.Invalidate();
+            _lblArtName.Text = a;
+            _lblArtName.Invalidate();
+            _lblArtStats.Text = b;
+            _lblArtStats.Invalidate();
         }
 
         private void DoText()

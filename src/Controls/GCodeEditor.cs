@@ -56,7 +56,7 @@ namespace TorveFen.Controls
 
         /// <summary>The program text. Setting it loads a new program: the undo history and the
         /// modified flag start over.</summary>
-        public string Text2
+        public string ProgramText
         {
             get { return _tb.Text; }
             set

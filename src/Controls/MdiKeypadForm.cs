@@ -12,7 +12,7 @@ namespace TorveFen.Controls
     /// </summary>
     public sealed class MdiKeypadForm : PanelDialog
     {
-        static readonly string[][] Keys6 =
+        static readonly string[][] KeyRows =
         {
             new[] { "G", "M", "T", "S", "F", "H" },
             new[] { "X", "Y", "Z", "A", "I", "J" },
@@ -35,10 +35,10 @@ namespace TorveFen.Controls
             _line = Lbl("", 20, 44, 440, 48, 20, Theme.TextPrimary, 500, HAlign.Left, true);
             _line.BackN = Theme.BgPanelDeep;
             _msg = Lbl("one G-code line · runs when you press SEND", 20, 96, 440, 22, 10, Theme.TextMutedC);
-            for (int r = 0; r < Keys6.Length; r++)
+            for (int r = 0; r < KeyRows.Length; r++)
                 for (int c = 0; c < 6; c++)
                 {
-                    string k = Keys6[r][c];
+                    string k = KeyRows[r][c];
                     Btn(HelmButton.Grey(k), 20 + c * 74, 126 + r * 62, 68, 56, k.Length > 1 ? 10 : 18, () => Key(k));
                 }
             Btn(HelmButton.Grey("↑"), 20, 442, 68, 60, 18, () => History(1));

@@ -55,10 +55,10 @@ namespace TorveFen.Controls
             Btn(HelmButton.Grey("OFFSETS TABLE"), 24, by, 170, 40, 11, () => _owner.ShowOffsetsTable(this));
             Btn(HelmButton.Grey("CLOSE"), W - 24 - 120, by, 120, 40, 11, Close);
             _tick = new Timer { Interval = 200 };
-            _tick.Tick += (s, e) => Refresh2();
+            _tick.Tick += (s, e) => RefreshReadouts();
             _tick.Start();
             FormClosed += (s, e) => _tick.Dispose();
-            Refresh2();
+            RefreshReadouts();
         }
 
         /// <summary>SET (offset so the axis reads its target) or GO (rapid to the target).</summary>
@@ -74,7 +74,7 @@ namespace TorveFen.Controls
             if (go) _owner.DoGoTargets(mask, mm); else _owner.DoSetZeroTargets(mask, mm, false);
         }
 
-        void Refresh2()
+        void RefreshReadouts()
         {
             MachineSnapshot s = _snap();
             if (s == null) return;

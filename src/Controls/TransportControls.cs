@@ -302,12 +302,12 @@ namespace TorveFen.Controls
 
 			var pad = 18f * Ux;                  // left/right inset
 			var iconSz = 18f * Ux;
-			using (var fuBtn0 = Theme.BarlowPx(12 * Ux, 700))
+			using (var btnFont = Theme.BarlowPx(12 * Ux, 700))
 			{
 				// Button sized to its caption, right-aligned and vertically centred above the bottom line.
-				var textSize0 = Tx.Measure(g, "ACKNOWLEDGE", fuBtn0, 2 * Ux);
-				var btnW = (int)(textSize0.Width + 48 * Ux);
-				var btnH = (int)(textSize0.Height + 24 * Ux);
+				var captionSize = Tx.Measure(g, "ACKNOWLEDGE", btnFont, 2 * Ux);
+				var btnW = (int)(captionSize.Width + 48 * Ux);
+				var btnH = (int)(captionSize.Height + 24 * Ux);
 				// The button rectangle is kept in untranslated client coordinates, but it is drawn
 				// with the slide offset. During the slide, hit testing follows the final position.
 				_btnRect = new Rectangle((int)(b.Width - pad - btnW), (b.Height - bd - btnH) / 2, btnW, btnH);
@@ -342,7 +342,7 @@ namespace TorveFen.Controls
 				// Button – red, lighter on hover.
 				using (var br = new SolidBrush(_btnHover ? Theme.FromHex("F25459") : Theme.Red))
 					g.FillRectangle(br, _btnRect);
-				Tx.DrawIn(g, "ACKNOWLEDGE", fuBtn0, Color.White, _btnRect, HAlign.Center, 2 * Ux, 0f);
+				Tx.DrawIn(g, "ACKNOWLEDGE", btnFont, Color.White, _btnRect, HAlign.Center, 2 * Ux, 0f);
 			}
 			g.Restore(saved);
 		}
@@ -396,8 +396,8 @@ namespace TorveFen.Controls
 				// Percentage label, right-aligned in a fixed column on the left.
 				var pct = ((int)(_progress * 100 + 0.5)) + "%";
 				var szBig = 58 * Ux;
-				var rARect = new RectangleF(0, 0, szBig, Height);
-				Tx.DrawGlow(g, pct, fuBig, Theme.RunGreen, Theme.RunGreen, rARect, HAlign.Right, 0, 6 * Ux);
+				var pctRect = new RectangleF(0, 0, szBig, Height);
+				Tx.DrawGlow(g, pct, fuBig, Theme.RunGreen, Theme.RunGreen, pctRect, HAlign.Right, 0, 6 * Ux);
 				// ETA flush right.
 				var szSm = Tx.Measure(g, _eta, fuSmall, 0);
 				var sXRight = Width - szSm.Width;
@@ -411,8 +411,8 @@ namespace TorveFen.Controls
 				var barH = Math.Max(2f, 4 * Ux);
 				var barY = Height / 2f - barH / 2f;
 
-				using (var brushBg2 = new SolidBrush(Theme.BgControl))
-					g.FillRectangle(brushBg2, barX, barY, barW, barH);
+				using (var trackBrush = new SolidBrush(Theme.BgControl))
+					g.FillRectangle(trackBrush, barX, barY, barW, barH);
 
 				var fillW = (float)(barW * _progress);
 				// Fills of 1 px or less are not drawn, so no halo appears around an empty bar.

@@ -208,7 +208,7 @@ namespace TorveFen.Tests
             _answer = h => h != "Discard unsaved changes?";
             Open(Gcode("b.ngc", "G0 X2"));                        // declined: the edits stay
             Assert.True(Shown("Discard unsaved changes?"));
-            Assert.Contains("G0 X3", Editor.Text2);
+            Assert.Contains("G0 X3", Editor.ProgramText);
             _answer = h => true;
             Press("SAVE");
             Assert.Contains("G0 X3", File.ReadAllText(p));
@@ -216,14 +216,14 @@ namespace TorveFen.Tests
 
             File.WriteAllText(p, "G21 G90\nG0 X9\n");
             File.SetLastWriteTime(p, DateTime.Now.AddSeconds(2));
-            Until(() => Editor.Text2.Contains("X9"), "the reload of the changed file");
+            Until(() => Editor.ProgramText.Contains("X9"), "the reload of the changed file");
 
             Press("NEW");
-            Assert.Equal("", Editor.Text2);
+            Assert.Equal("", Editor.ProgramText);
             Open(p);
             Stop();
             StartSim();
-            Until(() => Editor.Text2.Contains("X9"), "the last program restored");
+            Until(() => Editor.ProgramText.Contains("X9"), "the last program restored");
             Assert.Equal(p, Get<string>("_file"));
         }
 

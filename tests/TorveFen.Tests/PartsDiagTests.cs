@@ -124,7 +124,7 @@ namespace TorveFen.Tests
             string path = Path.Combine(_tmp, "surfacing-200x100.nc");
             Assert.Equal(path, Field<string>("_file"));
             Assert.StartsWith("1 pass ·", Result(f).Text);
-            string err, program = Field<GCodeEditor>("_editor").Text2;
+            string err, program = Field<GCodeEditor>("_editor").ProgramText;
             Assert.Contains("200 x 100 mm", program);
             List<PathSeg> segs = GCodeParser.Parse(program, out err);
             Assert.Null(err);
