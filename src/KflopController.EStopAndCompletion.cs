@@ -542,9 +542,9 @@ namespace TorveFen
                        vel.ToString("F1", CultureInfo.InvariantCulture)))
                 return "The move command did not reach the board.";
 
-            // Time limit is one second per mm/s of speed floor plus 10 s: at 4 mm/s that is 250 +
-            // 10000 = 10250 ms; speeds under 0.5 mm/s count as 0.5, capping the wait at 2000 +
-            // 10000 ms.
+            // The time limit is what 1000 mm of travel takes at the speed, plus 10 s: at 4 mm/s
+            // that is 250000 + 10000 ms; speeds under 0.5 mm/s count as 0.5, capping the wait at
+            // 2000000 + 10000 ms.
             int limitMs = (int)(1000.0 / Math.Max(0.5, velMmSec) * 1000.0) + 10000;
             int waited = 0;
             while (waited < limitMs)
