@@ -432,7 +432,7 @@ namespace TorveFen
                 if (a < 0 || double.IsNaN(r.CountsPerInch[a]) || r.CountsPerInch[a] <= 0) continue;
                 // Counts per inch over 25.4 gives counts per mm; 50800 counts at 2000 counts/inch
                 // is 50800 / (2000 / 25.4) = 645.16 mm.
-                double limitMm = counts / (r.CountsPerInch[a] / 25.4);
+                double limitMm = counts / (r.CountsPerInch[a] / Units.MmPerInch);
                 if (!HelmSettings.PlausibleSoftLimitMm(limitMm)) continue;
                 if (mm.Groups[2].Value == "Pos") r.SoftLimitMaxMm[a] = Math.Round(limitMm, 3);
                 else r.SoftLimitMinMm[a] = Math.Round(limitMm, 3);

@@ -32,7 +32,7 @@ namespace TorveFen
             for (int k = 0; k < n; k++)
             {
                 int ax = axes[k];
-                double cPerMm = cfg.CountsPerInch[ax] / 25.4;
+                double cPerMm = cfg.CountsPerInch[ax] / HelmSettings.MmPerInch;
                 mch[k] = cfg.AxisChannel[ax];
                 sch[k] = cfg.HomeSlaveCh[ax];
                 bit[k] = cfg.HomeBit[ax];

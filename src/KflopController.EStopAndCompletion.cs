@@ -75,7 +75,7 @@ namespace TorveFen
                     KM_Interpreter.KM_Interpreter_SetupParams p = _gi.SetupParams;
                     // Interpreter lengths are in mm or inches, and every plan value in mm is
                     // divided by this; in inch mode a 50.8 mm start X becomes 2.0.
-                    double mmPerUnit = p.LengthUnits == CANON_UNITS.CANON_UNITS_MM ? 1.0 : 25.4;
+                    double mmPerUnit = p.LengthUnits == CANON_UNITS.CANON_UNITS_MM ? 1.0 : HelmSettings.MmPerInch;
                     // The plan's safe height in machine mm, turned into a work Z.
                     double safeZ = plan.SafeZMachineMm / mmPerUnit - p.Z_OriginOffset - p.Z_AxisOffset - p.ToolLengthOffset;
 
@@ -523,7 +523,7 @@ namespace TorveFen
             QuietWakeForMotion("positioning move");
             int ch = Cfg.AxisChannel[axis];
             // Counts per mm is counts per inch over 25.4; 10160 counts/inch gives 400 counts/mm.
-            double countsPerMm = Cfg.CountsPerInch[axis] / 25.4;
+            double countsPerMm = Cfg.CountsPerInch[axis] / HelmSettings.MmPerInch;
             double target = machineTargetMm * countsPerMm;
             // Velocity is in counts per second, with a floor of 1 so the board never gets a zero
             // speed.
@@ -586,7 +586,7 @@ namespace TorveFen
             if (gate != null) return gate;
             QuietWakeForMotion("probe");
             int ch = Cfg.AxisChannel[2];
-            double countsPerMm = Cfg.CountsPerInch[2] / 25.4;
+            double countsPerMm = Cfg.CountsPerInch[2] / HelmSettings.MmPerInch;
             // Feed is converted from mm/min to mm/s, with a floor of 0.05 mm/s (3 mm/min).
             double velMmSec = Math.Max(0.05, feedMmMin / 60.0);
 
@@ -679,7 +679,7 @@ namespace TorveFen
                         lock (_kmLock)
                         {
                             KM_Interpreter.KM_Interpreter_SetupParams sp = _gi.SetupParams;
-                            double mmPerUnit = sp.LengthUnits == CANON_UNITS.CANON_UNITS_MM ? 1.0 : 25.4;
+                            double mmPerUnit = sp.LengthUnits == CANON_UNITS.CANON_UNITS_MM ? 1.0 : HelmSettings.MmPerInch;
                             // The offsets are in interpreter units, so they are scaled to mm
                             // before being subtracted; in inch mode a 0.1 total offset removes
                             // 2.54 mm.
@@ -712,7 +712,7 @@ namespace TorveFen
             try
             {
                 string path = Path.Combine(Cfg.DataDir, "HelmZProbe.c");
-                File.WriteAllText(path, BuildZProbeSource(Cfg.AxisChannel[2], Cfg.CountsPerInch[2] / 25.4,
+                File.WriteAllText(path, BuildZProbeSource(Cfg.AxisChannel[2], Cfg.CountsPerInch[2] / HelmSettings.MmPerInch,
                     Cfg.ProbeMaxDistMm, Math.Max(0.05, Cfg.ProbeFeedMmMin / 60.0)));
                 return PreCompileCProgram(path) ?? "";
             }

@@ -204,7 +204,7 @@ namespace TorveFen
             if (_quietState == 2) { QuietWakeAsync("step move"); return; }   // idle-quiet: first key wakes the board; the keypress is ignored
             QuietWakeForMotion("step move");
             int ch = Cfg.AxisChannel[axis];
-            double counts = (distMm / 25.4) * Cfg.CountsPerInch[axis] * dir;
+            double counts = (distMm / HelmSettings.MmPerInch) * Cfg.CountsPerInch[axis] * dir;
             double feed = Cfg.JogSpeed[axis] * Cfg.CountsPerInch[axis];   // feed slider
             double? chained = _stepChain.Next(axis, counts, Environment.TickCount,
                 delegate()
@@ -218,7 +218,7 @@ namespace TorveFen
                 if (axis <= 2)
                 {
                     bool armed = (_softArmedMask >> axis & 1) != 0;
-                    double countsPerMm = Cfg.CountsPerInch[axis] / 25.4;
+                    double countsPerMm = Cfg.CountsPerInch[axis] / HelmSettings.MmPerInch;
                     double lo = armed ? Cfg.SoftLimitMinMm[axis] * countsPerMm : double.MinValue;
                     double hi = armed ? Cfg.SoftLimitMaxMm[axis] * countsPerMm : double.MaxValue;
                     if (axis == 2 && Cfg.ZFloorEnabled)
@@ -371,7 +371,7 @@ namespace TorveFen
                     {
                         double mPeak = peaks[a], sPeak = slavePeaks[a];
                         if (double.IsNaN(mPeak) || double.IsNaN(sPeak) || sPeak < 100 || sPeak < 2 * Math.Max(mPeak, 1)) continue;
-                        double cpi = Cfg.CountsPerInch[a] / 25.4;
+                        double cpi = Cfg.CountsPerInch[a] / HelmSettings.MmPerInch;
                         string note = cpi > 0 ? " (" + (sPeak / cpi).ToString("0.00", CultureInfo.InvariantCulture) + " mm)" : "";
                         StartupLog.Write("homing: GANTRY STRAIN on " + HelmSettings.AxisNames[a]
                             + " — the SLAVE side ran " + sPeak.ToString("0", CultureInfo.InvariantCulture)

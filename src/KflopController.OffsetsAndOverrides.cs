@@ -128,7 +128,7 @@ namespace TorveFen
                 lock (_kmLock)
                 {
                     var sp = _gi.SetupParams;
-                    return sp.FeedRate * (sp.LengthUnits == CANON_UNITS.CANON_UNITS_MM ? 1.0 : 25.4);
+                    return sp.FeedRate * (sp.LengthUnits == CANON_UNITS.CANON_UNITS_MM ? 1.0 : HelmSettings.MmPerInch);
                 }
             }
             catch { return 0; }
@@ -276,7 +276,7 @@ namespace TorveFen
                     if (!zero && sp.LengthUnits != CANON_UNITS.CANON_UNITS_MM)
                     {
                         double[] inch = new double[targets.Length];
-                        for (int n = 0; n < targets.Length; n++) inch[n] = targets[n] / 25.4;
+                        for (int n = 0; n < targets.Length; n++) inch[n] = targets[n] / HelmSettings.MmPerInch;
                         targets = inch;
                     }
                     double[] pos = { x, y, z, a, b, c };
@@ -342,7 +342,7 @@ namespace TorveFen
                     }
                     try { _gi.SaveVars(); } catch { }
                     PersistParams(vals);
-                    double toMm = sp.LengthUnits == CANON_UNITS.CANON_UNITS_MM ? 1.0 : 25.4;
+                    double toMm = sp.LengthUnits == CANON_UNITS.CANON_UNITS_MM ? 1.0 : HelmSettings.MmPerInch;
                     StartupLog.Write(string.Format(CultureInfo.InvariantCulture,
                         "offsets: {0} applied mask={1} at work ({2:F3}, {3:F3}, {4:F3}) mm",
                         zero ? "ZERO" : "SET", mask, x * toMm, y * toMm, z * toMm));
@@ -394,7 +394,7 @@ namespace TorveFen
                 lock (_kmLock)
                 {
                     var sp = _gi.SetupParams;
-                    double toMm = sp.LengthUnits == CANON_UNITS.CANON_UNITS_MM ? 1.0 : 25.4;
+                    double toMm = sp.LengthUnits == CANON_UNITS.CANON_UNITS_MM ? 1.0 : HelmSettings.MmPerInch;
                     for (int ax = 0; ax < 6; ax++)
                         result[ax] = sp.GetParameter(5221 + (fixture - 1) * 20 + ax) * toMm;
                 }
@@ -412,7 +412,7 @@ namespace TorveFen
                 lock (_kmLock)
                 {
                     var sp = _gi.SetupParams;
-                    double toMm = sp.LengthUnits == CANON_UNITS.CANON_UNITS_MM ? 1.0 : 25.4;
+                    double toMm = sp.LengthUnits == CANON_UNITS.CANON_UNITS_MM ? 1.0 : HelmSettings.MmPerInch;
                     result[0] = sp.X_AxisOffset * toMm;
                     result[1] = sp.Y_AxisOffset * toMm;
                     result[2] = sp.Z_AxisOffset * toMm;
@@ -435,7 +435,7 @@ namespace TorveFen
                 lock (_kmLock)
                 {
                     var sp = _gi.SetupParams;
-                    double toMm = sp.LengthUnits == CANON_UNITS.CANON_UNITS_MM ? 1.0 : 25.4;
+                    double toMm = sp.LengthUnits == CANON_UNITS.CANON_UNITS_MM ? 1.0 : HelmSettings.MmPerInch;
                     for (int ax = 0; ax < 6; ax++)
                     {
                         double v = Math.Round((mm != null && ax < mm.Length ? mm[ax] : 0) / toMm, 4);
@@ -471,7 +471,7 @@ namespace TorveFen
                 lock (_kmLock)
                 {
                     var sp = _gi.SetupParams;
-                    double toMm = sp.LengthUnits == CANON_UNITS.CANON_UNITS_MM ? 1.0 : 25.4;
+                    double toMm = sp.LengthUnits == CANON_UNITS.CANON_UNITS_MM ? 1.0 : HelmSettings.MmPerInch;
                     double[] org = new double[6];
                     for (int ax = 0; ax < 6; ax++)
                     {
@@ -511,7 +511,7 @@ namespace TorveFen
             {
                 int ch = Cfg.AxisChannel[ax];
                 if (ch < 0) continue;
-                double countsPerMm = Cfg.CountsPerInch[ax] / 25.4;
+                double countsPerMm = Cfg.CountsPerInch[ax] / HelmSettings.MmPerInch;
                 bool arm = Cfg.SoftLimitAxisSet(ax) && (!Cfg.AxisHomeConfigured(ax) || ((homed >> ax) & 1) != 0);
                 string pos = arm ? (Cfg.SoftLimitMaxMm[ax] * countsPerMm).ToString("F1", I) : "1e30";
                 string neg = arm ? (Cfg.SoftLimitMinMm[ax] * countsPerMm).ToString("F1", I) : "-1e30";

@@ -42,7 +42,7 @@ namespace TorveFen
             lock (_lock)
             {
                 // Origin change since the previous collection, in mm.
-                float nx = (float)((ox - _ox) * 25.4), ny = (float)((oy - _oy) * 25.4), nz = (float)((oz - _oz) * 25.4);
+                float nx = (float)((ox - _ox) * HelmSettings.MmPerInch), ny = (float)((oy - _oy) * HelmSettings.MmPerInch), nz = (float)((oz - _oz) * HelmSettings.MmPerInch);
                 // An origin within 1e-9 of zero on all three axes counts as the first collection,
                 // so a real origin at machine zero also takes this branch.
                 bool first = Math.Abs(_ox) + Math.Abs(_oy) + Math.Abs(_oz) < 1e-9;
@@ -167,7 +167,7 @@ namespace TorveFen
                     else if (feedIps > 1e-6) t = len / feedIps;
                     _planSecs += t;
                     // Stored in mm relative to the current origin.
-                    _segs.Add(new PathSeg(rapid, (_lx - _ox) * 25.4, (_ly - _oy) * 25.4, (_lz - _oz) * 25.4, (x - _ox) * 25.4, (y - _oy) * 25.4, (z - _oz) * 25.4, line, t));
+                    _segs.Add(new PathSeg(rapid, (_lx - _ox) * HelmSettings.MmPerInch, (_ly - _oy) * HelmSettings.MmPerInch, (_lz - _oz) * HelmSettings.MmPerInch, (x - _ox) * HelmSettings.MmPerInch, (y - _oy) * HelmSettings.MmPerInch, (z - _oz) * HelmSettings.MmPerInch, line, t));
                 }
                 _lx = x; _ly = y; _lz = z; _havePos = true;
             }

@@ -170,7 +170,7 @@ namespace TorveFen
                         // The interpreter position is in the interpreter's current user units,
                         // inches or mm, and is scaled by toMm below.
                         double x = 0.0, y = 0.0, z = 0.0, a4 = 0.0, b5 = 0.0, c6 = 0.0; _gi.ReadCurInterpreterPosition(ref x, ref y, ref z, ref a4, ref b5, ref c6);
-                        double toMm = 25.4; // fallback: inches
+                        double toMm = HelmSettings.MmPerInch; // fallback: inches
                         try
                         {
                             KM_Interpreter.KM_Interpreter_SetupParams sp = _gi.SetupParams;

@@ -500,7 +500,7 @@ namespace TorveFen
             double pct = Math.Max(1, Math.Min(100, Cfg.ZFloorCrossPercent));
             // With Z jog at 0.5 in/s and 10%, the cap is 0.5·25.4·0.1 = 1.27 mm/s, which the 1.5
             // mm/s floor raises to 1.5.
-            return Math.Max(1.5, Cfg.JogSpeed[2] * 25.4 * pct / 100);
+            return Math.Max(1.5, Cfg.JogSpeed[2] * HelmSettings.MmPerInch * pct / 100);
         }
 
         // Slows a jog so it can stop at the armed soft limits (X/Y/Z) and at the Z bed floor.
@@ -549,8 +549,8 @@ namespace TorveFen
                 crossing = _zFloorGate.Crossing;
             // Deceleration uses 85% of the axis's max acceleration, converted from in/s² to mm/s².
             // 0.15 s is allowed for command latency.
-            double decelMm = 0.85 * Cfg.MaxAccel[axis] * 25.4;
-            double vMm = LimitJogVel(inchPerSec * 25.4, machMm, minMm, maxMm, decelMm, 0.15);
+            double decelMm = 0.85 * Cfg.MaxAccel[axis] * HelmSettings.MmPerInch;
+            double vMm = LimitJogVel(inchPerSec * HelmSettings.MmPerInch, machMm, minMm, maxMm, decelMm, 0.15);
             if (axis == 2 && crossing)
             {
                 double cap = ZFloorCrossMmS();
@@ -558,7 +558,7 @@ namespace TorveFen
             }
             if (axis == 2 && floorOn && !crossing && inchPerSec < 0)
                 _zFloorGate.LatchBlocked(source, vMm == 0 && machMm - floorMm <= 0.6);
-            return vMm / 25.4;
+            return vMm / HelmSettings.MmPerInch;
         }
 
         // Z bed floor in machine mm; NaN when disabled or no usable work offset.

@@ -80,7 +80,7 @@ namespace TorveFen
             try
             {
                 var sp = _gi.SetupParams;
-                double f = (sp.LengthUnits == CANON_UNITS.CANON_UNITS_MM) ? 1.0 : 25.4;
+                double f = (sp.LengthUnits == CANON_UNITS.CANON_UNITS_MM) ? 1.0 : HelmSettings.MmPerInch;
                 int idx = sp.OriginIndex;
                 if (idx < 1) { try { idx = (int)sp.GetParameter(5220); } catch { } }
                 if (idx < 1 || idx > 9) idx = 1;
@@ -191,7 +191,7 @@ namespace TorveFen
                             try
                             {
                                 var sp0 = _gi.SetupParams;
-                                double f0 = (sp0.LengthUnits == CANON_UNITS.CANON_UNITS_MM) ? 1.0 : 25.4;
+                                double f0 = (sp0.LengthUnits == CANON_UNITS.CANON_UNITS_MM) ? 1.0 : HelmSettings.MmPerInch;
                                 double px = 0, py = 0, pz = 0, ra = 0, pb = 0, pc = 0;
                                 _gi.ReadCurInterpreterPosition(ref px, ref py, ref pz, ref ra, ref pb, ref pc);
                                 double zOnMachMm = sp0.Z_OriginOffset + sp0.Z_AxisOffset + sp0.ToolLengthOffset;
@@ -425,7 +425,7 @@ namespace TorveFen
                 lock (_kmLock)
                 {
                     var sp = _gi.SetupParams;
-                    double upMm = sp.LengthUnits == CANON_UNITS.CANON_UNITS_MM ? 1.0 : 25.4;
+                    double upMm = sp.LengthUnits == CANON_UNITS.CANON_UNITS_MM ? 1.0 : HelmSettings.MmPerInch;
                     plan.StartXmm = sp.X_AxisPosition * upMm;
                     plan.StartYmm = sp.Y_AxisPosition * upMm;
                     plan.StartZmm = sp.Z_AxisPosition * upMm;
@@ -468,7 +468,7 @@ namespace TorveFen
                                                                       ref liveA, ref liveB, ref liveC);
                         if (!double.IsNaN(liveX) && !double.IsNaN(liveY) && !double.IsNaN(liveZ))
                         {
-                            double fU = plan.MetricMode ? 1.0 : 25.4;
+                            double fU = plan.MetricMode ? 1.0 : HelmSettings.MmPerInch;
                             PlanStartHonest(statedX, statedY, statedZ,
                                             plan.StartXmm, plan.StartYmm, plan.StartZmm,
                                             liveX * fU, liveY * fU, liveZ * fU,

@@ -384,7 +384,7 @@ namespace TorveFen {
                     if (held) { err = _m.ClearFeedHoldForRetract(3000); if (err == "") err = null; }
                     foreach (SlrAxisMove mv in plan.Moves) {
                         if (err != null) break;
-                        string r = _m.MachineMoveAndWait(mv.Axis, mv.TargetMm, _cfg.JogSpeed[mv.Axis] * 25.4, () => _closing);
+                        string r = _m.MachineMoveAndWait(mv.Axis, mv.TargetMm, _cfg.JogSpeed[mv.Axis] * Units.MmPerInch, () => _closing);
                         if (!string.IsNullOrEmpty(r)) err = HelmSettings.AxisNames[mv.Axis] + ": " + r;
                     }
                 } catch (Exception ex) { err = KflopController.Describe(ex); }
@@ -470,7 +470,7 @@ namespace TorveFen {
                         int[] axes = { 2, 0, 1, 2 };
                         double[] to = { safeZ, hold[0] + ox, hold[1] + oy, hold[2] + oz };
                         for (int i = 0; i < axes.Length && err == null; i++) {
-                            string r = _m.MachineMoveAndWait(axes[i], to[i], _cfg.JogSpeed[axes[i]] * 25.4, () => _liftAbort || _closing);
+                            string r = _m.MachineMoveAndWait(axes[i], to[i], _cfg.JogSpeed[axes[i]] * Units.MmPerInch, () => _liftAbort || _closing);
                             if (!string.IsNullOrEmpty(r)) err = HelmSettings.AxisNames[axes[i]] + ": " + r;
                         }
                     }

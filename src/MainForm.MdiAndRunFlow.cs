@@ -37,7 +37,7 @@ namespace TorveFen
                 if (!TryMdiWord(up, HelmSettings.AxisNames[i][0], out v)) continue;
                 // In inch mode the word value is converted to millimetres first, so 1.5 becomes
                 // 38.1 mm.
-                if (!_snap.MetricMode) v *= 25.4;
+                if (!_snap.MetricMode) v *= Units.MmPerInch;
                 // A work target becomes a machine target by adding the work origin (MachPos minus
                 // Pos). For example, with the work origin at machine -200, X10 resolves to machine
                 // -190.
@@ -447,7 +447,7 @@ namespace TorveFen
                 plan.StartZmm = tgt.Z;
                 // After an exact-rest approach, the plunge feed is raised to at least the Z max
                 // velocity in mm/min. For example, 0.5 in/s gives 0.5 × 25.4 × 60 = 762 mm/min.
-                plan.PlungeFeedMmMin = Math.Max(plan.PlungeFeedMmMin, _cfg.MaxVel[2] * 25.4 * 60.0);
+                plan.PlungeFeedMmMin = Math.Max(plan.PlungeFeedMmMin, _cfg.MaxVel[2] * Units.MmPerInch * 60.0);
                 // A stored stop point is used at most once.
                 _stopRestValid = false;
                 StartupLog.Write("resume: exact-rest re-approach X" + _stopRestWork[0].ToString("0.###", ic) +

@@ -441,7 +441,7 @@ namespace TorveFen
                         {
                             // Table lengths are in inches and are shown in mm when the display is
                             // metric. For example, 2.5 in shows as 63.5 mm.
-                            double shown = _cfg.DisplayInch ? lenIn : lenIn * 25.4;
+                            double shown = _cfg.DisplayInch ? lenIn : lenIn * Units.MmPerInch;
                             HelmDialog.Alert(this, "TORVEFEN — TOOL PROBE", "T" + slot + " measured",
                                 "LENGTH = " + shown.ToString("0.###", System.Globalization.CultureInfo.InvariantCulture)
                                 + (_cfg.DisplayInch ? " in" : " mm")

@@ -408,7 +408,7 @@ namespace TorveFen {
                 // 1 mm/min equals 1/1524 in/s.
                 case "mm/min": return 1.0 / 1524.0;       // 1 in/s = 25.4 × 60 = 1524 mm/min
                 case "in/s": return 1.0;
-                default: return 1.0 / 25.4;              // mm/s
+                default: return 1.0 / Units.MmPerInch;              // mm/s
             }
         }
         double MaxJogAbs()
@@ -493,7 +493,7 @@ namespace TorveFen {
                 double ips = _jogSlider.Value * JogUnitToInPerSec();   // current value, any unit, to internal in/s
                 return Units.Inch
                     ? ips.ToString("0.00", CultureInfo.InvariantCulture) + " in/s"
-                    : (ips * 25.4).ToString("0", CultureInfo.InvariantCulture) + " mm/s";
+                    : (ips * Units.MmPerInch).ToString("0", CultureInfo.InvariantCulture) + " mm/s";
             }
             return ((int)(_jogSlider.Value + 0.5)).ToString() + "%";
         }
@@ -516,7 +516,7 @@ namespace TorveFen {
                     // Only axes more than 10% slower than the fastest configured axis are listed.
                     // Axes with a negative channel are not configured and are skipped.
                     if (_cfg.AxisChannel[i] < 0 || _cfg.JogSpeed[i] >= top * 0.9) continue;
-                    double v = (Units.Inch ? _cfg.JogSpeed[i] : _cfg.JogSpeed[i] * 25.4) * f2;
+                    double v = (Units.Inch ? _cfg.JogSpeed[i] : _cfg.JogSpeed[i] * Units.MmPerInch) * f2;
                     shown += (shown.Length > 0 ? " · " : "") + HelmSettings.AxisNames[i] + " " + v.ToString(f, CultureInfo.InvariantCulture);
                 }
                 return shown.Length > 0 ? shown + (Units.Inch ? " in/s" : " mm/s") : "";
@@ -528,7 +528,7 @@ namespace TorveFen {
                 // The 0.1% tolerance keeps an axis whose cap equals the slider value from being
                 // listed because of rounding.
                 if (_jogSlider.Value <= cap * 1.001) continue;             // this axis is not the one clamping
-                double shownCap = Units.Inch ? _cfg.JogSpeed[i] : _cfg.JogSpeed[i] * 25.4;
+                double shownCap = Units.Inch ? _cfg.JogSpeed[i] : _cfg.JogSpeed[i] * Units.MmPerInch;
                 shown += (shown.Length > 0 ? " · " : "") + HelmSettings.AxisNames[i] + " " + shownCap.ToString(f, CultureInfo.InvariantCulture);
             }
             return shown.Length > 0 ? "MAX " + shown : "";

@@ -361,7 +361,7 @@ namespace TorveFen
         /// Lengths are stored in inches. In mm display, 1 stored inch shows as 25.4, so display =
         /// stored x 25.4 and stored = display / 25.4.
         /// </summary>
-        private double DisplayFactor { get { return _cfg.DisplayInch ? 1.0 : 25.4; } }
+        private double DisplayFactor { get { return _cfg.DisplayInch ? 1.0 : Units.MmPerInch; } }
 
         private void LoadTools()
         {
@@ -684,7 +684,7 @@ namespace TorveFen
         /// This gives inches per second for one of the unit. mm/s is 1/25.4. mm/min is 1/(25.4 x
         /// 60), so 600 mm/min = 0.3937 in/s. Any other string, including in/s, counts as 1.
         /// </summary>
-        private double JogUnitInPerSec(string u) { return u == "mm/min" ? 1.0 / 25.4 / 60.0 : (u == "in/s" ? 1.0 : 1.0 / 25.4); }
+        private double JogUnitInPerSec(string u) { return u == "mm/min" ? 1.0 / Units.MmPerInch / 60.0 : (u == "in/s" ? 1.0 : 1.0 / Units.MmPerInch); }
         /// <summary>
         /// Slider snaps are 10 for mm/min, 0.05 for in/s, and 1 otherwise.
         /// </summary>
@@ -1376,21 +1376,21 @@ namespace TorveFen
         }
 
         /// <summary>Display-unit length (mm or inch per SETUP) to stored mm, speed to mm/s.</summary>
-        private static double ToMmU(double disp) { return Units.Inch ? disp * 25.4 : disp; }
+        private static double ToMmU(double disp) { return Units.Inch ? disp * Units.MmPerInch : disp; }
 
         /// <summary>Length box — labelled in WHATEVER unit SETUP uses (value comes from / goes to mm settings).</summary>
         private TextBox NumLen(Panel page, string baseLabel, double x, double y, double w, double mmVal,
             Action dirty = null)
         {
             // Stored mm are divided by 25.4 for display in inches, mirroring ToMmU.
-            return NumAt(page, baseLabel + "  " + Units.Label, x, y, w, Fmt(Units.Inch ? mmVal / 25.4 : mmVal), dirty);
+            return NumAt(page, baseLabel + "  " + Units.Label, x, y, w, Fmt(Units.Inch ? mmVal / Units.MmPerInch : mmVal), dirty);
         }
 
         private TextBox NumSpeed(Panel page, string baseLabel, double x, double y, double w, double mmSpeed, bool perMin,
             Action dirty = null)
         {
             string u = Units.Inch ? (perMin ? "in/min" : "in/s") : (perMin ? "mm/min" : "mm/s");
-            return NumAt(page, baseLabel + "  " + u, x, y, w, Fmt(Units.Inch ? mmSpeed / 25.4 : mmSpeed), dirty);
+            return NumAt(page, baseLabel + "  " + u, x, y, w, Fmt(Units.Inch ? mmSpeed / Units.MmPerInch : mmSpeed), dirty);
         }
 
         private TextBox HomeNum(Panel page, string label, double y, int val)
@@ -1464,7 +1464,7 @@ namespace TorveFen
             // The cap considers only enabled axes that use built-in homing. MaxVel is in in/s, so
             // 2 in/s gives 50.8 mm/s.
             for (int a = 0; a < 6; a++)
-                if (en[a] && prog[a].Length == 0 && _cfg.MaxVel[a] > 0) maxSpeed = Math.Min(maxSpeed, _cfg.MaxVel[a] * 25.4);
+                if (en[a] && prog[a].Length == 0 && _cfg.MaxVel[a] > 0) maxSpeed = Math.Min(maxSpeed, _cfg.MaxVel[a] * Units.MmPerInch);
             // With no such axis there is no cap, and only SLOW <= FAST is checked.
             if (maxSpeed < double.MaxValue && (fast > maxSpeed || slow > maxSpeed))
             {
@@ -1550,8 +1550,8 @@ namespace TorveFen
                 double x = col == 0 ? 0 : 540, y = 88 + row * 36;
                 bool installed = _cfg.AxisChannel[a] >= 0;
                 MakeLabel(p, HelmSettings.AxisNames[a] + (installed ? "" : "  (not installed)"), x, y + 4, 240, 28, 13, installed ? "C8CCD2" : "5A6270");
-                _slMin[a] = NumBox(p, x + 250, y, Fmt(Units.Inch ? _cfg.SoftLimitMinMm[a] / 25.4 : _cfg.SoftLimitMinMm[a]), 118, MarkProbeDirty);
-                _slMax[a] = NumBox(p, x + 384, y, Fmt(Units.Inch ? _cfg.SoftLimitMaxMm[a] / 25.4 : _cfg.SoftLimitMaxMm[a]), 118, MarkProbeDirty);
+                _slMin[a] = NumBox(p, x + 250, y, Fmt(Units.Inch ? _cfg.SoftLimitMinMm[a] / Units.MmPerInch : _cfg.SoftLimitMinMm[a]), 118, MarkProbeDirty);
+                _slMax[a] = NumBox(p, x + 384, y, Fmt(Units.Inch ? _cfg.SoftLimitMaxMm[a] / Units.MmPerInch : _cfg.SoftLimitMaxMm[a]), 118, MarkProbeDirty);
                 if (!installed) { _slMin[a].Enabled = false; _slMax[a].Enabled = false; }
                 else
                 {

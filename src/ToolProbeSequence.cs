@@ -64,7 +64,7 @@ namespace TorveFen
                 err = _m.ProbeZDownAndWait(_cfg.ProbeMaxDistMm, _cfg.ProbeFeedMmMin, out contactMach, out contactWork, cancel);
                 if (cancel()) return "Cancelled — the probe was stopped.";
                 if (!string.IsNullOrEmpty(err)) return err;
-                lengthIn = contactMach / 25.4;
+                lengthIn = contactMach / Units.MmPerInch;
                 status("TOOL PROBE · T" + tool.Slot + " contact at machine Z" + contactMach.ToString("0.###", ci) + " — back to safe height");
                 return Move(2, _cfg.SafeZMachineMm, cancel);
             }
@@ -75,7 +75,7 @@ namespace TorveFen
         string Move(int axis, double machineMm, Func<bool> cancel)
         {
             if (cancel()) return "Cancelled — stopped before the " + HelmSettings.AxisNames[axis] + " move.";
-            string r = _m.MachineMoveAndWait(axis, machineMm, _cfg.JogSpeed[axis] * 25.4, cancel);
+            string r = _m.MachineMoveAndWait(axis, machineMm, _cfg.JogSpeed[axis] * Units.MmPerInch, cancel);
             if (string.IsNullOrEmpty(r)) return null;
             return cancel() ? "Cancelled — " + r : HelmSettings.AxisNames[axis] + " move: " + r;
         }

@@ -207,7 +207,7 @@ namespace TorveFen
                         if (homeSlaveCh[j] == ch) { axis = j; break; }
                 // An unmapped channel gets 0, which DriftVerdict treats as no check.
                 if (axis < 0 || axis >= countsPerInch.Length) { limit[i] = 0; continue; } // no guard
-                double countsPerMm = countsPerInch[axis] / 25.4;
+                double countsPerMm = countsPerInch[axis] / Units.MmPerInch;
                 // For example, 2540 counts/inch is 100 counts/mm, so 0.02 mm gives 2 counts,
                 // raised to 4.
                 limit[i] = Math.Max(4.0, Math.Abs(driftMm) * countsPerMm);
@@ -225,7 +225,7 @@ namespace TorveFen
                 for (int j = 0; j < homeSlaveCh.Length; j++)
                     if (homeSlaveCh[j] == ch) { axis = j; break; }
             if (axis < 0 || axis >= countsPerInch.Length) return 0;
-            double countsPerMm = countsPerInch[axis] / 25.4;
+            double countsPerMm = countsPerInch[axis] / Units.MmPerInch;
             // Returns mm per count, for example 0.01 at 100 counts/mm. A non-positive scale or an
             // unmapped channel gives 0.
             return countsPerMm > 0 ? 1.0 / countsPerMm : 0;

@@ -629,7 +629,7 @@ namespace TorveFen.Controls
             double accel = AxisAccelMmS2(a);     // mm/s²
             _axisAccelNow = accel;
             // Jog speed is stored in inches per second. ×25.4 gives mm/s.
-            double serviceCeilMmS = _cfg.JogSpeed[a] * 25.4;
+            double serviceCeilMmS = _cfg.JogSpeed[a] * Units.MmPerInch;
 
             // A jog speed above the motor's RPM ceiling is capped to that ceiling.
             double motorCeil = _cfg.MotorCeilMmS(a);
@@ -739,7 +739,7 @@ namespace TorveFen.Controls
             // Half the jog speed, but no faster than the plan's cap or 20 mm/s if that is larger,
             // and never below 10 mm/s. Example: jog 4 in/s gives 50.8 mm/s; with a plan cap of 30
             // the leg runs at 30 mm/s.
-            _repoVMmS = Math.Max(10.0, Math.Min(_cfg.JogSpeed[a] * 25.4 * 0.5,
+            _repoVMmS = Math.Max(10.0, Math.Min(_cfg.JogSpeed[a] * Units.MmPerInch * 0.5,
                 _plan != null ? Math.Max(_plan.VCapMmS, 20.0) : double.MaxValue));
             double motorCeil = _cfg.MotorCeilMmS(a);
             if (_repoVMmS > motorCeil)
@@ -889,8 +889,8 @@ namespace TorveFen.Controls
                     // Rounded down to 5 mm/s steps, at least 10. Example: a previous swing at 123
                     // mm/s gives 120 mm/s.
                     double stepped = Math.Max(10.0, Math.Floor(peakBefore / 5.0) * 5.0);
-                    _cfg.JogSpeed[ax] = stepped / 25.4;
-                    _cfg.MaxVel[ax] = stepped / 25.4;
+                    _cfg.JogSpeed[ax] = stepped / Units.MmPerInch;
+                    _cfg.MaxVel[ax] = stepped / Units.MmPerInch;
                     _cfg.SaveOverrides();
                     _autoLog.AppendLine(HelmSettings.AxisNames[ax] + " pass " + _pass
                         + ": the BOARD killed the axis at "
@@ -941,7 +941,7 @@ namespace TorveFen.Controls
             }
 
             // The jog command takes inches per second.
-            double stepIps = _vMmS / 25.4;     // IPS for SetAxisJog
+            double stepIps = _vMmS / Units.MmPerInch;     // IPS for SetAxisJog
 
             // ---- repositioning leg: a plain move to a known start; sampled but never graded --
             if (_repoLeg)
@@ -970,7 +970,7 @@ namespace TorveFen.Controls
                     BeginMeasuredStroke(here, rem, _plan.TargetMm[_speedIx] > here ? +1 : -1);
                     return;
                 }
-                _k.SetAxisJog(ax, _repoVMmS / 25.4 * _dir, JogSource.Panel);
+                _k.SetAxisJog(ax, _repoVMmS / Units.MmPerInch * _dir, JogSource.Panel);
                 return;
             }
 
@@ -1059,7 +1059,7 @@ namespace TorveFen.Controls
             if (_speedIx == _fracs.Length - 1)
             {
                 _stutter[a] = AxisTuneMath.StutterRatio(_destDeltas);
-                double cpi = _cfg.CountsPerInch[a] / 25.4;
+                double cpi = _cfg.CountsPerInch[a] / Units.MmPerInch;
                 // The expected per-tick advance at cruise is mm/s × counts/mm × 0.1 s. Example:
                 // 100 mm/s at 400 counts/mm gives 4000 counts per tick.
                 _cruiseTicks[a] = AxisTuneMath.GenuineCruiseTicks(_destDeltas, _vMmS * cpi * 0.1);
@@ -1154,7 +1154,7 @@ namespace TorveFen.Controls
             {
                 double measuredPeak = _speedRun[a][_fracs.Length - 1] > 0
                     ? _speedRun[a][_fracs.Length - 1]
-                    : _cfg.JogSpeed[a] * 25.4;
+                    : _cfg.JogSpeed[a] * Units.MmPerInch;
                 {
                     double pkm = v.PeakPctOfLimit;
                     // Scales speed by the square root of 33% over the measured peak percentage,
@@ -1217,10 +1217,10 @@ namespace TorveFen.Controls
             int ch = _cfg.AxisChannel[a];
             KMotionImport.ServoLimits lim; _lims.TryGetValue(ch, out lim);
             // Counts per mm, converting counts per inch by 25.4.
-            double countsPerMm = _cfg.CountsPerInch[a] / 25.4;
+            double countsPerMm = _cfg.CountsPerInch[a] / Units.MmPerInch;
             speeds = (double[])_speedRun[a].Clone();
             for (int i = 0; i < 3; i++)
-                if (speeds[i] <= 0) speeds[i] = _cfg.JogSpeed[a] * 25.4 * _fracs[i];
+                if (speeds[i] <= 0) speeds[i] = _cfg.JogSpeed[a] * Units.MmPerInch * _fracs[i];
             var v = AxisTuneMath.Conclude(HelmSettings.AxisNames[a], countsPerMm,
                 speeds[2], speeds, _peak[a], _cruise[a], _cruiseV[a],
                 lim, _cfg.HomeSlaveCh[a] >= 0 ? _slavePeak[a] : double.NaN, _cruiseTicks[a],
@@ -1436,8 +1436,8 @@ namespace TorveFen.Controls
             // Speed: the suggested speed becomes both the jog speed and MaxVel.
             if (!double.IsNaN(_sugVel[a]))
             {
-                _cfg.JogSpeed[a] = _sugVel[a] / 25.4;
-                _cfg.MaxVel[a] = _sugVel[a] / 25.4;
+                _cfg.JogSpeed[a] = _sugVel[a] / Units.MmPerInch;
+                _cfg.MaxVel[a] = _sugVel[a] / Units.MmPerInch;
                 _cfg.SaveOverrides();
                 did.AppendLine("applied " + HelmSettings.AxisNames[a] + " jog/MaxVel = "
                     + _sugVel[a].ToString("0", CultureInfo.InvariantCulture) + " mm/s");
@@ -1643,12 +1643,12 @@ namespace TorveFen.Controls
         // or the configured MaxAccel if that is smaller; NaN when neither is known.
         private double AxisAccelMmS2(int ax)
         {
-            double countsPerMm = _cfg.CountsPerInch[ax] / 25.4;
+            double countsPerMm = _cfg.CountsPerInch[ax] / Units.MmPerInch;
             double mapped = double.NaN;
             if (_lims.TryGetValue(_cfg.AxisChannel[ax], out var lim)
                 && !double.IsNaN(lim.Accel) && lim.Accel > 0 && countsPerMm > 0)
                 mapped = lim.Accel / countsPerMm;
-            double typedRaw = _cfg.MaxAccel[ax] * 25.4;   // operator knowledge
+            double typedRaw = _cfg.MaxAccel[ax] * Units.MmPerInch;   // operator knowledge
             // Values of 1 mm/s² or below count as not set. When both values are known, the smaller
             // one wins.
             if (!double.IsNaN(mapped) && typedRaw > 1.0) return Math.Min(mapped, typedRaw);

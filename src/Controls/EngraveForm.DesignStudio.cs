@@ -808,7 +808,7 @@ namespace TorveFen.Controls
                 // Tool diameters are stored in inches and shown in mm (×25.4).
                 string label = "T" + r.Id + " · " + kind.ToUpperInvariant()
                     + (m != null && m.IsV && m.VAngleDeg > 0 ? " " + F1(m.VAngleDeg) + "°" : "")
-                    + " · Ø" + F2(r.Diameter * 25.4) + " mm"
+                    + " · Ø" + F2(r.Diameter * Units.MmPerInch) + " mm"
                     + (r.Comment.Length > 0 ? " · " + r.Comment : "");
                 add(label, r.Slot);
             }
@@ -835,11 +835,11 @@ namespace TorveFen.Controls
             string kind = m == null ? "flat" : m.Type;
             _btnBit.Text = "T" + r.Id + " · " + kind.ToUpperInvariant()
                 + (m != null && m.IsV && m.VAngleDeg > 0 ? " " + F1(m.VAngleDeg) + "°" : "")
-                + " · Ø" + F2(r.Diameter * 25.4) + " mm";
+                + " · Ø" + F2(r.Diameter * Units.MmPerInch) + " mm";
             _btnBit.Invalidate();
             // Picking a bit overwrites diameter, and also V angle, feed and stepdown when the
             // metadata has positive values. Fields without metadata keep what the operator typed.
-            _diaBox.Text = F2(r.Diameter * 25.4);
+            _diaBox.Text = F2(r.Diameter * Units.MmPerInch);
             if (m != null && m.IsV && m.VAngleDeg > 0)
             {
                 _vangBox.Text = F1(m.VAngleDeg);

@@ -598,7 +598,7 @@ namespace TorveFen.Controls
                 {
                     // Divergence is shown in mm from counts per inch; for example, 12700 counts/in
                     // gives 500 counts/mm. With 1 count/mm or fewer, wording replaces the number.
-                    double cpmm = _cfg.CountsPerInch[ax] / 25.4;
+                    double cpmm = _cfg.CountsPerInch[ax] / Units.MmPerInch;
                     string limit = cpmm > 1
                         ? F(AutopilotMath.PairDivergenceLimitCounts(cpmm) / cpmm) + " mm"
                         : "a fraction of a millimetre";
@@ -855,7 +855,7 @@ namespace TorveFen.Controls
             if (ax < 0) ax = 2;
             // The jog rate is 5 mm/s expressed in inches per second (5 / 25.4 ≈ 0.197). dir is -1,
             // 0 or 1, and 0 stops the jog on MouseUp.
-            try { _k.SetAxisJog(ax, dir * 5.0 / 25.4, JogSource.Panel); }
+            try { _k.SetAxisJog(ax, dir * 5.0 / Units.MmPerInch, JogSource.Panel); }
             catch (Exception ex) { _log("shepherd tune floor jog: " + ex.Message); }
         }
 
@@ -886,7 +886,7 @@ namespace TorveFen.Controls
                     {
                         // Settings hold imperial units. Every mm value is converted, e.g. 500
                         // counts/mm × 25.4 = 12700 counts/in.
-                        _cfg.CountsPerInch[ax] = r.CountsPerMm * 25.4;
+                        _cfg.CountsPerInch[ax] = r.CountsPerMm * Units.MmPerInch;
                         iniChanged = true;
                     }
                     if (!double.IsNaN(r.Vel) && r.Vel > 0 && !double.IsNaN(r.CountsPerMm) && r.CountsPerMm > 1)
@@ -895,10 +895,10 @@ namespace TorveFen.Controls
                         // counts/mm gives 100 mm/s, which is stored as 3.937 in/s for both max and
                         // jog.
                         double mmS = r.Vel / r.CountsPerMm;
-                        _cfg.MaxVel[ax] = mmS / 25.4;
-                        _cfg.JogSpeed[ax] = mmS / 25.4;
+                        _cfg.MaxVel[ax] = mmS / Units.MmPerInch;
+                        _cfg.JogSpeed[ax] = mmS / Units.MmPerInch;
                         double accel = !double.IsNaN(r.Accel) && r.Accel > 0 ? r.Accel / r.CountsPerMm : double.NaN;
-                        if (!double.IsNaN(accel)) _cfg.MaxAccel[ax] = accel / 25.4;
+                        if (!double.IsNaN(accel)) _cfg.MaxAccel[ax] = accel / Units.MmPerInch;
                         iniChanged = true;
                         sb.AppendLine(r.Name + ": max speed + jog " + mmS.ToString("0", inv) + " mm/s"
                             + (double.IsNaN(accel) ? "" : ", accel " + accel.ToString("0", inv) + " mm/s2"));
@@ -914,10 +914,10 @@ namespace TorveFen.Controls
                 {
                     for (int axis = 0; axis <= 1; axis++)
                     {
-                        _cfg.MaxVel[axis] = match.MatchedMmS / 25.4;
-                        _cfg.JogSpeed[axis] = match.MatchedMmS / 25.4;
+                        _cfg.MaxVel[axis] = match.MatchedMmS / Units.MmPerInch;
+                        _cfg.JogSpeed[axis] = match.MatchedMmS / Units.MmPerInch;
                         if (!double.IsNaN(match.MatchedAccelMmS2))
-                            _cfg.MaxAccel[axis] = match.MatchedAccelMmS2 / 25.4;
+                            _cfg.MaxAccel[axis] = match.MatchedAccelMmS2 / Units.MmPerInch;
                     }
                     iniChanged = true;
                 }

@@ -320,7 +320,7 @@ namespace TorveFen.Controls
                     return;
                 }
                 DrawPath(g);
-                double k = _units == "in" ? 1 / 25.4 : 1;
+                double k = _units == "in" ? 1 / Units.MmPerInch : 1;
                 string ext = ((_maxX - _minX) * k).ToString("0.##", Inv) + " × " + ((_maxY - _minY) * k).ToString("0.##", Inv)
                     + " × " + ((_maxZ - _minZ) * k).ToString("0.##", Inv) + " " + _units;
                 g.DrawString(ext + " · " + _segs.Count.ToString(Inv) + " moves", font, muted, 12, Height - 24);

@@ -65,7 +65,7 @@ namespace TorveFen.Engrave
             if (root == null || root.LocalName != "svg") { res.Error = "Not an SVG file (the root element is not <svg>)."; return res; }
 
             // User units → mm from width/height against the viewBox; without them a unit is a 96-dpi pixel.
-            double px = 25.4 / 96;
+            double px = Units.MmPerInch / 96;
             double sx = px, sy = px, vx = 0, vy = 0;
             double[] vb = Numbers(root.GetAttribute("viewBox"));
             double wMm = Length(root.GetAttribute("width")), hMm = Length(root.GetAttribute("height"));
@@ -432,8 +432,8 @@ namespace TorveFen.Engrave
             s = (s ?? "").Trim();
             if (s.Length == 0 || s.EndsWith("%")) return 0;
             string[] units = { "mm", "cm", "in", "pt", "pc", "px" };
-            double[] mm = { 1, 10, 25.4, 25.4 / 72, 25.4 / 6, 25.4 / 96 };
-            double f = 25.4 / 96;
+            double[] mm = { 1, 10, Units.MmPerInch, Units.MmPerInch / 72, Units.MmPerInch / 6, Units.MmPerInch / 96 };
+            double f = Units.MmPerInch / 96;
             for (int i = 0; i < units.Length; i++)
                 if (s.EndsWith(units[i], StringComparison.OrdinalIgnoreCase)) { f = mm[i]; s = s.Substring(0, s.Length - 2); break; }
             double v;

@@ -60,7 +60,7 @@ namespace TorveFen.GCode
                     // not a move in the work frame.
                     else if (g == 53 || g == 28 || g == 30 || g == 10 || g == 92 || g == 4) skipMove = true;
                 }
-                double u = inch ? 25.4 : 1;
+                double u = inch ? Units.MmPerInch : 1;
                 double f;
                 if (words.TryGetValue('F', out f) && f > 0) feed = f * u;
                 if (!axisWords || skipMove) continue;

@@ -218,7 +218,7 @@ namespace TorveFen.GCode
                 {
                     switch (vals[i + 1])
                     {
-                        case "1": scale = 25.4; break;
+                        case "1": scale = Units.MmPerInch; break;
                         case "2": scale = 304.8; break;
                         case "5": scale = 10; break;
                         case "6": scale = 1000; break;
