@@ -237,9 +237,9 @@ namespace TorveFen
             foreach (string cmd in EStopWatch.AmpDropCommands(dropAmps, Cfg.QuietIdleAmpBit))
                 CmdOkBounded(cmd, 250);
             _estopLatched = true;
-            if (_quietState != 0 && Cfg.QuietRestInhibitBit >= 0)
+            if (_quietState != QS_ACTIVE && Cfg.QuietRestInhibitBit >= 0)
                 Cmd("SetBit" + Cfg.QuietRestInhibitBit);
-            _quietState = 0;
+            _quietState = QS_ACTIVE;
             QuietStamp();
             _quietVerifyPending = false;
             _quietVerifyPolls = 0;

@@ -201,7 +201,7 @@ namespace TorveFen
         {
             if (IsExecuting) return;          // never while a program runs
             if (axis < 0 || axis >= 6 || Cfg.AxisChannel[axis] < 0) return;
-            if (_quietState == 2) { QuietWakeAsync("step move"); return; }   // idle-quiet: first key wakes the board; the keypress is ignored
+            if (_quietState == QS_SLEEPING) { QuietWakeAsync("step move"); return; }   // idle-quiet: first key wakes the board; the keypress is ignored
             QuietWakeForMotion("step move");
             int ch = Cfg.AxisChannel[axis];
             double counts = (distMm / HelmSettings.MmPerInch) * Cfg.CountsPerInch[axis] * dir;

@@ -139,7 +139,7 @@ namespace TorveFen
             if (droppedMask == 0) return;
             try
             {
-                if (_quietState != 0) return;
+                if (_quietState != QS_ACTIVE) return;
                 string activity = _homingActive ? "homing"
                     : ActiveRun == RunKind.Job ? "running a job"
                     : ActiveRun == RunKind.Mdi ? "running MDI"

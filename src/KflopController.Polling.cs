@@ -17,7 +17,7 @@ namespace TorveFen
         /// </summary>
         public double[] FePeaks() { return (double[])_fePeak.Clone(); }
         public double[] FeSlavePeaks() { return (double[])_fePeakSlave.Clone(); }
-        public bool QuietSleeping { get { return _quietState != 0; } }
+        public bool QuietSleeping { get { return _quietState != QS_ACTIVE; } }
         public bool QuietUiHold { set { _quietUiHold = value; } }
         public bool EStopPressed { get { return _estopPressed; } }
         /// <summary>
@@ -59,7 +59,7 @@ namespace TorveFen
                             // The split check is skipped while quiet idle is sleeping (_quietState
                             // non-zero), so any dwell in progress is cleared and has to build up
                             // again from zero after waking.
-                            if (!GantryPairSplitObserved(mCh, sCh, mEn, sEn, _quietState == 0))
+                            if (!GantryPairSplitObserved(mCh, sCh, mEn, sEn, _quietState == QS_ACTIVE))
                             {
                                 _pairSplitPolls[i] = 0;
                             }
@@ -419,7 +419,7 @@ namespace TorveFen
             // LastError side effect.
             if (masterCh < 0 || slaveCh < 0) return false; // axis has no second motor
             // Split detection is only active while quiet idle is not sleeping; the poll passes
-            // _quietState == 0 here.
+            // _quietState == QS_ACTIVE here.
             if (!quietActive) return false;
             return masterEnabled != slaveEnabled;
         }

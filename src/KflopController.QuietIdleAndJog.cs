@@ -19,7 +19,7 @@ namespace TorveFen
             // idle timer restarts so a reconnect does not rest at once.
             if (!snap.Connected)
             {
-                _quietState = 0;
+                _quietState = QS_ACTIVE;
                 QuietStamp();
                 _quietVerifyPending = false;
                 _quietVerifyPolls = 0;
@@ -52,7 +52,7 @@ namespace TorveFen
                 if (anyOn)
                 {
                     _estopLatched = false;
-                    _quietState = 0;
+                    _quietState = QS_ACTIVE;
                     QuietStamp();
                     StartupLog.Write("e-stop: axes re-enabled (INIT) — latch cleared, quiet idle live again");
                 }
@@ -82,7 +82,7 @@ namespace TorveFen
                                || snap.ToolChangeDue || threadUnexpected || _quietUiHold || !allOn;
             // Restarting the idle timer only while awake lets an active condition push back rest.
             // While resting or sleeping the timer keeps counting toward sleep escalation.
-            if (mustBeAwake && _quietState == 0) QuietStamp();
+            if (mustBeAwake && _quietState == QS_ACTIVE) QuietStamp();
 
             bool restOn = Cfg.QuietIdleEnabled;
             bool sleepOn = Cfg.QuietSleepEnabled && Cfg.QuietIdleAmpBit >= 0;
@@ -94,16 +94,16 @@ namespace TorveFen
             // elapsed time across the wrap, as long as the gap is under that span.
             double idleSec = (Environment.TickCount - _quietActivityTick) / 1000.0;
 
-            if (_quietState != 0)
+            if (_quietState != QS_ACTIVE)
             {
                 snap.QuietSleeping = true;
-                snap.QuietStage = _quietState == 2 ? 2 : 1;
+                snap.QuietStage = _quietState == QS_SLEEPING ? 2 : 1;
                 // Axes re-enabled outside this client (INIT?) — adopt awake.
                 if (anyOn)
                 {
                     if (Cfg.QuietRestInhibitBit >= 0) CmdOkBounded("SetBit" + Cfg.QuietRestInhibitBit, 250);
-                    if (_quietState == 2 && Cfg.QuietIdleAmpBit >= 0) CmdOkBounded("SetBit" + Cfg.QuietIdleAmpBit, 250);
-                    _quietState = 0;
+                    if (_quietState == QS_SLEEPING && Cfg.QuietIdleAmpBit >= 0) CmdOkBounded("SetBit" + Cfg.QuietIdleAmpBit, 250);
+                    _quietState = QS_ACTIVE;
                     QuietStamp();
                     snap.QuietSleeping = false;
                     snap.QuietStage = 0;
@@ -142,13 +142,13 @@ namespace TorveFen
                 }
                 // Escalating from rest to sleep happens only while resting, never straight from
                 // awake when rest is enabled.
-                if (_quietState == 1 && QuietIdle.MayEscalate(sleepOn, _quietLockout, _quietSleepLockout, snap.Connected, true, Cfg.QuietIdleAmpBit, idleSec, sleepSec))
+                if (_quietState == QS_RESTING && QuietIdle.MayEscalate(sleepOn, _quietLockout, _quietSleepLockout, snap.Connected, true, Cfg.QuietIdleAmpBit, idleSec, sleepSec))
                 {
                     lock (_quietWakeLock)
                     {
                         // Re-checked under the wake lock, because a jog or drift wake on another
                         // thread may have woken the board since the unlocked check.
-                        if (_quietState == 1)
+                        if (_quietState == QS_RESTING)
                         {
                             bool ok = true;
                             foreach (string c in QuietIdle.EscalateCommands(Cfg.QuietIdleAmpBit))
@@ -159,7 +159,7 @@ namespace TorveFen
                                 // the drift grace window restarts from this moment.
                                 _quietSleepPos = (double[])pos.Clone();
                                 _quietSleepTick = Environment.TickCount;
-                                _quietState = 2;
+                                _quietState = QS_SLEEPING;
                                 snap.QuietStage = 2;
                                 StartupLog.Write("quiet idle: SLEEP — amp relay bit " + Cfg.QuietIdleAmpBit + " opened after "
                                     + idleSec.ToString("0", CultureInfo.InvariantCulture) + " s idle (dead quiet; encoders stay live, any touch wakes)");
@@ -171,7 +171,7 @@ namespace TorveFen
                                 // down.
                                 foreach (string c in QuietIdle.WakeCommands(chans, Cfg.HomeSlaveCh, Cfg.QuietIdleAmpBit, Cfg.QuietRestInhibitBit))
                                     CmdOkBounded(c, 250);
-                                _quietState = 0;
+                                _quietState = QS_ACTIVE;
                                 QuietStamp();
                                 snap.QuietSleeping = false;
                                 snap.QuietStage = 0;
@@ -230,28 +230,28 @@ namespace TorveFen
             }
 
             // ---- conditions to rest/sleep ----
-            int want = 0;
+            int want = QS_ACTIVE;
             // Rest has priority. Sleep is chosen directly only when rest is disabled, and then it
             // uses the sleep threshold as its idle time.
             if (restOn && QuietIdle.MayRest(true, _quietLockout, snap.Connected, _quietDemo, allOn,
                     ActiveRun != RunKind.None, snap.HomingActive, _probeSeqActive || _probeActive, anyJogHeld,
                     snap.SpindleOn, snap.StopImmediateState != 0, snap.ToolChangeDue, threadUnexpected,
                     _quietUiHold, limitTripped, idleSec, restSec))
-                want = 1;
+                want = QS_RESTING;
             else if (!restOn && sleepOn && !_quietSleepLockout
                      && QuietIdle.MayRest(true, _quietLockout, snap.Connected, _quietDemo, allOn,
                          ActiveRun != RunKind.None, snap.HomingActive, _probeSeqActive || _probeActive, anyJogHeld,
                          snap.SpindleOn, snap.StopImmediateState != 0, snap.ToolChangeDue, threadUnexpected,
                          _quietUiHold, limitTripped, idleSec, sleepSec))
-                want = 2;
-            if (want == 0) return;
+                want = QS_SLEEPING;
+            if (want == QS_ACTIVE) return;
 
             lock (_quietWakeLock)
             {
                 // Re-checked under the lock, so a wake or rest started on another thread since the
                 // checks above is not stacked on top of this one.
-                if (_quietState != 0) return;
-                var cmds = want == 2 ? QuietIdle.SleepCommands(chans, Cfg.HomeSlaveCh, Cfg.QuietIdleAmpBit, Cfg.QuietRestInhibitBit)
+                if (_quietState != QS_ACTIVE) return;
+                var cmds = want == QS_SLEEPING ? QuietIdle.SleepCommands(chans, Cfg.HomeSlaveCh, Cfg.QuietIdleAmpBit, Cfg.QuietRestInhibitBit)
                                      : QuietIdle.RestCommands(chans, Cfg.HomeSlaveCh, Cfg.QuietRestInhibitBit);
                 bool ok = true;
                 foreach (string c in cmds)
@@ -262,7 +262,7 @@ namespace TorveFen
                     // rest, so the relay is only touched when a sleep command sequence may have
                     // opened it.
                     foreach (string c in QuietIdle.WakeCommands(chans, Cfg.HomeSlaveCh,
-                                 want == 2 ? Cfg.QuietIdleAmpBit : -1, Cfg.QuietRestInhibitBit))
+                                 want == QS_SLEEPING ? Cfg.QuietIdleAmpBit : -1, Cfg.QuietRestInhibitBit))
                         CmdOkBounded(c, 250);
                     _quietLockout = true;
                     QuietNote("the board refused a rest command — motors left ON. QUIET IDLE is OFF for this session.");
@@ -276,8 +276,8 @@ namespace TorveFen
                 _quietDriftLim = QuietIdle.DriftLimitCounts(chans, Cfg.AxisChannel, Cfg.HomeSlaveCh, Cfg.CountsPerInch, Cfg.QuietIdleDriftMm);
                 _quietState = want;
                 snap.QuietSleeping = true;
-                snap.QuietStage = want == 2 ? 2 : 1;
-                StartupLog.Write(want == 2
+                snap.QuietStage = want == QS_SLEEPING ? 2 : 1;
+                StartupLog.Write(want == QS_SLEEPING
                     ? "quiet idle: SLEEP after " + idleSec.ToString("0", CultureInfo.InvariantCulture) + " s idle (amp relay bit " + Cfg.QuietIdleAmpBit + " opened) — encoders stay live, any touch wakes"
                     : "quiet idle: motors RESTING after " + idleSec.ToString("0", CultureInfo.InvariantCulture) + " s idle (amp power stays on"
                         + (Cfg.QuietRestInhibitBit >= 0 ? ", inhibit bit " + Cfg.QuietRestInhibitBit + " dropped)" : ")") + " — encoders stay live, any touch wakes");
@@ -300,12 +300,12 @@ namespace TorveFen
         public void QuietWakeForMotion(string source)
         {
             // This unlocked check is a fast path only; the state is checked again under the lock.
-            if (_quietState == 0) return;
+            if (_quietState == QS_ACTIVE) return;
             lock (_quietWakeLock)
             {
-                if (_quietState == 0) return;   // UI-thread INIT or the quiet path already woke it
+                if (_quietState == QS_ACTIVE) return;   // UI-thread INIT or the quiet path already woke it
                 int t0 = Environment.TickCount;
-                bool poweringUp = _quietState == 2 && Cfg.QuietIdleAmpBit >= 0;
+                bool poweringUp = _quietState == QS_SLEEPING && Cfg.QuietIdleAmpBit >= 0;
                 // Only a sleep wake needs the amp relay closed first. Rest only needs the enables.
                 bool ok = !poweringUp || CmdOkBounded("SetBit" + Cfg.QuietIdleAmpBit, 400);
                 int waited = 0;
@@ -329,7 +329,7 @@ namespace TorveFen
                     // only sleep for the session.
                     if (good < 3)
                     {
-                        _quietState = 0;
+                        _quietState = QS_ACTIVE;
                         QuietStamp();
                         _quietVerifyPending = false;
                         _quietVerifyPolls = 0;
@@ -347,7 +347,7 @@ namespace TorveFen
                 if (ok) Thread.Sleep(poweringUp ? 150 : Cfg.QuietRestInhibitBit >= 0 ? 120 : 60);
                 // The state becomes awake even on failure, so later ticks do not try to rest again
                 // on a half-woken board; the lockout covers the failure case.
-                _quietState = 0;
+                _quietState = QS_ACTIVE;
                 QuietStamp();
                 if (ok)
                 {
@@ -396,7 +396,7 @@ namespace TorveFen
         }
         public void QuietWakeAsync(string source)
         {
-            if (_quietState == 0) return;
+            if (_quietState == QS_ACTIVE) return;
             // Sleep wake can block for seconds while waiting on the power chain, so it runs on a
             // background thread. Its exceptions are swallowed.
             new Thread(() => { try { QuietWakeForMotion(source); } catch { } }) { IsBackground = true, Name = "QuietWake" }.Start();
@@ -475,7 +475,7 @@ namespace TorveFen
             }
             // An operator press during quiet sleep must wake the board FIRST — jogging straight into the powered-off amps is exactly the
             // killed-first-command case the wake ladder exists for.
-            if (inchPerSec != 0) { if (_quietState == 2) { QuietWakeAsync("jog"); return; } QuietWakeForMotion("jog"); }
+            if (inchPerSec != 0) { if (_quietState == QS_SLEEPING) { QuietWakeAsync("jog"); return; } QuietWakeForMotion("jog"); }
             // Any non-zero jog cancels that axis's step chain.
             if (inchPerSec != 0) _stepChain.Invalidate(axis);
             inchPerSec = ClampJogTowardLimit(axis, inchPerSec, source);
