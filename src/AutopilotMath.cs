@@ -429,7 +429,7 @@ namespace TorveFen
             var n = cap.Length;
             var dt = cap.Dt > 0 ? cap.Dt : 90e-6;
             var moving = new bool[n];
-            int first = -1, last = -1;
+            int first = -1;
             double lo = double.MaxValue, hi = double.MinValue;
             for (var i = 0; i < n; i++)
             {
@@ -439,7 +439,6 @@ namespace TorveFen
                 {
                     moving[i] = true;
                     if (first < 0) first = i;
-                    last = i;
                 }
             }
             if (first < 0 || hi - lo < 0.5)

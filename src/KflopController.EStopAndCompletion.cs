@@ -433,7 +433,7 @@ namespace TorveFen
                     if (changed) {
                         // Key 5220 is written with the restored fixture number so the saved state
                         // matches the board.
-                        PersistParams(new Dictionary<int, double> { { 5220, (double)restore } });
+                        PersistParams(new Dictionary<int, double> { { 5220, restore } });
                         // Fixtures 1 to 6 are named G54 to G59, and higher ones G59.1 and up; for
                         // example 7 gives G59.1.
                         StartupLog.Write("preview: fixture restored to " + (restore <= 6 ? "G" + (53 + restore) : "G59." + (restore - 6))

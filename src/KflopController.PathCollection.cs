@@ -98,7 +98,6 @@ namespace TorveFen
                 for (int i = 0; i <= list.Count; i++)
                 {
                     int cur = i < list.Count ? list[i].Line : int.MinValue;
-                    bool r = i < list.Count ? list[i].Rapid : false;
                     if (i < list.Count && cur == prev) { run++; continue; }
                     if (run > 0 && wrote < 30) { ln.Append(' ').Append(prev).Append('x').Append(run); wrote++; }
                     prev = cur; run = 1;

@@ -331,7 +331,7 @@ namespace TorveFen
         }
         /// <summary>Marshal to the form's GUI thread, discarding work after close starts. Engine-thread
         /// callers (board error callbacks) use this: an unmarshalled UI touch from there crashes.</summary>
-        void SafeInvoke(Action a) { if (_closing || !IsHandleCreated) return; try { BeginInvoke((Delegate)a); } catch { /* closing race */ } }
+        void SafeInvoke(Action a) { if (_closing || !IsHandleCreated) return; try { BeginInvoke(a); } catch { /* closing race */ } }
 
         // ---- routed board fault (boards fire errors from any thread) --------------------
 

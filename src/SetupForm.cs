@@ -29,7 +29,7 @@ namespace TorveFen
                 // The scale is capped so the 1100 x 880 base layout, plus margin, fits the working
                 // area. Example: a 1366 x 768 panel gives min(768/900, 1366/1120) = 0.853, so the
                 // form is drawn at about 938 x 751.
-                _s = Math.Min(_s, Math.Min((double)wa.Height / 900.0, (double)wa.Width / 1120.0));
+                _s = Math.Min(_s, Math.Min(wa.Height / 900.0, wa.Width / 1120.0));
                 // A floor of 0.5 keeps text and controls legible even on very small screens.
                 _s = Math.Max(0.5, _s);
             }

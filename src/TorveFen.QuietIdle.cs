@@ -39,7 +39,7 @@ namespace TorveFen
             if (ampBit < 0) return requested;
             // With an amp bit the floor is RelayMinRestSec. For example, 0.2 min gives 12 s,
             // raised to 30 s.
-            return Math.Max(requested, (double)RelayMinRestSec);
+            return Math.Max(requested, RelayMinRestSec);
         }
 
         public static double SleepThresholdSeconds(double sleepMinutes, int ampBit,
