@@ -184,7 +184,7 @@ namespace TorveFen
             // After this, a CCW sweep is strictly positive and a CW sweep strictly negative, each
             // within one turn. Equal start and end angles become a full turn.
             if (ccw) { while (sweep <= 1e-9) sweep += 2 * Math.PI; } else { while (sweep >= -1e-9) sweep -= 2 * Math.PI; }
-            // Explicit "I0 J0" full-circle convention: endpoint == start but we must sweep the whole loop (previously a zero-length segment)
+            // Explicit "I0 J0" full-circle convention: endpoint == start but we must sweep the whole loop
             if (zeroLenFullCircle && Math.Abs(firstEnd - firstStart) < 1e-9 && Math.Abs(secondEnd - secondStart) < 1e-9)
                 sweep = ccw ? 2 * Math.PI : -2 * Math.PI;
             // 120 chords per full turn, clamped to at least 3, so a 90° arc gives about 30 chords
